@@ -17,7 +17,7 @@ namespace CyvoLio.ExtendedCore
         public CardHandle Card { get; private set; }
         public GameObject Visual { get; private set; }
         public Transform Area => Visual ? Visual.transform : transform;
-        public bool Placed => Obstacle && !Obstacle.Destroyed && Obstacle.state == Obstacle.ObstacleState.placed;
+        public bool Placed => Obstacle && !Obstacle.Destroyed && Obstacle.state == Obstacle.ObstacleState.PLACED_BY_PLAYER;
 
         internal void Initialize(Obstacle obstacle, CardHandle card)
         {

@@ -46,7 +46,7 @@ namespace CyvoLio.ExtendedCore
         public int RoundEpoch { get; private set; }
         public bool RoundActive { get; private set; }
         public bool Host => network && network.IsListening && network.IsServer;
-        public bool Racing => CoreGame.IsState(GameManager.GameState.RaceBegin);
+        public bool Racing => CoreGame.IsState(GameManager.GameState.Racing);
         public event Action MatchReset;
         public event Action<int> PlayerTeleported;
         public static PlayerData Player(int id) => CoreGame.Players.FirstOrDefault(p => p && p.playerIndex.Value == id);
@@ -129,7 +129,7 @@ namespace CyvoLio.ExtendedCore
                 helloAt = Time.unscaledTime + 1;
                 Send(NetworkManager.ServerClientId, new CoreEnvelope { operation = "hello", manifest = manifest });
             }
-            var countdown = state == GameManager.GameState.CountdownFadeOut;
+            var countdown = state == GameManager.GameState.Starting;
             if (Host)
             {
                 if (countdown && !wasCountdown) RoundEpoch++;

@@ -24,3 +24,8 @@ public sealed class CoreChannel
     public void Request(CoreMessage message){if(CorePlugin.Instance)CorePlugin.Instance.Request(this,message);}
     public void Broadcast(CoreMessage message){if(CorePlugin.Instance)CorePlugin.Instance.Broadcast(this,message);}
 }
+internal static class CoreJsonCodec
+{
+    internal static string Serialize(object value)=>JsonUtility.ToJson(value);
+    internal static object Deserialize(string json,Type type)=>JsonUtility.FromJson(json,type);
+}

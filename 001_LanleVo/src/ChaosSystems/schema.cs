@@ -222,6 +222,9 @@ namespace LanleVo.ChaosSystems
 
             // DraftCard is stored one-based so that 0 can mean off; a value of 3 forces Cards[2].
             var index = plugin.Settings["DraftCard"] - 1;
+            // Card index 8 is not forced while roles are on or pending, since the last-priority
+            // patch below would replace it anyway.
+            if(index==8 && (plugin.Rules.RolesEnabled||plugin.Rules.PendingRoles)) return;
             var card = plugin.Cards[index];
 
             if (!card)

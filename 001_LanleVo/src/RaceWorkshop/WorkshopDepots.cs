@@ -198,25 +198,3 @@ internal static class WorkshopDepotPlayerPlacePatch {
     /// </summary>
     [HarmonyPrefix] private static bool Prefix(Obstacle obstacle,bool inScene,bool delete){var p=WorkshopPlugin.Instance;return !p||inScene||delete||p.Depots.committing||!p.Depots.Defers(obstacle);}
 }
-public sealed class WorkshopDrawbridge:MonoBehaviour { private WorkshopObject bridge;private Transform hinge;private BoxCollider deck;private WorkshopSolid solid;
-    /// <summary>
-    /// The hinge sits at the deck's near end (deck length 10, centred at z=5), so rotation lifts
-    /// the far end.
-    /// </summary>
-    internal void Init(WorkshopObject owner) { bridge=owner;hinge=new GameObject("Drawbridge hinge").transform;hinge.SetParent(transform,false);hinge.localPosition=new Vector3(0,.25f,-5);
-        // The deck is only a visual, and its primitive collider is removed; collision comes from
-        // the separate WorkshopSolid kept in sync below.
-        var obj=GameObject.CreatePrimitive(PrimitiveType.Cube);obj.name="Solid drawbridge deck";obj.transform.SetParent(hinge,false);obj.transform.localPosition=new Vector3(0,0,5);obj.transform.localScale=new Vector3(5,.5f,10);deck=obj.GetComponent<BoxCollider>();deck.enabled=false;UnityEngine.Object.Destroy(deck);
-        solid=WorkshopSolid.Create("Drawbridge physics",new Vector3(5,.5f,10));var material=WorkshopVisual.Material(new Color(.8f,.55f,.2f));obj.GetComponent<Renderer>().sharedMaterial=material;obj.AddComponent<WorkshopMaterials>().owned.Add(material);
-        var axle=WorkshopVisual.Shape(PrimitiveType.Cylinder,"Drawbridge axle",new Color(.3f,.32f,.35f),new Vector3(.25f,2.75f,.25f));axle.transform.SetParent(transform,false);axle.transform.localPosition=new Vector3(0,.25f,-5);axle.transform.localRotation=Quaternion.Euler(0,0,90);WorkshopObject.Arrow(transform,new Vector3(0,.52f,-4),new Color(.2f,1,.5f),false);}
-    private void FixedUpdate() { var p=WorkshopPlugin.Instance;if(!p||!bridge||solid==null)return;
-        // The bridge only moves and collides when placed, not held and not reserved by a move;
-        // otherwise it lies flat.
-        bool danger=bridge.Placed&&!bridge.obstacle.IsCurrentlyBeingPlaced&&!p.Relocate.Reserved(bridge.obstacle);
-        float angle=danger&&p.Rules.active?(float)WorkshopBridgeRules.Angle(p.World.Elapsed,
-            p.Settings["BridgeOn"],p.Settings["BridgeOff"],p.Settings["BridgeMove"]):0;
-        // The physics box follows the deck centre, 5 units along the hinge.
-        hinge.localRotation=Quaternion.Euler(-angle,0,0);solid.Sync(hinge.TransformPoint(new Vector3(0,0,5)),hinge.rotation,danger); }
-    private void OnDisable() { if(solid!=null&&solid.box)solid.box.enabled=false; }
-    private void OnDestroy() { solid?.Dispose(); }
-}

@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Unity.Mono;
+using Game;
+using Obstacles;
+using Player;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.Localization;
+
+namespace Example;
+
+/// <summary>Plays the host's part: BepInEx's plugin loading, Unity's frames and the game's managers and match.</summary>
+public sealed class GameHost
+{
+    public const string PickupId = "bed8133d-50d9-43f9-a313-d5331e2727a6";
+    public List<BaseUnityPlugin> Plugins { get; } = new();
+    public NetworkManager Network { get; private set; }
+    public GameManager Game { get; private set; }
+    public ObstacleManager Obstacles { get; private set; }
+    public PlayerManager PlayerManager { get; private set; }
+    public List<PlayerData> Players => PlayerManager.players;
+
+    /// <summary>Loads the plugins, sets up the game's managers and starts as host with two players.</summary>
+    public static GameHost Boot(string root = null, Action<GameHost> loaded = null)
+    {
+        root ??= Path.Combine(Path.GetTempPath(), "cyvolio-host-" + Environment.ProcessId);
+        Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
+        var host = new GameHost();
+        host.LoadPlugins();
+        EngineLoop.Run(3);
+        loaded?.Invoke(host);
+        host.CreateGame();
+        EngineLoop.Run(3);
+        return host;
+    }
+
+    static IEnumerable<Type> PluginTypes()
+    {
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "CyvoLio.*.dll"))
+        {
+            Type[] types;
+            try { types = Assembly.LoadFrom(file).GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            foreach (var type in types)
+                if (typeof(BaseUnityPlugin).IsAssignableFrom(type) && !type.IsAbstract && type.GetCustomAttribute<BepInPlugin>() != null) yield return type;
+        }
+    }
+
+    void LoadPlugins()
+    {
+        var pending = PluginTypes().ToDictionary(t => t.GetCustomAttribute<BepInPlugin>().GUID);
+        var loaded = new HashSet<string>();
+        void Load(string guid)
+        {
+            if (loaded.Contains(guid) || !pending.TryGetValue(guid, out var type)) return;
+            loaded.Add(guid);
+            foreach (var dependency in type.GetCustomAttributes<BepInDependency>()) Load(dependency.DependencyGUID);
+            if (type.GetCustomAttributes<BepInDependency>().Any(d => !Plugins.Any(p => p.Info.Metadata.GUID == d.DependencyGUID))) { Console.WriteLine("[Host] Skipping " + guid + ": missing dependency"); return; }
+            if (type.GetCustomAttributes<BepInIncompatibility>().Any(i => loaded.Contains(i.IncompatibilityGUID))) { Console.WriteLine("[Host] Skipping " + guid + ": incompatible plugin loaded"); return; }
+            var go = new GameObject(guid);
+            Plugins.Add((BaseUnityPlugin)go.AddComponent(type));
+        }
+        foreach (var guid in pending.Keys.OrderBy(g => g, StringComparer.Ordinal)) Load(guid);
+    }
+
+    static ObstacleDescription Native(string id, string name, ObstacleType type, Type component)
+    {
+        var prefab = EngineLoop.Prefab(name);
+        prefab.AddComponent<NetworkObject>();
+        prefab.AddComponent(component);
+        var d = ScriptableObject.CreateInstance<ObstacleDescription>();
+        d.name = name; d.id = id; d.type = type; d.prefab = prefab;
+        d.displayName = new LocalizedString("Obstacles", name); d.description = new LocalizedString("Obstacles", name + " description");
+        d.thumbnail = new Texture2D(8, 8);
+        return d;
+    }
+
+    void CreateGame()
+    {
+        Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        var obstacles = new GameObject("ObstacleManager");
+        obstacles.SetActive(false);
+        Obstacles = obstacles.AddComponent<ObstacleManager>();
+        Obstacles.allowedObstacleDescriptions = new[]
+        {
+            Native(PickupId, "Pickup", ObstacleType.Trap, typeof(Obstacle)),
+            Native("5b8a53a6-3c1d-4a4e-9d55-9f2f6f3d0a11", "Delete", ObstacleType.Delete, typeof(ObstacleDelete)),
+            Native("0c7e1f2a-7d33-4f0e-8a3b-1e2d3c4b5a69", "Turret", ObstacleType.Turret, typeof(Obstacle)),
+            Native("9a1b2c3d-4e5f-4061-8273-a4b5c6d7e8f9", "Block", ObstacleType.Block, typeof(Obstacle)),
+        };
+        obstacles.SetActive(true);
+        PlayerManager = new GameObject("PlayerManager").AddComponent<PlayerManager>();
+        Game = new GameObject("GameManager").AddComponent<GameManager>();
+        Network.StartHost();
+        for (int i = 0; i < 2; i++) AddPlayer(i, NetworkManager.ServerClientId);
+    }
+
+    /// <summary>A player owned by the given client, with its car.</summary>
+    public PlayerData AddPlayer(int index, ulong owner)
+    {
+        var go = new GameObject("Player " + index);
+        go.AddComponent<NetworkObject>();
+        var player = go.AddComponent<PlayerData>();
+        player.playerIndex.Value = index;
+        var car = new GameObject("Car " + index);
+        car.transform.position = new Vector3(index * 4, 0, 0);
+        var controller = car.AddComponent<SphereCarController>();
+        controller.sphereRigidbody = car.AddComponent<Rigidbody>();
+        controller.sphereCollider = car.AddComponent<SphereCollider>();
+        controller.player = player; player.controller = controller;
+        Players.Add(player);
+        go.GetComponent<NetworkObject>().SpawnWithOwnership(owner);
+        return player;
+    }
+
+    public void State(GameManager.GameState state, int frames = 5)
+    {
+        Game.networkVariables.state.Value = state;
+        EngineLoop.Run(frames);
+    }
+
+    /// <summary>One short match: start, draft, placement, countdown, race and round end, back to the lobby.</summary>
+    public void PlayMatch(Func<int, int> pick = null)
+    {
+        State(GameManager.GameState.Lobby);
+        Game.StartGame();
+        EngineLoop.Run(5);
+        Console.WriteLine("[Host] State " + Game.networkVariables.state.Value);
+        if (Game.networkVariables.state.Value != GameManager.GameState.SelectObstacle) return;
+        foreach (var p in Players)
+        {
+            p.selectedObstacleIndex.Value = pick?.Invoke(p.playerIndex.Value) ?? p.playerIndex.Value % Game.networkVariables.obstaclesToSelectIndices.Count;
+            p.selectedObstacle.Value = true;
+        }
+        State(GameManager.GameState.PlaceObstacles);
+        foreach (var p in Players) Place(p);
+        Game.CheckIfPlayersPlacedObstacles();
+        EngineLoop.Run(5);
+        Console.WriteLine("[Host] State " + Game.networkVariables.state.Value);
+        State(GameManager.GameState.Racing, 60);
+        Game.EndRoundClientRpc();
+        EngineLoop.Run(5);
+        State(GameManager.GameState.MatchOver);
+        Game.CleanUpGame();
+        EngineLoop.Run(5);
+        Console.WriteLine("[Host] Match over");
+    }
+
+    /// <summary>Places the player's selected card in front of its car, as the placement phase does.</summary>
+    public Obstacle Place(PlayerData player)
+    {
+        var slot = player.selectedObstacleIndex.Value;
+        var index = Game.networkVariables.obstaclesToSelectIndices[slot];
+        var description = Obstacles.allowedObstacleDescriptions[index];
+        var obstacle = description.Spawn(player, player.controller.transform.position + Vector3.forward * 10, Quaternion.identity, Vector3.one, true, Game.networkVariables.obstaclesModifiersIndices[slot]);
+        if (obstacle) obstacle.state = Obstacle.ObstacleState.PLACED_BY_PLAYER;
+        player.placedObstacle.Value = true;
+        EngineLoop.Run(2);
+        return obstacle;
+    }
+}

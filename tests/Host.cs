@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using CyvoLio.ExtendedCore;
+using Example;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests;
+
+/// <summary>The one boot of a test run, as the game process has one: the example's boot with a test module's cards.</summary>
+public static class Host
+{
+    public static readonly StringBuilder Log = new();
+    public static int Attached, Spawned, Modifiers;
+    public static CorePlacedObject LastAttached;
+    static readonly Lazy<GameHost> boot = new(() =>
+    {
+        Console.SetOut(new StringWriter(Log));
+        return GameHost.Boot(Path.Combine(Path.GetTempPath(), "cyvolio-tests-" + Environment.ProcessId), host =>
+        {
+            CorePlugin.Instance.RegisterModule("tests.core", "1");
+            CoreCards.Register(new CardDefinition { Id = "tests.pickup", ModuleId = "tests.core", Name = "Test Pickup", Description = "Picks up", Template = CardTemplate.Pickup, Rarity = Obstacles.ObstacleDescription.ObstacleRarity.Rare, Attach = o => { Attached++; LastAttached = o; }, NetworkSpawned = o => Spawned++ });
+            CoreCards.Register(new CardDefinition { Id = "tests.delete", ModuleId = "tests.core", Name = "Test Delete", Template = CardTemplate.DeleteTool, Hidden = true });
+            CoreCards.Register(new CardDefinition { Id = "tests.modifier", ModuleId = "tests.core", Name = "Test Modifier", Template = CardTemplate.Modifier, ModifierSelected = p => Modifiers++ });
+        });
+    });
+    public static GameHost Game => boot.Value;
+
+    /// <summary>Hands the host a named message from a remote client, as the transport would.</summary>
+    public static void Receive(string channel, ulong sender, string json)
+    {
+        using var writer = new FastBufferWriter(FastBufferWriter.GetWriteSize(json), Unity.Collections.Allocator.Temp);
+        writer.WriteValueSafe(json, false);
+        Game.Network.Receive(channel, sender, writer.ToArray());
+    }
+    /// <summary>The JSON texts the host sent to a client on a channel, oldest first.</summary>
+    public static string[] Sent(string channel, ulong target) => Game.Network.Sent
+        .Where(m => m.Name == channel && m.Target == target)
+        .Select(m => { var reader = new FastBufferReader(m.Payload); reader.ReadValueSafe(out string s, false); return s; }).ToArray();
+    public static T Private<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(target)
+        ?? (T)target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, null);
+}
