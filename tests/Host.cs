@@ -19,6 +19,8 @@ public static class Host
     public static readonly StringBuilder Log = new();
     public static int Attached, Spawned, Modifiers;
     public static CorePlacedObject LastAttached;
+    public static readonly System.Collections.Generic.List<string> RegistrationErrors = new();
+    static void Expect(Action register) { try { register(); } catch (Exception e) { RegistrationErrors.Add(e.Message); } }
     static readonly Lazy<GameHost> boot = new(() =>
     {
         Console.SetOut(new StringWriter(Log));
@@ -28,6 +30,10 @@ public static class Host
             CoreCards.Register(new CardDefinition { Id = "tests.pickup", ModuleId = "tests.core", Name = "Test Pickup", Description = "Picks up", Template = CardTemplate.Pickup, Rarity = Obstacles.ObstacleDescription.ObstacleRarity.Rare, Attach = o => { Attached++; LastAttached = o; }, NetworkSpawned = o => Spawned++ });
             CoreCards.Register(new CardDefinition { Id = "tests.delete", ModuleId = "tests.core", Name = "Test Delete", Template = CardTemplate.DeleteTool, Hidden = true });
             CoreCards.Register(new CardDefinition { Id = "tests.modifier", ModuleId = "tests.core", Name = "Test Modifier", Template = CardTemplate.Modifier, ModifierSelected = p => Modifiers++ });
+            Expect(() => CoreCards.Register(new CardDefinition { Id = "tests.pickup", ModuleId = "tests.core", Name = "Again" }));
+            Expect(() => CoreCards.Register(new CardDefinition { Id = "tests.other", ModuleId = "tests.unknown", Name = "Orphan" }));
+            Expect(() => CorePlugin.Instance.RegisterModule(new string('m', 129), "1"));
+            Expect(() => CorePlugin.Instance.RegisterModule("tests.core", "2"));
         });
     });
     public static GameHost Game => boot.Value;
@@ -42,7 +48,7 @@ public static class Host
     /// <summary>The JSON texts the host sent to a client on a channel, oldest first.</summary>
     public static string[] Sent(string channel, ulong target) => Game.Network.Sent
         .Where(m => m.Name == channel && m.Target == target)
-        .Select(m => { var reader = new FastBufferReader(m.Payload); reader.ReadValueSafe(out string s, false); return s; }).ToArray();
+        .Select(m => m.ReadString()).ToArray();
     public static T Private<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(target)
         ?? (T)target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, null);
 }
