@@ -71,9 +71,9 @@ public sealed class GameHost
     {
         var prefab = EngineLoop.Prefab(name);
         prefab.AddComponent<NetworkObject>();
-        prefab.AddComponent(component);
+        var obstacle = (Obstacle)prefab.AddComponent(component);
         var d = ScriptableObject.CreateInstance<ObstacleDescription>();
-        d.name = name; d.id = id; d.type = type; d.prefab = prefab;
+        d.name = name; d.id = id; d.type = type; d.prefab = obstacle;
         d.displayName = new LocalizedString("Obstacles", name); d.description = new LocalizedString("Obstacles", name + " description");
         d.thumbnail = new Texture2D(8, 8);
         return d;
@@ -91,6 +91,8 @@ public sealed class GameHost
             Native("5b8a53a6-3c1d-4a4e-9d55-9f2f6f3d0a11", "Delete", ObstacleType.Delete, typeof(ObstacleDelete)),
             Native("0c7e1f2a-7d33-4f0e-8a3b-1e2d3c4b5a69", "Turret", ObstacleType.Turret, typeof(Obstacle)),
             Native("9a1b2c3d-4e5f-4061-8273-a4b5c6d7e8f9", "Block", ObstacleType.Block, typeof(Obstacle)),
+            Native("3e4f5a6b-7c8d-4e9f-a0b1-c2d3e4f5a6b7", "Ice", ObstacleType.Modifier, typeof(ObstacleSurfaceSwap)),
+            Native("6f7a8b9c-0d1e-4f2a-b3c4-d5e6f7a8b9c0", "Coin", ObstacleType.CoinPickup, typeof(Obstacle)),
         };
         obstacles.SetActive(true);
         PlayerManager = new GameObject("PlayerManager").AddComponent<PlayerManager>();
@@ -106,6 +108,7 @@ public sealed class GameHost
         go.AddComponent<NetworkObject>();
         var player = go.AddComponent<PlayerData>();
         player.playerIndex.Value = index;
+        player.LocalIndex = index;
         var car = new GameObject("Car " + index);
         car.transform.position = new Vector3(index * 4, 0, 0);
         var controller = car.AddComponent<SphereCarController>();

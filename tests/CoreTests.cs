@@ -115,6 +115,7 @@ public class CoreTests
         {
             Game.Game.StartGame();
             Assert.Equal(GameManager.GameState.Lobby, Game.Game.networkVariables.state.Value);
+            Assert.False(Host.Private<bool>(Core, "CanStart"));
             Host.Receive(CorePlugin.Channel, 7, "{\"operation\":\"hello\",\"manifest\":\"other\"}");
             Assert.Contains("\"operation\":\"denied\"", Host.Sent(CorePlugin.Channel, 7).Last());
             var manifest = Host.Private<string>(Core, "manifest");
@@ -123,8 +124,7 @@ public class CoreTests
             Assert.Equal("welcome", welcome.operation);
             Assert.Equal(Core.SessionId, welcome.session);
             Assert.Equal(Core.RoundEpoch, welcome.epoch);
-            Game.Game.StartGame();
-            Assert.Equal(GameManager.GameState.SelectObstacle, Game.Game.networkVariables.state.Value);
+            Assert.True(Host.Private<bool>(Core, "CanStart"));
         }
         finally { Game.Network.DisconnectClient(7); }
     }

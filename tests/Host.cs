@@ -49,6 +49,10 @@ public static class Host
     public static string[] Sent(string channel, ulong target) => Game.Network.Sent
         .Where(m => m.Name == channel && m.Target == target)
         .Select(m => m.ReadString()).ToArray();
-    public static T Private<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(target)
-        ?? (T)target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, null);
+    public static T Private<T>(object target, string name)
+    {
+        const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+        var field = target.GetType().GetField(name, flags);
+        return (T)(field != null ? field.GetValue(target) : target.GetType().GetMethod(name, flags).Invoke(target, null));
+    }
 }

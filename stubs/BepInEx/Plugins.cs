@@ -62,15 +62,6 @@ namespace BepInEx
     }
 }
 
-namespace BepInEx.Bootstrap
-{
-    // Only the namespace is imported by the callers; nothing is ever loaded, so the table stays empty.
-    public static class Chainloader
-    {
-        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-    }
-}
-
 namespace BepInEx.Unity.Mono
 {
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour

@@ -1,10 +1,14 @@
 // Stand-in for Unity Localization (UnityEngine.Localization): a string reference into a table. With no string tables
 // loaded, the text of an entry is its key.
-namespace UnityEngine.Localization
+using UnityEngine.Localization.Tables;
+
+namespace UnityEngine.Localization.Tables
 {
     public struct TableReference
     {
+        public enum Type { Empty, Guid, Name }
         public string TableCollectionName;
+        public Type ReferenceType => string.IsNullOrEmpty(TableCollectionName) ? Type.Empty : Type.Name;
         public static implicit operator TableReference(string name) => new TableReference { TableCollectionName = name };
     }
     public struct TableEntryReference
@@ -12,6 +16,10 @@ namespace UnityEngine.Localization
         public string Key;
         public static implicit operator TableEntryReference(string key) => new TableEntryReference { Key = key };
     }
+}
+
+namespace UnityEngine.Localization
+{
     public class LocalizedString
     {
         public LocalizedString() { }

@@ -12,6 +12,8 @@ namespace UnityEngine
     {
         static int nextId;
         readonly int id = ++nextId;
+        internal static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Object, object> every = new System.Runtime.CompilerServices.ConditionalWeakTable<Object, object>();
+        public Object() { every.Add(this, null); }
         internal bool destroyed;
         string objectName;
         public virtual string name { get => objectName; set => objectName = value; }
@@ -98,6 +100,7 @@ namespace UnityEngine
         {
             var copy = new GameObject(source.name, false) { layer = source.layer, tag = source.tag };
             copy.activeSelf = source.activeSelf;
+            if (source.transform is RectTransform rect) ((RectTransform)copy.AddComponent(typeof(RectTransform))).CopyRect(rect);
             map[source] = copy; map[source.transform] = copy.transform;
             if (parent) copy.transform.SetParent(parent, false);
             copy.transform.localPosition = source.transform.localPosition;
@@ -121,12 +124,15 @@ namespace UnityEngine
                 if (type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour) || type == typeof(Transform)) break;
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.IsInitOnly || field.IsNotSerialized || (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null)) continue;
+                    if (field.IsInitOnly || field.IsNotSerialized || (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null && !EngineProperty(field))) continue;
                     field.SetValue(to, Remap(field.GetValue(from), map));
                 }
             }
             if (from is Behaviour b) ((Behaviour)to).enabledSelf = b.enabledSelf;
         }
+
+        // The engine's own components keep their settings in properties; here those are auto-properties.
+        static bool EngineProperty(FieldInfo field) => field.Name.StartsWith("<") && field.DeclaringType.Namespace is string ns && (ns.StartsWith("UnityEngine") || ns == "TMPro");
 
         static object Remap(object value, Dictionary<Object, Object> map)
         {
@@ -151,9 +157,15 @@ namespace UnityEngine
     [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order { get; } public DefaultExecutionOrder(int order) { this.order = order; } }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type type) { } }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { internal readonly Type type; public RequireComponent(Type type) { this.type = type; } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+
+    public static class Resources
+    {
+        /// <summary>Every live object of the type, scene objects (active or not), prefabs and assets alike.</summary>
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.every.Select(e => e.Key).OfType<T>().Where(o => o).ToArray();
+    }
 
     public class ScriptableObject : Object
     {
@@ -184,6 +196,7 @@ namespace UnityEngine
         public bool activeSelf { get => activeSelf_; internal set => activeSelf_ = value; }
         public bool activeInHierarchy => !destroyed && !asset && activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public bool isStatic { get; set; }
+        public SceneManagement.Scene scene => asset ? default : SceneManagement.SceneManager.GetActiveScene();
         public void SetActive(bool value)
         {
             if (activeSelf == value) return;
@@ -208,7 +221,8 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
-            if (type == typeof(Transform)) return transform;
+            if (type.IsInstanceOfType(transform)) return transform;
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true)) if (GetComponent(r.type) == null) AddComponent(r.type);
             var component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
             if (component is Transform t)
@@ -219,7 +233,6 @@ namespace UnityEngine
                 return t;
             }
             components.Add(component);
-            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true)) { }
             if (activeInHierarchy && component is Behaviour b)
             {
                 b.awoken = true; b.Message("Awake");
@@ -495,6 +508,7 @@ namespace UnityEngine
     {
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
+        public static double unscaledTimeAsDouble { get; private set; }
         public static float realtimeSinceStartup => unscaledTime;
         public static float deltaTime { get; private set; } = 1f / 60;
         public static float unscaledDeltaTime { get; private set; } = 1f / 60;
@@ -506,7 +520,7 @@ namespace UnityEngine
         internal static void Advance(float delta)
         {
             unscaledDeltaTime = delta; deltaTime = delta * timeScale;
-            unscaledTime += delta; time += deltaTime; frameCount++;
+            unscaledTimeAsDouble += delta; unscaledTime = (float)unscaledTimeAsDouble; time += deltaTime; frameCount++;
         }
     }
 }

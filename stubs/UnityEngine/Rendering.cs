@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine's rendering, physics-body, audio and animation components (UnityEngine.CoreModule,
-// PhysicsModule, AudioModule, AnimationModule, ParticleSystemModule): plain data holders, nothing is drawn or simulated.
+// Stand-in for UnityEngine's rendering, physics-body and animation components (UnityEngine.CoreModule,
+// PhysicsModule, AnimationModule, ParticleSystemModule): plain data holders, nothing is drawn or simulated.
 using System;
 using System.Collections.Generic;
 
@@ -17,6 +17,11 @@ namespace UnityEngine
     {
         public static Shader Find(string name) => string.IsNullOrEmpty(name) ? null : new Shader { name = name };
         public static int PropertyToID(string name) => name.GetHashCode();
+        // A stand-in shader declares no properties.
+        readonly (string name, Rendering.ShaderPropertyType type)[] properties = { };
+        public int GetPropertyCount() => properties.Length;
+        public string GetPropertyName(int propertyIndex) => properties[propertyIndex].name;
+        public Rendering.ShaderPropertyType GetPropertyType(int propertyIndex) => properties[propertyIndex].type;
     }
 
     public class Material : Object
@@ -69,6 +74,18 @@ namespace UnityEngine
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i]; }
         public Color32[] GetPixels32() { var a = new Color32[pixels.Length]; for (int i = 0; i < a.Length; i++) a[i] = pixels[i]; return a; }
+        /// <summary>Copies a block of the active render texture into this texture at (destX, destY).</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            var from = RenderTexture.active;
+            if (!from) return;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                {
+                    int sx = (int)source.x + x, sy = (int)source.y + y;
+                    if (sx >= 0 && sy >= 0 && sx < from.width && sy < from.height) SetPixel(destX + x, destY + y, from.pixels[sy * from.width + sx]);
+                }
+        }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -93,6 +110,8 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
         public Color[] colors { get; set; } = Array.Empty<Color>();
         public Bounds bounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
+        /// <summary>A stand-in mesh always keeps its data in memory.</summary>
+        public bool isReadable => true;
         public void Clear() { vertices = Array.Empty<Vector3>(); triangles = Array.Empty<int>(); }
         public void RecalculateNormals() { }
         public void RecalculateBounds()
@@ -112,7 +131,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        Material[] materials_ = { null };
+        [SerializeField] Material[] materials_ = { null };
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get => materials_.Length > 0 ? materials_[0] : null; set => materials_ = new[] { value }; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
@@ -131,6 +150,7 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+        public Vector3 ClosestPoint(Vector3 position) => Physics.ClosestPoint(this, position);
     }
     public class BoxCollider : Collider { public Vector3 center { get; set; } public Vector3 size { get; set; } = Vector3.one; }
     public class SphereCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = .5f; }
@@ -146,6 +166,8 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
+        public bool detectCollisions { get; set; } = true;
+        public RigidbodyInterpolation interpolation { get; set; }
         public float mass { get; set; } = 1;
         public float drag { get; set; }
         public float angularDrag { get; set; } = .05f;
@@ -164,22 +186,66 @@ namespace UnityEngine
             };
         }
     }
+    public enum RigidbodyInterpolation { None, Interpolate }
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
 
     public class Animator : Behaviour { }
-    public class AudioSource : Behaviour { }
-    public class ParticleSystem : Component { }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
+    // Modules are views onto their system, so a copy of one still changes the system; no particle is simulated.
+    public class ParticleSystem : Component
+    {
+        [SerializeField] bool loop = true;
+        [SerializeField] ParticleSystemSimulationSpace space;
+        [SerializeField] MinMaxGradient color = new MinMaxGradient(Color.white);
+        [SerializeField] MinMaxCurve rate = 10;
+        public MainModule main => new MainModule(this);
+        public EmissionModule emission => new EmissionModule(this);
+        public void Play() { }
+        public void Play(bool withChildren) { }
+        public void Stop() { }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
+        public struct MainModule
+        {
+            readonly ParticleSystem system;
+            internal MainModule(ParticleSystem system) { this.system = system; }
+            public bool loop { get => system.loop; set => system.loop = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => system.space; set => system.space = value; }
+            public MinMaxGradient startColor { get => system.color; set => system.color = value; }
+        }
+        public struct EmissionModule
+        {
+            readonly ParticleSystem system;
+            internal EmissionModule(ParticleSystem system) { this.system = system; }
+            public MinMaxCurve rateOverTime { get => system.rate; set => system.rate = value; }
+        }
+        public struct MinMaxGradient { public MinMaxGradient(Color color) { this.color = color; } public Color color { get; set; } }
+        public struct MinMaxCurve
+        {
+            public MinMaxCurve(float constant) { this.constant = constant; }
+            public float constant { get; set; }
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+        }
+    }
+    public class ParticleSystemRenderer : Renderer { }
 }
 
 namespace UnityEngine.Rendering
 {
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum CullMode { Off = 0, Back = 2 }
+    public enum ShaderPropertyType { Color }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene { public string name { get; internal set; } }
+    public struct Scene
+    {
+        public string name { get; internal set; }
+        public bool IsValid() => name != null;
+        public bool isLoaded => IsValid();
+    }
     public static class SceneManager { public static Scene GetActiveScene() => new Scene { name = "Race" }; }
 }
 

@@ -73,6 +73,9 @@ namespace UnityEngine
             get => parent ? parent.rotation * localRotation : localRotation;
             set => localRotation = parent ? Quaternion.Inverse(parent.rotation) * value : value;
         }
+        public Matrix4x4 localToWorldMatrix => (parent ? parent.localToWorldMatrix : Matrix4x4.identity) * Matrix4x4.TRS(localPosition, localRotation, localScale);
+        public Matrix4x4 worldToLocalMatrix => Matrix4x4.Scale(new Vector3(Div(1, localScale.x), Div(1, localScale.y), Div(1, localScale.z)))
+            * Matrix4x4.Rotate(Quaternion.Inverse(localRotation)) * Matrix4x4.Translate(-localPosition) * (parent ? parent.worldToLocalMatrix : Matrix4x4.identity);
         public Vector3 lossyScale => parent ? Vector3.Scale(parent.lossyScale, localScale) : localScale;
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }

@@ -2,6 +2,8 @@ namespace LanleVo.ChaosCards;
 
 using System;
 
+internal enum ChaosKind { Stats, Swap, Gravity, Surface, AllSurfaces }
+
 /// <summary>
 /// Fires at most once per call: a late tick schedules from now, it does not catch up missed
 /// intervals.

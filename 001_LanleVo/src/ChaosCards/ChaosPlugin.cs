@@ -22,7 +22,6 @@ using World;
 
 namespace LanleVo.ChaosCards;
 
-[BepInPlugin("lanlevo.chaoscards", "Chaos Shuffle Cards", "0.3.6"), BepInDependency("lanlevo.expanded", "1.1.8"), BepInDependency("lanlevo.expanded.core", "0.9.16")]
 public sealed class ChaosPlugin : ExpandedModule
 {
     public static ChaosPlugin Instance;
@@ -251,8 +250,8 @@ public sealed class ChaosPlugin : ExpandedModule
             GameManager.GameState state = GameManager.instance.networkVariables.state.Value;
             // Rearms the end-of-round surface shuffle. surfacePrepared makes that shuffle run at
             // most once per EndOfRound.
-            if (state == GameManager.GameState.Placing || state == GameManager.GameState.Starting) surfacePrepared = false;
-            if (state == GameManager.GameState.EndOfRound && !surfacePrepared)
+            if (state == GameManager.GameState.PlaceObstacles || state == GameManager.GameState.Starting) surfacePrepared = false;
+            if (state == GameManager.GameState.RoundOver && !surfacePrepared)
             {
                 surfacePrepared = true;
                 // In InRace timing the surfaces change on each clock tick instead, through
@@ -414,7 +413,7 @@ public sealed class ChaosPlugin : ExpandedModule
         GameManager manager = GameManager.instance;
         if (!manager || manager.networkVariables == null) return;
         GameManager.GameState state = manager.networkVariables.state.Value;
-        if (state != GameManager.GameState.Racing && state != GameManager.GameState.EndOfRound) return;
+        if (state != GameManager.GameState.Racing && state != GameManager.GameState.RoundOver) return;
         List<string> lines = new();
         if (packet.racing && packet.gravity) lines.Add("Gravity ×" + packet.gravityFactor.ToString("0.00") + (packet.gravityFactor < 1f ? " · Lighter" : packet.gravityFactor > 1f ? " · Heavier" : " · Normal"));
         // Only locally owned players get stat lines, so each machine reports its own cars.
@@ -731,7 +730,7 @@ public sealed class ChaosPlugin : ExpandedModule
         // the networked index list are set, so they stay in step.
         for (int i = 0; i < values.Count && i < drafts.Length; i++)
         {
-            ObstacleDescription description = cards[values[i]]; int index = ObstacleManager.GetIndexFromDescription(description);
+            ObstacleDescription description = cards[values[i]]; int index = ObstacleManager.GetIndexFromDescription(description, false);
             drafts[i] = new System.ValueTuple<int, ObstacleDescription>(index, description);
             manager.networkVariables.obstaclesToSelectIndices[i] = index;
             if (affixes != null && i < affixes.Length && ObstacleAffixManager.None)
@@ -744,7 +743,7 @@ public sealed class ChaosPlugin : ExpandedModule
     private void CompleteModifierPlacements()
     {
         GameManager manager = GameManager.instance;
-        if (network == null || !network.IsListening || !manager || manager.networkVariables == null || manager.networkVariables.state.Value != GameManager.GameState.Placing || GameManager.Players == null) return;
+        if (network == null || !network.IsListening || !manager || manager.networkVariables == null || manager.networkVariables.state.Value != GameManager.GameState.PlaceObstacles || GameManager.Players == null) return;
         NetworkList<int> drafts = manager.networkVariables.obstaclesToSelectIndices;
         foreach (PlayerData player in GameManager.Players)
         {

@@ -88,8 +88,8 @@ namespace LanleVo.ChaosSystems {
   /// panel hidden.
   /// </summary>
   void Update(){if(!panel)return;var g=Game.GameManager.instance;
-   bool inRun=g&&g.networkVariables!=null&&(g.networkVariables.state.Value==Game.GameManager.GameState.HOLESELECTION||
-    g.networkVariables.state.Value==Game.GameManager.GameState.ROUND);
+   bool inRun=g&&g.networkVariables!=null&&(g.networkVariables.state.Value==Game.GameManager.GameState.SelectObstacle||
+    g.networkVariables.state.Value==Game.GameManager.GameState.Racing);
    if(!ChaosPlugin.Instance||!inRun){pending.Clear();panel.SetActive(false);return;}
    if(Time.unscaledTime>=until)Next();}
   /// <summary>

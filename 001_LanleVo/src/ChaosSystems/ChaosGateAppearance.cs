@@ -18,8 +18,8 @@ namespace LanleVo.ChaosSystems {
   /// cleanup; unchanged copies are destroyed. Converted textures are cached so a texture shared by
   /// several materials is processed once.
   /// </summary>
-  internal static void Apply(GameObject gate,ChaosMaterials owned){
-   var converted=new Dictionary<Texture,Texture>();int materials=0;
+  internal static Renderer[] Apply(GameObject gate,ChaosMaterials owned){
+   var converted=new Dictionary<Texture,Texture>();int materials=0;var recoloured=new List<Renderer>();
    foreach(var renderer in gate.GetComponentsInChildren<Renderer>(true)){var shared=renderer.sharedMaterials;
     for(int i=0;i<shared.Length;i++){var original=shared[i];if(!original)continue;
      var material=new Material(original);bool changed=false;
@@ -31,9 +31,9 @@ namespace LanleVo.ChaosSystems {
       // Only newly created textures are recorded as owned; the game's own textures never are.
       Texture replacement;if(!converted.TryGetValue(texture,out replacement)){replacement=Convert(texture);converted[texture]=replacement;if(replacement!=texture)owned.textures.Add(replacement);}
       if(replacement!=texture){material.SetTexture(name,replacement);changed=true;}}
-     if(changed){shared[i]=material;owned.owned.Add(material);materials++;}else Object.Destroy(material);}
+     if(changed){shared[i]=material;owned.owned.Add(material);materials++;recoloured.Add(renderer);}else Object.Destroy(material);}
     renderer.sharedMaterials=shared;}
-   if(ChaosPlugin.Instance)ChaosPlugin.Instance.Note("Chaos Gate: recoloured "+materials+" material slots; native checker geometry retained.");}
+   if(ChaosPlugin.Instance)ChaosPlugin.Instance.Note("Chaos Gate: recoloured "+materials+" material slots; native checker geometry retained.");return recoloured.ToArray();}
   /// <summary>
   /// Anything other than a Texture2D is returned as is. A blit through a render texture lets
   /// non-readable textures be read back. The previous active render texture is restored in finally.

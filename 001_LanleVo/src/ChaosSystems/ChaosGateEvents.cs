@@ -535,7 +535,7 @@ namespace LanleVo.ChaosSystems
             foreach(NetworkObject candidate in manager.SpawnManager.SpawnedObjects.Values)
             {
                 Obstacle obstacle=candidate ? candidate.GetComponent<Obstacle>() : null;
-                if (obstacle && obstacle.description && obstacle.description.type==ObstacleType.Environment && Vector3.Distance(obstacle.transform.position,center)<=22) ids.Add(obstacle.NetworkObjectId);
+                if (obstacle && obstacle.description && obstacle.description.type==ObstacleType.Trap && Vector3.Distance(obstacle.transform.position,center)<=22) ids.Add(obstacle.NetworkObjectId);
             }
             if (ids.Count==0) return;
             foreach(ulong id in ids) plugin.Emit(new ChaosPacket{kind="gatesafety",objectId=id,amount=12});
@@ -552,7 +552,7 @@ namespace LanleVo.ChaosSystems
             NetworkManager manager=NetworkManager.Singleton; NetworkObject target;
             if (!manager || manager.SpawnManager==null || !manager.SpawnManager.SpawnedObjects.TryGetValue(packet.objectId,out target) || !target) return;
             Obstacle obstacle=target.GetComponent<Obstacle>();
-            if (!obstacle || !obstacle.description || obstacle.description.type!=ObstacleType.Environment) return;
+            if (!obstacle || !obstacle.description || obstacle.description.type!=ObstacleType.Trap) return;
             SuppressedTrap item;
             if (suppressed.TryGetValue(packet.objectId,out item)) { item.end=Mathf.Max(item.end,Time.unscaledTime+packet.amount); return; }
             item=new SuppressedTrap{id=packet.objectId,end=Time.unscaledTime+packet.amount};

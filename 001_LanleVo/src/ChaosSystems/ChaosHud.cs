@@ -61,7 +61,7 @@ namespace LanleVo.ChaosSystems
             // is skipped and the immune texts are used instead.
             var role = Role.Medic;
             bool playing = GameManager.instance && GameManager.instance.networkVariables != null &&
-                           GameManager.instance.networkVariables.state.Value == GameManager.GameState.Playing;
+                           GameManager.instance.networkVariables.state.Value == GameManager.GameState.Racing;
             bool immune = plugin && driver &&
                           CyvoLio.Expanded.ModifierImmunity.IsSuppressed(driver.playerIndex.Value);
             // An ordinary notice needs a playing state, a visible canvas, and an owned, living

@@ -36,11 +36,11 @@ namespace LanleVo.ChaosSystems
             // the slot is left alone.
             var pool=manager.allowedObstacleDescriptions.Select((description,index)=>
                 new{description,index}).Where(x=>x.description&&x.description.id!=ChaosPlugin.CardId(8)&&
-                x.description.type==ObstacleType.Normal&&x.description.maxQuantity!=0&&
+                x.description.type==ObstacleType.Block&&x.description.maxQuantity!=0&&
                 x.description.rarity==plugin.Cards[8].rarity).ToArray();
             if(pool.Length==0) pool=manager.allowedObstacleDescriptions.Select((description,index)=>
                 new{description,index}).Where(x=>x.description&&x.description.id!=ChaosPlugin.CardId(8)&&
-                x.description.type==ObstacleType.Normal&&x.description.maxQuantity!=0).ToArray();
+                x.description.type==ObstacleType.Block&&x.description.maxQuantity!=0).ToArray();
             if(pool.Length==0)return;
             for(int i=0;i<visible.Length;i++)
             {

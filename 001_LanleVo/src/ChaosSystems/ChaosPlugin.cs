@@ -29,7 +29,7 @@ namespace LanleVo.ChaosSystems
         const int MomentumTheftCard = 3;
         string session, catalog; bool ready; int catalogSize; float helloAt, frameAt, snapshotAt; int serial;
         internal bool IsHost => network && network.IsListening && network.IsServer;
-        internal bool Racing => CoreGame.IsState(Game.GameManager.GameState.Race);
+        internal bool Racing => CoreGame.IsState(Game.GameManager.GameState.Racing);
         internal static PlayerData Find(int id)
         {
             if (!Game.GameManager.instance) return null;
@@ -175,7 +175,7 @@ namespace LanleVo.ChaosSystems
                 }
                 // Any state other than selection or race ends the round, for example a return to
                 // the lobby.
-                if(Rules.RoundActive&&gs!=Game.GameManager.GameState.SelectObstacle&&gs!=Game.GameManager.GameState.Race)EndRound();
+                if(Rules.RoundActive&&gs!=Game.GameManager.GameState.SelectObstacle&&gs!=Game.GameManager.GameState.Racing)EndRound();
                 // A full snapshot goes out every half second while a round is active, which
                 // repairs any lost event packet.
                 if(Rules.RoundActive&&Time.unscaledTime>=snapshotAt){snapshotAt=Time.unscaledTime+.5f;Snapshot();}
@@ -209,7 +209,7 @@ namespace LanleVo.ChaosSystems
         }
         void CompleteModifierPlacements()
         {
-            if(!CoreGame.IsState(Game.GameManager.GameState.ObstaclePlacement)||
+            if(!CoreGame.IsState(Game.GameManager.GameState.PlaceObstacles)||
                !Obstacles.ObstacleManager.instance)return;
             var catalog=Obstacles.ObstacleManager.instance.allowedObstacleDescriptions;
             foreach(var p in Game.GameManager.Players)
@@ -307,7 +307,7 @@ namespace LanleVo.ChaosSystems
             {
                 // A select is accepted only during placement and only if the host's own view of
                 // that player's draft resolves to the same card.
-                if(!CoreGame.IsState(Game.GameManager.GameState.ObstaclePlacement)||p.card<2||p.card>=Cards.Length)return;
+                if(!CoreGame.IsState(Game.GameManager.GameState.PlaceObstacles)||p.card<2||p.card>=Cards.Length)return;
                 int active=SelectedCatalogIndex(requester);
                 var catalog=Obstacles.ObstacleManager.instance.allowedObstacleDescriptions;
                 if(requester.selectedObstacle.Value&&active>=0&&active<catalog.Length&&
@@ -621,6 +621,7 @@ namespace LanleVo.ChaosSystems
             Request(new ChaosPacket{kind="stunt",player=id,serial=total+count});
         }
         internal void Dash(PlayerData p){if(p)dashUntil[p.playerIndex.Value]=Time.unscaledTime+.65f;}
+        internal void EnableTofuGate(){Rules.TofuEnabled=true;}
         void OnDestroy()
         {
             if(network&&network.CustomMessagingManager!=null)network.CustomMessagingManager.UnregisterNamedMessageHandler(Message);

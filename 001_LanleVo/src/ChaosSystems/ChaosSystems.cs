@@ -161,6 +161,7 @@ namespace LanleVo.ChaosSystems
         /// </summary>
         void OnDestroy(){if(sprite)UnityEngine.Object.Destroy(sprite);if(texture)UnityEngine.Object.Destroy(texture);}
     }
+    public enum Role { Camouflager, Medic, Thief, Fragile, Stuntman }
     /// <summary>
     /// Keyed by player id. Fields named Pending hold choices for the next round, and Begin moves
     /// them into the live fields.

@@ -678,7 +678,7 @@ internal sealed class ChaosWorld {
         if(CyvoLio.Expanded.ModifierImmunity.IsSuppressed(id))parts.Add("NUH-UH · modifiers blocked");
         if(!CyvoLio.Expanded.ModifierImmunity.IsSuppressed(id)&&p.Rules.RolesEnabled&&p.Rules.roles.TryGetValue(id,out var r)){parts.Add(r.ToString());
             if(r==Role.Medic){bool has;parts.Add(p.Rules.shields.TryGetValue(id,out has)&&has?"Shield ready":"Shield spent");}
-            if(r==Role.Lazy||r==Role.Thief)parts.Add("Horn: ability");
+            if(r==Role.Camouflager||r==Role.Thief)parts.Add("Horn: ability");
         }
         // A charge limit of 0 shows ∞. The cooldown shows whole seconds rounded up and never below
         // 0.

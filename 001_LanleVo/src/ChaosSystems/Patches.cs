@@ -124,7 +124,7 @@ namespace LanleVo.ChaosSystems
         /// Native parts are only locked down once the obstacle is placed and not destroyed, so
         /// placement-time behaviour is untouched.
         /// </summary>
-        internal bool Ready => obstacle && obstacle.state == Obstacle.ObstacleState.Placed && !obstacle.Destroyed;
+        internal bool Ready => obstacle && obstacle.state == Obstacle.ObstacleState.PLACED_BY_PLAYER && !obstacle.Destroyed;
 
         internal void Init(Obstacle obj, int kind)
         {

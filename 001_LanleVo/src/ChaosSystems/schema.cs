@@ -9,7 +9,6 @@ using Obstacles;
 using Obstacles.ObstacleAffixes;
 using Player;
 using TMPro;
-using Tracks;
 using UI;
 using UnityEngine.Localization;
 using Unity.Netcode;
@@ -876,7 +875,7 @@ namespace LanleVo.ChaosSystems
                                 wide.Contains(prior)
                                 || (
                                     wide.IntersectRay(
-                                        new Ray(prior, motion.normalized),
+                                        new UnityEngine.Ray(prior, motion.normalized),
                                         out distance
                                     )
                                     && distance <= motion.magnitude
@@ -902,7 +901,7 @@ namespace LanleVo.ChaosSystems
                 && o.NetworkObject.IsSpawned
                 && !o.Destroyed
                 && !o.IsCurrentlyBeingPlaced
-                && o.state == Obstacle.ObstacleState.Landed
+                && o.state == Obstacle.ObstacleState.PLACED_BY_PLAYER
                 && !spent.Contains(o.NetworkObjectId);
         }
 
@@ -1205,6 +1204,41 @@ namespace LanleVo.ChaosSystems
 
             plugin.Peas.Touch(o, victim);
             return true;
+        }
+    }
+
+    /// <summary>
+    /// Explosive Peas under the host settings: the card text, who a blast reaches and how hard.
+    /// </summary>
+    internal static class ExplosivePeaRules
+    {
+        /// <summary>
+        /// At the default settings (no death, whole match, area of effect) this is the card text.
+        /// </summary>
+        internal static string Description(bool deathOnImpact, bool match, bool aoe)
+        {
+            return "All peas explode on impact, "
+                + (deathOnImpact ? "killing " : "launching ")
+                + (aoe ? "nearby players" : "the player who hits them")
+                + (match ? " for the rest of the match." : " for the next race only.");
+        }
+
+        /// <summary>
+        /// With area of effect, every car whose sphere reaches into the blast radius; without it,
+        /// only the triggering player.
+        /// </summary>
+        internal static bool Affects(int trigger, int target, bool aoe, float distance, float radius, float carRadius)
+        {
+            return aoe ? distance <= radius + carRadius : target == trigger;
+        }
+
+        /// <summary>
+        /// Horizontal velocity change for the knockback setting (0 to 100); the default 30 gives 15,
+        /// the push of the gate's "Skyward!" launch.
+        /// </summary>
+        internal static float Force(int knockback)
+        {
+            return knockback * 0.5f;
         }
     }
 }

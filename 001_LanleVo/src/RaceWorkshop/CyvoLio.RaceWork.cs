@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 namespace LanleVo.RaceWorkshop {
+public enum CargoState { Depot, Carried, Dropped, Delivered, Destroyed }
 [System.Serializable] public sealed class CargoRecord {
     public int id, kind, points; public ulong origin, destination; public bool fragile;
     public CargoState state; public int owner = -1; public double pickupAt;
@@ -17,7 +18,7 @@ namespace LanleVo.RaceWorkshop {
     /// then blocks impacts and delivery for that second.
     /// </summary>
     public bool Claim(int player, double now) {
-        if (player < 0 || !WorkshopRules.Finite(now) || now < pickupAt || (state != CargoState.Free && state != CargoState.Dropped)) return false;
+        if (player < 0 || !WorkshopRules.Finite(now) || now < pickupAt || (state != CargoState.Depot && state != CargoState.Dropped)) return false;
         state = CargoState.Carried; owner = player; pickupAt = now + 1; return true; }
     /// <summary>
     /// Fragile cargo is destroyed at 70% of destroy. With drop 4 and destroy 10 on fragile cargo,

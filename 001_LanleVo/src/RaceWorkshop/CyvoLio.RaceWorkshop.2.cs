@@ -146,12 +146,12 @@ internal static class WorkshopRoundDiagnostics {
             // next is set 8 s ahead, so a stall is first logged after 8 s and then every 15 s.
             // Transitions are noted only on entering CancelGame or Lobby.
             observed = game; state = now; round = rd; since = Time.unscaledTime; next = since + 8f;
-            if (game.networkVariables.state.Value == GameManager.GameState.CancelGame ||
+            if (game.networkVariables.state.Value == GameManager.GameState.RoundOver ||
                 game.networkVariables.state.Value == GameManager.GameState.Lobby)
                 p.Note("Round transition: " + Describe(p, game));
         }
-        if (game.networkVariables.state.Value != GameManager.GameState.CancelGame &&
-            game.networkVariables.state.Value != GameManager.GameState.Load) return;
+        if (game.networkVariables.state.Value != GameManager.GameState.RoundOver &&
+            game.networkVariables.state.Value != GameManager.GameState.Starting) return;
         if (Time.unscaledTime < next) return;
         next = Time.unscaledTime + 15f;
         p.Note("Countdown waiting for " + (Time.unscaledTime - since).ToString("F1") + "s: " + Describe(p, game));

@@ -132,6 +132,7 @@ static class WorkshopNeutralScorePatch
     /// </summary>
     [HarmonyFinalizer] static void Finalizer(bool __state) => WorkshopNeutralKills.active = __state;
 }
+static class WorkshopNeutralKills { internal static bool active; }
 [HarmonyPatch(typeof(ObstacleManager), "GetObstacleByNetworkId")]
 static class WorkshopNeutralLookupPatch
 {
@@ -142,4 +143,4 @@ static class WorkshopNeutralLookupPatch
         if (WorkshopNeutralKills.active && __result && __result.affixIndex.Value == -918099) __result = null;
     }
 }
-[Serializable] public sealed class WorkshopPacket { public string kind, session, hash, text, clip; public int epoch, player, other, card, id, round, travel, vertigoAngle; public bool hasContact, active, roadworks, ground, fragile, duplicate, vertigo; public ulong[] portalA, portalB; public int[] portalPairs, portalTravellers, portalVersions; public ulong[] flipperObjects; public int[] flipperSerials; public float[] flipperStarts, flipperHolds, flipperReturns; public int[] values; public int[] acked; public ulong objectId, target; public ulong[] objects, depotPickup, depotDelivery; public float number, volume, shockRadius, shockForce; public Vector3 position, velocity, scale; public Quaternion rotation; public Vector3[] positions, scales; public Quaternion[] rotations; public int cargoState; }
+[Serializable] public sealed class WorkshopPacket { public string kind, session, hash, text, clip; public int epoch, player, other, card, id, round, travel, vertigoAngle; public bool hasContact, active, roadworks, ground, fragile, duplicate, vertigo, baseRoadworks, baseVertigo, flightAll, rocketAll, pickupState; public int pickupLife; public int[] flightPlayers, rocketPlayers, pickupFlightLives, pickupRocketLives, pickupVertigoPlayers, pickupVertigoLives; public ulong[] portalA, portalB; public int[] portalPairs, portalTravellers, portalVersions; public ulong[] flipperObjects; public int[] flipperSerials; public float[] flipperStarts, flipperHolds, flipperReturns; public int[] values; public int[] acked; public ulong objectId, target; public ulong[] objects, depotPickup, depotDelivery; public float number, volume, shockRadius, shockForce; public Vector3 position, velocity, scale; public Quaternion rotation; public Vector3[] positions, scales; public Quaternion[] rotations; public int cargoState; }

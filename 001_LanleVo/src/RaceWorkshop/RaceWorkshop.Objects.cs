@@ -14,11 +14,8 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using Game;
-using Game.GameEvents;
-using Game.Maps;
-using Game.Weapons;
-using Settings;
 using Obstacles;
+using CyvoLio.Expanded;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -65,6 +62,20 @@ internal sealed class WorkshopSolid
     }
     internal void Dispose() { if (root) UnityEngine.Object.Destroy(root); }
 }
+/// <summary>
+/// The local display cue for a confirmed Stop Light penalty: the offender's screen shows the
+/// point lost, the light owner's screen the point won. Preload builds the overlay ahead.
+/// </summary>
+public sealed class WorkshopTrafficFeedback : MonoBehaviour
+{
+    internal static void Preload() => WorkshopOverlay.StartUi();
+    internal static void Show(int offender, int owner) {
+        Player.PlayerData driver = WorkshopPlugin.Player(offender), light = WorkshopPlugin.Player(owner);
+        if (driver && driver.IsOwner) WorkshopOverlay.Notice("Stop Light: crossed on red, -1 point");
+        if (light && light.IsOwner && owner != offender) WorkshopOverlay.Notice("Stop Light: " + (driver ? driver.DisplayNameRaw : "a driver") + " crossed on red, +1 point");
+    }
+}
+
 /// <summary>
 /// Traffic light crossing zone. A local player who crosses the zone while the
 /// light is red is reported as a traffic violation.

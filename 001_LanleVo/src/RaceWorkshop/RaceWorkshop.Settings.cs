@@ -8,12 +8,7 @@
  */
 namespace LanleVo.RaceWorkshop;
 using System;
-using Settings;
 using UnityEngine;
-using Game.Debug;
-using Game.GameModes;
-using Game.Localization;
-using UI.Common;
 using UnityEngine.Localization;
 using TMPro;
 using CyvoLio.Expanded;

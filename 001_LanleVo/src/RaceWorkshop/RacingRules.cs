@@ -5,7 +5,6 @@
  * reaches 2.
  */
 using Game;
-using Game.Online.Networking;
 using Obstacles;
 using UnityEngine;
 
@@ -15,7 +14,7 @@ namespace LanleVo.RaceWorkshop {
 internal static class WorkshopCargoImpact {
  /// <summary>A placed obstacle that counts as a trap: any built-in obstacle, or a
  /// workshop one-way, flipper, traffic light or revolving door.</summary>
- internal static bool IsTrap(Obstacle obstacle)=>obstacle&&!obstacle.Destroyed&&obstacle.state==Obstacle.ObstacleState.Placed&&(!obstacle.GetComponent<WorkshopObject>()||obstacle.GetComponent<WorkshopObject>().kind==4||obstacle.GetComponent<WorkshopObject>().kind==9||obstacle.GetComponent<WorkshopObject>().kind==12||obstacle.GetComponent<WorkshopObject>().kind==13);
+ internal static bool IsTrap(Obstacle obstacle)=>obstacle&&!obstacle.Destroyed&&obstacle.state==Obstacle.ObstacleState.PLACED_BY_PLAYER&&(!obstacle.GetComponent<WorkshopObject>()||obstacle.GetComponent<WorkshopObject>().kind==4||obstacle.GetComponent<WorkshopObject>().kind==9||obstacle.GetComponent<WorkshopObject>().kind==12||obstacle.GetComponent<WorkshopObject>().kind==13);
  /// <summary>A body contact is only relevant if it is another driver or a steep
  /// trap surface that is not a cargo support.</summary>
  internal static bool IsRelevantContact(bool playerCollision,bool trapCollision,bool supportingSurface,float normalY)=>playerCollision||(trapCollision&&!supportingSurface&&!float.IsNaN(normalY)&&normalY<.35f);

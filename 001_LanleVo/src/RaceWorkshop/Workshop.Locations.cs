@@ -327,7 +327,7 @@ namespace LanleVo.RaceWorkshop
                 .. tool.neighboursObstacles.Where(o =>
                         o
                         && o != tool
-                        && o.state == Obstacles.Obstacle.ObstacleState.Active
+                        && o.state == Obstacles.Obstacle.ObstacleState.PLACED_BY_PLAYER
                         && !o.Destroyed
                         && !reserved.Contains(o.NetworkObjectId)
                         && !IsTemporary(o)
@@ -426,7 +426,7 @@ namespace LanleVo.RaceWorkshop
         internal void Request(PlayerData player, WorkshopPacket packet)
         {
             _ = GameManager.instance;
-            if (!CoreGame.IsState(GameManager.GameState.Race))
+            if (!CoreGame.IsState(GameManager.GameState.PlaceObstacles))
                 return;
             if (
                 !groups.TryGetValue(packet.objectId, out MoveGroup group)
@@ -655,8 +655,8 @@ namespace LanleVo.RaceWorkshop
                     tool,
                     [
                         tool.IsOwner
-                            ? Obstacles.Obstacle.ObstacleState.Placing
-                            : Obstacles.Obstacle.ObstacleState.Inactive,
+                            ? Obstacles.Obstacle.ObstacleState.PLACING_BY_PLAYER
+                            : Obstacles.Obstacle.ObstacleState.PLACING_BY_OTHER,
                     ]
                 );
             tool.EnableInputs();
@@ -716,7 +716,7 @@ namespace LanleVo.RaceWorkshop
                 if (Time.frameCount >= item.Value)
                 {
                     control.Remove(item.Key);
-                    if (state == GameManager.GameState.Race)
+                    if (state == GameManager.GameState.PlaceObstacles)
                         Control(Obstacle(item.Key));
                 }
             }
@@ -730,7 +730,7 @@ namespace LanleVo.RaceWorkshop
                     !player
                     || player.OwnerClientId != group.client
                     || !tool
-                    || state != GameManager.GameState.Race
+                    || state != GameManager.GameState.PlaceObstacles
                 )
                 {
                     Restore(group);

@@ -29,7 +29,7 @@ internal sealed class WorkshopDepots {
     private readonly Dictionary<ulong, int> control = new();
     internal bool committing;
     internal WorkshopDepots(WorkshopPlugin plugin) { p = plugin; }
-    private bool Placement => CoreGame.IsState(Game.GameManager.GameState.Editor_PlacingObstacle);
+    private bool Placement => CoreGame.IsState(Game.GameManager.GameState.PlaceObstacles);
     internal bool Pending(Obstacle tool) => tool && drafts.ContainsKey(tool.NetworkObjectId);
     /// <summary>
     /// -918000 marks a cargo pickup; a tool with an open draft also defers, so the game's own

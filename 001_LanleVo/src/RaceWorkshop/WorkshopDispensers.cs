@@ -552,8 +552,8 @@ public sealed class WorkshopDispensers : MonoBehaviour
             laser.transform.rotation = c.car.rotation;
             laser.playerInfosIndex.Value = player.playerIndex.Value;
             laser.affixIndex.Value = -424210;
-            laser.state = Obstacle.ObstacleState.placed;
-            laser.spawnState.Value = Obstacle.ObstacleState.placed;
+            laser.state = Obstacle.ObstacleState.PLACED_BY_PLAYER;
+            laser.spawnState.Value = Obstacle.ObstacleState.PLACED_BY_PLAYER;
             NetworkObject no = laser.GetComponent<NetworkObject>();
             // An instance without a NetworkObject cannot be spawned, so it is destroyed and the
             // shot fails.

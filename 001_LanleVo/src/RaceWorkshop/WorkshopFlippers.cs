@@ -52,6 +52,7 @@ namespace LanleVo.RaceWorkshop {
         }
     }
 
+    public enum FlipperPhase { Rising, Raised, Returning, Resting }
     /// <summary>
     /// Times a pad: it rises for 0.18 s, holds at 85 degrees for hold seconds, returns over lower
     /// seconds, then rests.

@@ -17,7 +17,6 @@ using LanleVo.TankCards;
 using TMPro;
 using UI;
 using UI.TabsSystem.Tabs;
-using UI.VectorGraphics;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -9,7 +9,6 @@ using Game;
 using System;
 using System.Linq;
 using Obstacles;
-using UIManagement;
 using UnityEngine;
 
 namespace LanleVo.RaceWorkshop {
@@ -19,7 +18,7 @@ public sealed class WorkshopObject : MonoBehaviour {
  /// Placed is true only for an existing, undestroyed obstacle in the Placed state. Area falls back
  /// to this transform when no visual is set.
  /// </summary>
- internal bool Placed=>obstacle&&!obstacle.Destroyed&&obstacle.state==Obstacle.ObstacleState.Placed; internal Transform Area=>visual?visual.transform:transform;
+ internal bool Placed=>obstacle&&!obstacle.Destroyed&&obstacle.state==Obstacle.ObstacleState.PLACED_BY_PLAYER; internal Transform Area=>visual?visual.transform:transform;
  /// <summary>
  /// The visual's scale is the inverse of the obstacle's world scale, taken as absolute and floored
  /// at .001, so (2,1,.5) gives (.5,1,2). The colour is used only by the pad branch. Kind 8 builds

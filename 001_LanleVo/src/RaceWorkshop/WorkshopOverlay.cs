@@ -157,8 +157,8 @@ public sealed class WorkshopOverlay : MonoBehaviour
             }
         }
         bool inRace = Game.GameManager.instance && Game.GameManager.instance.networkVariables &&
-            (Game.GameManager.instance.networkVariables.state.Value == Game.GameManager.GameState.RACING ||
-             Game.GameManager.instance.networkVariables.state.Value == Game.GameManager.GameState.WIN_MENU);
+            (Game.GameManager.instance.networkVariables.state.Value == Game.GameManager.GameState.Racing ||
+             Game.GameManager.instance.networkVariables.state.Value == Game.GameManager.GameState.MatchOver);
         // Highlights show only during racing or the win menu, never alongside the open history
         // panel, and never when empty.
         bool show = inRace && !statsOpen && !string.IsNullOrEmpty(workshop.World.Highlights);
@@ -225,7 +225,7 @@ public sealed class WorkshopOverlay : MonoBehaviour
         }
         // Scaled by unscaled frame time so stick speed is per second and still works while the
         // game is paused.
-        delta -= WorkshopHistoryScroll.Stick(stick) * 900 * Time.unscaledDeltaTime;
+        delta -= (float)WorkshopHistoryScroll.Stick(stick) * 900 * Time.unscaledDeltaTime;
         var keyboard = Keyboard.current;
         if (keyboard != null)
         {

@@ -139,7 +139,7 @@ public sealed class WorkshopPlugin : BaseUnityPlugin
     /// while offline.
     /// </summary>
     internal bool Host => network && network.IsListening && network.IsServer;
-    internal bool Racing => CoreGame.IsState(GameManager.GameState.RACING);
+    internal bool Racing => CoreGame.IsState(GameManager.GameState.Racing);
 
     /// <summary>
     /// Matches on the networked player index, not the list position; returns null when there is no
@@ -205,7 +205,7 @@ public sealed class WorkshopPlugin : BaseUnityPlugin
             CardHandle handle=CoreCards.Register(new CardDefinition
             {
                 Id=CardId(card), ModuleId=Guid, Name=Names[card], Description=Descriptions[card], Hidden=card==1,
-                Template=card==6||card==11?CardTemplate.Relocate:card==7||card==15||card==16||card==17||card==18||card==19?CardTemplate.Random:CardTemplate.Custom,
+                Template=card==6||card==11?CardTemplate.DeleteTool:card==7||card==15||card==16||card==17||card==18||card==19?CardTemplate.Modifier:CardTemplate.Pickup,
                 LegacyAffixTag=WorkshopCardIdentity.LegacyTag(card),
                 ResolveRarity=() => {if(card==14&&Description("f838685b-9dcb-42e8-a85a-beabccf2150d") is var nuke&&nuke)return nuke.rarity; return CardRarity(card);},
                 Rarity=CardRarity(card), LoadArtwork=()=>WorkshopArtwork.Load(card,Info.Location,()=>WorkshopIcons.Create(card),message=>Logger.LogWarning(message)),
@@ -291,10 +291,10 @@ public sealed class WorkshopPlugin : BaseUnityPlugin
             // index, and the angle is 90, 180 or 270, since the integer Random.Range excludes 4. A
             // snapshot goes out before and after World.Begin, so clients get the new epoch and
             // active flag first and then the state World.Begin produced.
-            if (state==GameManager.GameState.STARTING&&!Rules.active)
+            if (state==GameManager.GameState.Starting&&!Rules.active)
             {World.FlushRound(); Rules.Begin(GameManager.instance.networkVariables.roundIndex.Value); Dispensers?.Begin(); Rules.vertigoAngle=90*UnityEngine.Random.Range(1,4); acked.Clear(); State(); World.Begin(); State();}
             // Leaving both STARTING and RACING while rules are active ends the round.
-            if (Rules.active&&state!=GameManager.GameState.STARTING&&state!=GameManager.GameState.RACING) End();
+            if (Rules.active&&state!=GameManager.GameState.Starting&&state!=GameManager.GameState.Racing) End();
             if (Time.unscaledTime>=stateAt){stateAt=Time.unscaledTime+.5f;State();}
         }
         // About twelve times a second, each locally owned player reports its physics state. travel
@@ -448,7 +448,7 @@ public sealed class WorkshopPlugin : BaseUnityPlugin
                 // not in the late-statistics window.
                 if(Rules.active)
                 {
-                    World.DestroyCargo(packet.player);
+                    World.DropCargo(packet.player);
                     Dispensers?.HostPlayerDied(packet.player,(int)packet.number);
                     if(Rocket&&Rocket.BudgetArmed) Emit(new(){kind="budgetspent",player=packet.player});
                 }
@@ -513,7 +513,7 @@ public sealed class WorkshopPlugin : BaseUnityPlugin
             }
         }
         if(packet.kind=="statdash") World.Dash(requestPlayer,packet.id);
-        if(packet.kind=="cargodeath") World.DestroyCargo(packet.player);
+        if(packet.kind=="cargodeath") World.DropCargo(packet.player);
         if(packet.kind=="nukeignite") WorkshopNuke.RequestIgnition(this,requestPlayer,packet);
         if(packet.kind=="trafficviolation") TrafficViolation(requestPlayer,packet.objectId);
     }
@@ -541,7 +541,7 @@ public sealed class WorkshopPlugin : BaseUnityPlugin
             // previousTotal is restored after UpdateTotal, so the added chunk changes only the
             // current total.
             var score=game.GetPlayerScore(target); int previous=score.previousTotal;
-            score.AddChunk(new ScoreChunk{roundIndex=Rules.round,type=ScoreChunkType.None,rank=target.rank.Value,
+            score.AddChunk(new ScoreChunk{roundIndex=Rules.round,type=ScoreChunkType.CustomScore,rank=target.rank.Value,
                 score=points,scoreDisplay=points,scoreForceDisplay=true}); score.UpdateTotal(); score.previousTotal=previous;
             // Rows match on owner client id plus local index; a player without a row is appended.
             int index=scores.FindIndex(s=>s.playerId==target.OwnerClientId&&s.localPlayerIndex==target.LocalIndex);
@@ -690,7 +690,7 @@ public sealed class WorkshopPlugin : BaseUnityPlugin
             if(bonus>0&&player)
             {
                 var score=g.GetPlayerScore(player); int previous=score.previousTotal; score.AddChunk(new ScoreChunk
-                {roundIndex=Rules.round,type=ScoreChunkType.None,rank=player.rank.Value,score=bonus,scoreDisplay=bonus,scoreForceDisplay=true});
+                {roundIndex=Rules.round,type=ScoreChunkType.CustomScore,rank=player.rank.Value,score=bonus,scoreDisplay=bonus,scoreForceDisplay=true});
                 score.UpdateTotal(); score.previousTotal=previous;int slot=scores.FindIndex(s=>s.playerId==player.OwnerClientId&&s.localPlayerIndex==player.LocalIndex);
                 if(slot<0)scores.Add(score);else scores[slot]=score;
             }

@@ -47,7 +47,7 @@ namespace LanleVo.RaceWorkshop {
         internal void InstallChaosGuard(Harmony harmony){ Type type=typeof(ChaosWorld); MethodInfo target=type==null ? null : AccessTools.Method(type,"Remember"); if(target!=null) harmony.Patch(target,prefix:new HarmonyMethod(AccessTools.Method(typeof(WorkshopPortalChaosGuard),"Prefix"))); }
         internal static bool IsPortal(Obstacle obj){ return obj && obj.affixIndex.Value==Tag; }
         private static WorkshopMath.Point Point(Vector3 v){ return new WorkshopMath.Point(v.x,v.y,v.z); }
-        private bool Placement{ get{ return CoreGame.IsState(GameManager.GameState.EditMode); } }
+        private bool Placement{ get{ return CoreGame.IsState(GameManager.GameState.PlaceObstacles); } }
         internal PortalPair Pair(ulong id){ int index; PortalPair pair; return links.TryGetValue(id,out index) && pairs.TryGetValue(index,out pair) ? pair : null; }
         private static WorkshopObject Pad(ulong id){ Obstacle obj=WorkshopRelocate.Obstacle(id); return obj ? obj.GetComponent<WorkshopObject>() : null; }
         internal string Label(ulong id){ PortalPair pair=Pair(id); if(pair!=null) return "PORTAL "+pair.id+(pair.a==id ? " ENTRY" : " EXIT"); if(drafts.ContainsKey(id)) return "PLACE B"; if(drafts.Values.Any((PortalDraft d)=>d.first==id)) return "SET EXIT"; return "PLACE A"; }
@@ -89,7 +89,7 @@ namespace LanleVo.RaceWorkshop {
             if(!tool)return; ObstacleManager.RemoveFromTile(tool); Transform old=AccessTools.Field(typeof(Obstacle),"_invisibleTarget").GetValue(tool) as Transform; if(old)UnityEngine.Object.Destroy(old.gameObject);
             Transform target=new GameObject("Portal second-pad movement target").transform; target.SetPositionAndRotation(tool.transform.position,tool.transform.rotation); AccessTools.Field(typeof(Obstacle),"_invisibleTarget").SetValue(tool,target); tool.positionEase.target=target; tool.rotationEase.target=target;
             // Only the owning client sets the tool to Placed; others use PreGap.
-            AccessTools.Method(typeof(Obstacle),"SetState").Invoke(tool,new object[]{tool.IsOwner ? Obstacle.ObstacleState.Placed : Obstacle.ObstacleState.PreGap}); tool.EnableInputs();
+            AccessTools.Method(typeof(Obstacle),"SetState").Invoke(tool,new object[]{tool.IsOwner ? Obstacle.ObstacleState.PLACING_BY_PLAYER : Obstacle.ObstacleState.PLACING_BY_OTHER}); tool.EnableInputs();
         }
         internal void CancelRequest(PlayerData player,WorkshopPacket packet){ PortalDraft draft; if(Placement&&drafts.TryGetValue(packet.objectId,out draft)&&draft.player==player.playerIndex.Value&&draft.client==player.OwnerClientId)Cancel(draft); }
         private void Cancel(PortalDraft draft){ if(!p.Host)return; p.Emit(new WorkshopPacket{kind="portalfinish",objectId=draft.tool,player=draft.player,target=draft.client,active=false,text="cancel"}); Obstacle first=WorkshopRelocate.Obstacle(draft.first),second=WorkshopRelocate.Obstacle(draft.tool); if(first)ObstacleManager.Delete(first); if(second)ObstacleManager.Delete(second); }
@@ -105,7 +105,7 @@ namespace LanleVo.RaceWorkshop {
             foreach(KeyValuePair<ulong,int> pending in control.ToArray()) if(Time.frameCount>=pending.Value){control.Remove(pending.Key);Obstacle obj=WorkshopRelocate.Obstacle(pending.Key);if(obj&&Placement)Control(obj);}
             // Drafts die when editing ends, the player leaves, the client changes or the tool is
             // gone. Only the host deletes objects; clients just drop their local draft.
-            foreach(PortalDraft draft in drafts.Values.ToArray()){ PlayerData player=WorkshopPlugin.Player(draft.player); Obstacle tool=WorkshopRelocate.Obstacle(draft.tool); if(!Placement||!player||player.OwnerClientId!=draft.client||!tool){if(p.Host)Cancel(draft);else{drafts.Remove(draft.tool);control.Remove(draft.tool);}continue;} if(tool.state==Obstacle.ObstacleState.Moving&&!control.ContainsKey(draft.tool))ScheduleControl(draft.tool); if(player.IsOwner&&Keyboard.current!=null&&Keyboard.current.backspaceKey.wasPressedThisFrame)p.Request(new WorkshopPacket{kind="portalcancel",objectId=draft.tool,player=draft.player}); }
+            foreach(PortalDraft draft in drafts.Values.ToArray()){ PlayerData player=WorkshopPlugin.Player(draft.player); Obstacle tool=WorkshopRelocate.Obstacle(draft.tool); if(!Placement||!player||player.OwnerClientId!=draft.client||!tool){if(p.Host)Cancel(draft);else{drafts.Remove(draft.tool);control.Remove(draft.tool);}continue;} if(tool.state==Obstacle.ObstacleState.PLACED_BY_PLAYER&&!control.ContainsKey(draft.tool))ScheduleControl(draft.tool); if(player.IsOwner&&Keyboard.current!=null&&Keyboard.current.backspaceKey.wasPressedThisFrame)p.Request(new WorkshopPacket{kind="portalcancel",objectId=draft.tool,player=draft.player}); }
             if(!p.Host)return;
             // A pair whose pad vanished without a delete event is cleaned up here, which also
             // removes the other pad.
@@ -205,7 +205,7 @@ namespace LanleVo.RaceWorkshop {
             else if(packet.kind=="portalunlink") Unlink(packet.id);
             else if(packet.kind=="portalfinish"){
                 drafts.Remove(packet.objectId);control.Remove(packet.objectId); PlayerData owner=WorkshopPlugin.Player(packet.player); Obstacle tool=WorkshopRelocate.Obstacle(packet.objectId);
-                if(packet.text!="cancel"&&tool){WorkshopRelocate.Pose(packet.objectId,packet.position,packet.rotation,packet.scale);AccessTools.Method(typeof(Obstacle),"SetState").Invoke(tool,new object[]{Obstacle.ObstacleState.Moving});}
+                if(packet.text!="cancel"&&tool){WorkshopRelocate.Pose(packet.objectId,packet.position,packet.rotation,packet.scale);AccessTools.Method(typeof(Obstacle),"SetState").Invoke(tool,new object[]{Obstacle.ObstacleState.PLACED_BY_PLAYER});}
                 // committing is raised while the game's own placement runs, and lowered in finally
                 // even if it throws.
                 if(owner&&owner.IsOwner&&owner.OwnerClientId==packet.target){committing=true;try{if(tool)owner.PlaceObstacle(tool,false,false);else{owner.placedObstacle.Value=true;owner.UnBindFromObstacle();}}finally{committing=false;}}

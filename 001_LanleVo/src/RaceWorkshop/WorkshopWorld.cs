@@ -383,7 +383,7 @@ internal sealed class WorkshopWorld {
  private void Gates(WorkshopFrame[] drivers){
   // Only activated Chaos Gates count.
   if(!ChaosPlugin.Instance)return;
-  foreach(var gate in Object.FindObjectsOfType<Obstacle>().Where(o=>o&&o.affixIndex.Value==-90901&&o.state==Obstacle.ObstacleState.Activated)){
+  foreach(var gate in Object.FindObjectsOfType<Obstacle>().Where(o=>o&&o.affixIndex.Value==-90901&&o.state==Obstacle.ObstacleState.PLACED_BY_PLAYER)){
    foreach(var driver in drivers){
     // The last position per gate and driver is kept so a crossing is tested on the segment between
     // this driver's observed frames.
@@ -408,7 +408,7 @@ internal sealed class WorkshopWorld {
   string[] mainSettings={"SpawnMines","SpawnAxes","SpawnBlackHoles"};
   if(p.Settings["SpawnPool"]!=1)for(int i=0;i<protectedIds.Length;i++){var description=p.Description(protectedIds[i]);if(p.Settings[mainSettings[i]]==1&&description&&description.prefab)result.Add(description);}
   if(p.Settings["SpawnPool"]!=0)foreach(var description in manager.allowedObstacleDescriptions){
-   if(!description||!description.prefab||description.type==ObstacleType.Effect||CoreCards.Find((string)description.id)!=null||description.allowedAffixes==null)continue;
+   if(!description||!description.prefab||description.type==ObstacleType.Modifier||CoreCards.Find((string)description.id)!=null||description.allowedAffixes==null)continue;
    // Descriptions whose ids start with these prefixes are excluded.
    string id=description.id.ToString();if(id.StartsWith("a26dc2d4")||id.StartsWith("fe17a165"))continue;
    string lower=description.name.ToLowerInvariant();if(lower.Contains("delete")||lower.Contains("swap")||lower.Contains("checkpoint")||lower.Contains("finish")||lower.Contains("modifier")||lower.Contains("spawn")||lower.Contains("laser")||lower.Contains("teleport")||description.prefab.GetComponent<ObstacleDelete>())continue;

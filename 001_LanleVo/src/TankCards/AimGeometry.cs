@@ -1,10 +1,8 @@
 using BepInEx;
 using Game;
 using HarmonyLib;
-using Maps;
 using Obstacles;
 using Player;
-using Splines;
 using System;
 using System.Collections.Generic;
 using System.Linq;

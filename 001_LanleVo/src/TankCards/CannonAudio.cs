@@ -1,11 +1,8 @@
 using BepInEx;
-using BepInEx.Bootstrap;
 using Game;
 using HarmonyLib;
-using Maps;
 using Obstacles;
 using Player;
-using Splines;
 using System;
 using System.IO;
 using Unity.Netcode;

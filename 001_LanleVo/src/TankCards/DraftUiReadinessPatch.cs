@@ -1,10 +1,8 @@
 using BepInEx;
 using Game;
 using HarmonyLib;
-using Maps;
 using Obstacles;
 using Player;
-using Splines;
 using System;
 using System.Linq;
 using Unity.Netcode;
@@ -34,8 +32,8 @@ namespace LanleVo.TankCards
             bool wasPending = (bool)Pending.GetValue(__instance);
             // Outside the Changing state, a pending generation is dropped so that no stale draft
             // is built later.
-            if (variables.state.Value != GameManager.GameState.Changing) { if (wasPending) Pending.SetValue(__instance,false); waitingSince=-1f; reportedWaiting=false; return true; }
-            bool viewOpen = variables.state.Value==GameManager.GameState.Changing && __instance.IsObstacleSelectionEnabled;
+            if (variables.state.Value != GameManager.GameState.SelectObstacle) { if (wasPending) Pending.SetValue(__instance,false); waitingSince=-1f; reportedWaiting=false; return true; }
+            bool viewOpen = variables.state.Value==GameManager.GameState.SelectObstacle && __instance.IsObstacleSelectionEnabled;
             if(!wasPending && !viewOpen) { waitingSince=-1f; reportedWaiting=false; return true; }
             TankPlugin.Instance.EnsureCards();
             var manager = ObstacleManager.instance;

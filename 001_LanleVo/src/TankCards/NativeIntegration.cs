@@ -79,7 +79,7 @@ internal Obstacle SpawnMine(PlayerData owner,Vector3 position,Vector3 normal,boo
  mine.transform.rotation=Quaternion.FromToRotation(Vector3.up,normal.sqrMagnitude>.001f?normal.normalized:Vector3.up);
  // The affix value tags the mine kind. IsShell, IsPermanent and IsFired read it back on every
  // peer.
- mine.playerInfosIndex.Value=owner.playerIndex.Value;mine.affixIndex.Value=shell?ShellAffix:permanent?PermanentMineAffix:FiredMineAffix;mine.state=Obstacle.ObstacleState.Spawned;mine.spawnState.Value=Obstacle.ObstacleState.Spawned;
+ mine.playerInfosIndex.Value=owner.playerIndex.Value;mine.affixIndex.Value=shell?ShellAffix:permanent?PermanentMineAffix:FiredMineAffix;mine.state=Obstacle.ObstacleState.PLACED_BY_PLAYER;mine.spawnState.Value=Obstacle.ObstacleState.PLACED_BY_PLAYER;
  // The spawning owner is stored separately because ownership of the network object can change, and
  // RemoveOwner matches on this stored value.
  mine.GetComponent<NetworkObject>().SpawnWithOwnership(owner.OwnerClientId,true);originalOwners[mine.NetworkObjectId]=owner.OwnerClientId;spawned.Add(mine);

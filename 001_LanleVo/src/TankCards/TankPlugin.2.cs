@@ -47,6 +47,7 @@ namespace LanleVo.TankCards
     [HarmonyPatch(typeof(SphereCarController), "PerformDash")]
     internal static class TankDashMinePatch { [HarmonyPostfix] private static void Postfix(SphereCarController __instance, bool __runOriginal) { if (__runOriginal && TankPlugin.Instance) TankPlugin.Instance.OnTankDash(__instance); } }
 
+    public enum TankMode { None, Personal, Warfare }
     public sealed class TankRules
     {
         public const double DefaultShotInterval = 3.0;

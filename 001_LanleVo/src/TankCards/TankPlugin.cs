@@ -229,7 +229,7 @@ namespace LanleVo.TankCards
         {
             if (!GameManager.instance ||
                 GameManager.instance.networkVariables.state.Value !=
-                    GameManager.GameState.ObstaclesPositioning ||
+                    GameManager.GameState.PlaceObstacles ||
                 !ObstacleManager.instance) return;
             ObstacleDescription[] catalog = ObstacleManager.instance.allowedObstacleDescriptions;
             foreach (PlayerData player in GameManager.Players)
@@ -423,7 +423,7 @@ namespace LanleVo.TankCards
             }
             if (!GameManager.instance || GameManager.instance.networkVariables == null) return;
             var state = GameManager.instance.networkVariables.state.Value;
-            GameManager.GameState drafting = GameManager.GameState.ObstaclesPositioning;
+            GameManager.GameState drafting = GameManager.GameState.PlaceObstacles;
             // Outside drafting and any state whose name contains "Select", pending requests are
             // stale and are dropped.
             if (!Host && state != drafting && state.ToString().IndexOf("Select", StringComparison.OrdinalIgnoreCase) < 0)
@@ -662,7 +662,7 @@ namespace LanleVo.TankCards
                 PlayerData player = FindPlayer(p.player);
                 if (!player || player.OwnerClientId != sender || !HandlesCard(p.note) ||
                     !GameManager.instance) return;
-                GameManager.GameState drafting = GameManager.GameState.ObstaclesPositioning;
+                GameManager.GameState drafting = GameManager.GameState.PlaceObstacles;
                 var state = GameManager.instance.networkVariables.state.Value;
                 if (state != drafting && state.ToString().IndexOf("Select", StringComparison.OrdinalIgnoreCase) < 0) return;
                 int catalogIndex = SelectedCatalogIndex(player);

@@ -196,8 +196,8 @@ private Obstacle Spawn(PlayerData player, int weapon, Vector3 position, Quaterni
     }
     obj.playerInfosIndex.Value = player.playerIndex.Value;
     obj.affixIndex.Value = TemporaryAffix;
-    obj.state = Obstacle.ObstacleState.Active;
-    obj.spawnState.Value = Obstacle.ObstacleState.Active;
+    obj.state = Obstacle.ObstacleState.PLACED_BY_PLAYER;
+    obj.spawnState.Value = Obstacle.ObstacleState.PLACED_BY_PLAYER;
     // The roof laser is owned by client 0 and every other drop by the firing player. Either way it
     // is tracked for cleanup.
     obj.GetComponent<NetworkObject>().SpawnWithOwnership(weapon == 3 ? 0 : player.OwnerClientId, true); spawned.Add(obj);
