@@ -24,6 +24,7 @@ public sealed class GameHost
     public ObstacleManager Obstacles { get; private set; }
     public PlayerManager PlayerManager { get; private set; }
     public List<PlayerData> Players => PlayerManager.players;
+    public List<World.LevelTileObject> Tiles { get; } = new();
 
     /// <summary>Loads the plugins, sets up the game's managers and starts as host with two players.</summary>
     public static GameHost Boot(string root = null, Action<GameHost> loaded = null)
@@ -72,10 +73,40 @@ public sealed class GameHost
         var prefab = EngineLoop.Prefab(name);
         prefab.AddComponent<NetworkObject>();
         var obstacle = (Obstacle)prefab.AddComponent(component);
+        obstacle.positionEase = prefab.AddComponent<Effects.MotionEasing.EasedPosition>(); obstacle.rotationEase = prefab.AddComponent<Effects.MotionEasing.EasedRotation>();
         var d = ScriptableObject.CreateInstance<ObstacleDescription>();
-        d.name = name; d.id = id; d.type = type; d.prefab = obstacle;
+        d.name = name; d.id = id; d.type = type; d.prefab = obstacle; obstacle.description = d;
         d.displayName = new LocalizedString("Obstacles", name); d.description = new LocalizedString("Obstacles", name + " description");
         d.thumbnail = new Texture2D(8, 8);
+        return d;
+    }
+
+    /// <summary>The native hazards that cards reuse without offering them in the draft: mine, axe, black hole, laser.</summary>
+    static ObstacleDescription[] Hazards()
+    {
+        var mine = Native("c68ee67e-4213-4716-8133-1d69dbb29eb1", "Mine", ObstacleType.Trap, typeof(Obstacle));
+        var axe = Native("436e87b9-43e4-4b8b-8592-29f321c255c0", "Axe", ObstacleType.Trap, typeof(Obstacle));
+        foreach (var (d, radius) in new[] { (mine, 1.5f), (axe, 3f) })
+        {
+            var zone = Part(d, "KillZone"); zone.AddComponent<KillZone>();
+            var collider = zone.AddComponent<SphereCollider>(); collider.radius = radius; collider.isTrigger = true;
+        }
+        var hole = Native("f838685b-9dcb-42e8-a85a-beabccf2150d", "Black Hole", ObstacleType.Trap, typeof(Obstacle));
+        hole.prefab.gameObject.AddComponent<World.GravityShapeSimpleSphere>().useObjectScale = false;
+        var laser = Native("e53e8d37-aa1b-4f07-826a-7db625af26b3", "Laser", ObstacleType.Trap, typeof(KillRay));
+        ((KillRay)laser.prefab).aimTransform = Part(laser, "Aim").transform;
+        return new[] { mine, axe, hole, laser };
+    }
+    static GameObject Part(ObstacleDescription d, string name) { var go = new GameObject(name); go.transform.SetParent(d.prefab.transform, false); return go; }
+    /// <summary>The native checkpoint gate: a trigger box across its 4-metre opening and a blue-checkered banner in it.</summary>
+    static ObstacleDescription Checkpoint()
+    {
+        var d = Native("7ce86b77-d41b-4ddb-b48d-db4e4bec6051", "Checkpoint", ObstacleType.Block, typeof(ObstacleCheckpoint));
+        var gate = Part(d, "CheckPoint"); ((ObstacleCheckpoint)d.prefab).checkPoint = gate.AddComponent<Game.Levels.CheckPoint>();
+        var trigger = gate.AddComponent<BoxCollider>(); trigger.isTrigger = true; trigger.center = new Vector3(0, 2, 0); trigger.size = new Vector3(4.6f, 4.2f, .6f);
+        var checker = new Texture2D(2, 2) { name = "Checkpoint checker" }; checker.SetPixels(new[] { Color.blue, Color.white, Color.white, Color.blue }); checker.Apply();
+        var banner = new GameObject("Banner"); banner.transform.SetParent(gate.transform, false); banner.transform.localPosition = new Vector3(0, 2, 0);
+        banner.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { mainTexture = checker };
         return d;
     }
 
@@ -94,11 +125,30 @@ public sealed class GameHost
             Native("3e4f5a6b-7c8d-4e9f-a0b1-c2d3e4f5a6b7", "Ice", ObstacleType.Modifier, typeof(ObstacleSurfaceSwap)),
             Native("6f7a8b9c-0d1e-4f2a-b3c4-d5e6f7a8b9c0", "Coin", ObstacleType.CoinPickup, typeof(Obstacle)),
         };
+        Obstacles.hiddenObstacleDescriptions = Hazards().Append(Checkpoint()).ToArray();
+        var deleteTool = (ObstacleDelete)Obstacles.allowedObstacleDescriptions[1].prefab; deleteTool.triggerSphere = deleteTool.gameObject.AddComponent<SphereCollider>(); deleteTool.triggerSphere.isTrigger = true;
         obstacles.SetActive(true);
         PlayerManager = new GameObject("PlayerManager").AddComponent<PlayerManager>();
         Game = new GameObject("GameManager").AddComponent<GameManager>();
         Network.StartHost();
         for (int i = 0; i < 2; i++) AddPlayer(i, NetworkManager.ServerClientId);
+        CreateTrack();
+    }
+
+    /// <summary>A short straight of six touching tiles far from the cars (two tarmac, then grass) and the level's surfaces; the Ice card turns what it covers to ice.</summary>
+    void CreateTrack()
+    {
+        var surfaces = new[] { "Tarmac", "Ice", "Sand", "Grass" }.Select(n => { var s = ScriptableObject.CreateInstance<World.Surface>(); s.name = n; return s; }).ToArray();
+        var manager = new GameObject("SurfaceManager").AddComponent<World.SurfaceManager>();
+        typeof(World.SurfaceManager).GetField("surfaces", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, surfaces);
+        ((ObstacleSurfaceSwap)Obstacles.allowedObstacleDescriptions[4].prefab).surfaceToSwapTo = surfaces[1];
+        for (int i = 0; i < 6; i++)
+        {
+            var tile = new GameObject("Tile " + i).AddComponent<World.LevelTileObject>();
+            tile.id = i; tile.transform.position = new Vector3(0, 0, 100 + 4 * i); tile.transform.localScale = new Vector3(4, 1, 4);
+            tile.gameObject.AddComponent<World.SurfaceInfo>().surface = surfaces[i < 2 ? 0 : 3];
+            Tiles.Add(tile);
+        }
     }
 
     /// <summary>A player owned by the given client, with its car.</summary>
@@ -115,6 +165,8 @@ public sealed class GameHost
         controller.sphereRigidbody = car.AddComponent<Rigidbody>();
         controller.sphereCollider = car.AddComponent<SphereCollider>();
         controller.player = player; player.controller = controller;
+        controller.effects = car.AddComponent<Effects.CarEffects>(); controller.effects.car = controller;
+        var body = car.AddComponent<PlayerNetworking>(); body.playerInfos = player; body.carController = controller; player.playerNetworking = body;
         Players.Add(player);
         go.GetComponent<NetworkObject>().SpawnWithOwnership(owner);
         return player;

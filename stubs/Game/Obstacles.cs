@@ -65,7 +65,8 @@ namespace Obstacles
         }
         internal static ObstacleDescription RollWeighted(IList<ObstacleDescription> pool) => GetRandomWeightedObstacleDescription(pool);
 
-        /// <summary>Spawns the prefab as a networked obstacle owned by the player, with the affix tag.</summary>
+        /// <summary>Spawns the prefab as a networked obstacle owned by the player, with the affix tag: placed and live when
+        /// placedByPlayer, else in the player's hand.</summary>
         public Obstacle Spawn(PlayerData player, Vector3 position, Quaternion rotation, Vector3 scale, bool placedByPlayer, int affixIndex)
         {
             if (!prefab) return null;
@@ -74,6 +75,7 @@ namespace Obstacles
             obstacle.description = this;
             obstacle.affixIndex.Value = affixIndex;
             if (player) { obstacle.playerInfosIndex.Value = player.playerIndex.Value; obstacle.playerInfos = player; }
+            if (placedByPlayer) obstacle.spawnState.Value = Obstacle.ObstacleState.PLACED_BY_PLAYER;
             var net = obstacle.GetComponent<NetworkObject>() ?? obstacle.gameObject.AddComponent<NetworkObject>();
             net.SpawnWithOwnership(player ? player.OwnerClientId : NetworkManager.ServerClientId);
             return obstacle;

@@ -98,13 +98,12 @@ namespace Player
     {
         public List<Renderer> parts = new List<Renderer>();
         public GameObject roofAccessory;
-        /// <summary>Puts the skin on the car's effects holder, on the holder's layer.</summary>
+        /// <summary>Puts the skin on the car's effects holder, on the holder's layer, beside the skin the car wears.</summary>
         public void Add(Effects.CarEffects effects, int layer)
         {
             if (!effects) return;
             transform.SetParent(effects.accessoryHolder ? effects.accessoryHolder : effects.transform, false);
             foreach (var t in GetComponentsInChildren<Transform>(true)) t.gameObject.layer = layer;
-            effects.SetSkin(this);
         }
     }
 
@@ -174,6 +173,16 @@ namespace Player
         public void AllowBoost() => _canBoost = true;
         /// <summary>Dashes at once at the given boost phase, whether or not a boost is available.</summary>
         public void ForceDash(int phase) { boostPhase = phase; PerformDash(); }
+        int maxAirJumps, jumpPhase;
+        public float jumpForce = 8f;
+        /// <summary>A jump from the ground, or in the air while air jumps are left (jumpPhase counts the jumps since the ground).</summary>
+        public void Jump()
+        {
+            if (OnGround) jumpPhase = 0;
+            else if (jumpPhase >= maxAirJumps) return;
+            else jumpPhase++;
+            if (sphereRigidbody) { var v = sphereRigidbody.velocity; v.y = Mathf.Max(v.y, jumpForce); sphereRigidbody.velocity = v; }
+        }
         /// <summary>A burst forward; uses one boost.</summary>
         public void PerformDash()
         {

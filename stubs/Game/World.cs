@@ -113,8 +113,10 @@ namespace Game.Levels
 /// <summary>Gravity at a point: the world's, unless gravity spheres pull there.</summary>
 public static class GravityShapesManager
 {
-    public static Vector3 GetGravityAtPoint(Vector3 point) => GetGravityAtPoint(point, out _);
-    public static Vector3 GetGravityAtPoint(Vector3 point, out Vector3 up)
+    /// <summary>The two overloads answer separately (neither goes through the other), so a patch on both applies once per query.</summary>
+    public static Vector3 GetGravityAtPoint(Vector3 point) => Gravity(point, out _);
+    public static Vector3 GetGravityAtPoint(Vector3 point, out Vector3 up) => Gravity(point, out up);
+    static Vector3 Gravity(Vector3 point, out Vector3 up)
     {
         Vector3 pull = Object.FindObjectsOfType<GravityShapeSimpleSphere>().Aggregate(Vector3.zero, (sum, s) => sum + s.GravityAt(point));
         Vector3 gravity = pull.sqrMagnitude > 0 ? pull : Physics.gravity;

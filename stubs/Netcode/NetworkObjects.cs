@@ -105,6 +105,8 @@ namespace Unity.Netcode
             ReadPerm = readPerm; WritePerm = writePerm;
         }
         public virtual void Dispose() { }
+        /// <summary>The copy an instantiated object gets: a variable is serialized by value, without its listeners.</summary>
+        internal virtual NetworkVariableBase Copy() => (NetworkVariableBase)MemberwiseClone();
     }
 
     public class NetworkVariable<T> : NetworkVariableBase
@@ -129,6 +131,7 @@ namespace Unity.Netcode
             }
         }
         public override string ToString() => value?.ToString() ?? "";
+        internal override NetworkVariableBase Copy() { var copy = (NetworkVariable<T>)MemberwiseClone(); copy.OnValueChanged = null; return copy; }
     }
 
     public class NetworkList<T> : NetworkVariableBase, IEnumerable<T> where T : unmanaged, IEquatable<T>

@@ -1,5 +1,6 @@
 // Stand-in for Unity's Addressables and ResourceManager packages (UnityEngine.AddressableAssets,
-// UnityEngine.ResourceManagement): there is no content catalog, so every load completes at once as failed.
+// UnityEngine.ResourceManagement): there is no content catalog, so every load completes at once, failed unless the key
+// is the asset itself.
 using System;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
@@ -32,8 +33,9 @@ namespace UnityEngine.AddressableAssets
 
     public static class Addressables
     {
+        /// <summary>Succeeds when the key is already the asset (a reference the host resolved), else fails.</summary>
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key) =>
-            new AsyncOperationHandle<TObject>(AsyncOperationStatus.Failed, default);
+            key is TObject asset ? new AsyncOperationHandle<TObject>(AsyncOperationStatus.Succeeded, asset) : new AsyncOperationHandle<TObject>(AsyncOperationStatus.Failed, default);
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle)
         {
             if (!handle.IsValid()) throw new InvalidOperationException("Attempting to release an invalid operation handle.");

@@ -28,8 +28,10 @@ namespace UnityEngine
     public static class GUI
     {
         public static Color color { get; set; } = Color.white;
-        public static void Box(Rect position, string text) { }
-        public static void Box(Rect position, GUIContent content, GUIStyle style) { }
+        /// <summary>Host hook: the texts drawn by Box since the host last cleared the list.</summary>
+        public static readonly System.Collections.Generic.List<string> Drawn = new System.Collections.Generic.List<string>();
+        public static void Box(Rect position, string text) => Drawn.Add(text);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Drawn.Add(content?.text);
     }
 
     public enum CursorLockMode { None, Locked, Confined }

@@ -137,6 +137,7 @@ namespace UnityEngine
         static object Remap(object value, Dictionary<Object, Object> map)
         {
             if (value is Object o) return map.TryGetValue(o, out var mapped) ? mapped : o;
+            if (value is Unity.Netcode.NetworkVariableBase variable) return variable.Copy();
             if (value is Array array && !array.GetType().GetElementType().IsValueType)
             {
                 var copy = (Array)array.Clone();

@@ -398,6 +398,7 @@ public sealed class ChaosPlugin : ExpandedModule
         receivedSequence = packet.sequence; wasRacing = packet.racing; activeStats = packet.stats; activeSwap = packet.swap; activeGravity = packet.gravity; gravityFactor = packet.gravityFactor; allSurfaces = packet.allSurfaces; remoteSwapSelected = packet.swapSelected; remoteSurfaceTiming = packet.surfaceTiming; remotePermanentSurfaces = packet.permanentSurfaces; remotePatchMin = Mathf.Clamp(packet.patchMin, 1, 64); remotePatchMax = Mathf.Clamp(packet.patchMax, remotePatchMin, 64);
         profiles.Clear(); foreach (Profile profile in packet.profiles) profiles[profile.player] = profile;
         selectors.Clear(); foreach (int id in packet.selectors ?? Array.Empty<int>()) selectors.Add(id);
+        RestoreStats();
         // The remaining time is clamped to the 0 to 10 second shuffle interval, so a bad value
         // cannot stretch the countdown.
         displayDeadline = Time.time + Mathf.Clamp(packet.remaining, 0f, 10f);
@@ -531,6 +532,7 @@ public sealed class ChaosPlugin : ExpandedModule
         if (activeSwap) { bool materialChange = profiles.Values.Any(p => Math.Abs(p.acceleration - 1f) > .001f || Math.Abs(p.reverse - 1f) > .001f || Math.Abs(p.topSpeed - 1f) > .001f || Math.Abs(p.steering - 1f) > .001f); status += materialChange ? " · Stats exchanged" : " · Stat Swap armed: cars currently have identical stats"; Logger.LogInfo("Chaos Stat Swap: " + string.Join(", ", profiles.Values.Select(p => "P" + (p.player + 1) + " receives P" + (p.sourcePlayer + 1)))); }
         if (InRaceSurfaces) { if (allSurfaces) DiscoverGlobalSections(); ShuffleSurfaces(false); }
         if (activeStats || activeSwap || activeGravity || surfaceChanges > 0) effectRevision++;
+        RestoreStats();
         Broadcast();
     }
     /// <summary>

@@ -43,7 +43,7 @@ namespace LanleVo.ChaosSystems
             ShowRoleStatus=Config.Bind("Display","ShowRoleStatus",false,"Show optional role status at top left. F9 toggles; the pre-race countdown role announcement always appears.");
             Settings = new ChaosSettings(Config); Settings.Reload(); World=new ChaosWorld(this);
             Peas = new ChaosPeas(this);
-            Links = new ChaosLinks(this);
+            Links = new ChaosLinks(this);gameObject.AddComponent<ChaosTofuHud>();
             harmony=new Harmony(Guid); CyvoLio.Expanded.ExpandedPatches.Apply(harmony,typeof(ChaosPlugin));
             Logger.LogInfo("Chaos Pack 0.3.0 (The Nuh-Uh) loaded; all clients require the same pack.");
         }
@@ -86,7 +86,7 @@ namespace LanleVo.ChaosSystems
             }
             // Appends only cards not already present, so repeated calls never add duplicates.
             m.allowedObstacleDescriptions=m.allowedObstacleDescriptions.Concat(Cards.Where(x=>x&&!m.allowedObstacleDescriptions.Contains(x))).ToArray();RefreshCatalog();
-            Note("Registered ten Chaos Pack cards.");
+            Note("Registered eleven Chaos Pack cards.");
         }
         void RefreshCatalog()
         {
@@ -168,14 +168,14 @@ namespace LanleVo.ChaosSystems
                     // The role seed is drawn here on the host only; clients get the resulting
                     // roles from snapshots.
                     Rules.Begin(Game.GameManager.Players.Where(p=>p).Select(p=>p.playerIndex.Value).ToArray(),Settings["ShuffleRoles"]==1,UnityEngine.Random.Range(0,int.MaxValue),
-                        Settings["PeaMatch"]==1);
+                        Settings["PeaMatch"]==1,Settings["TetherGroupMode"]==1);
                     hornHeld.Clear();
                     Links.Begin();
                     charges.Clear();cooldown.Clear();cardCharges.Clear();cardCooldown.Clear();RefreshProtectedCars();Snapshot();
                 }
-                // Any state other than selection or race ends the round, for example a return to
-                // the lobby.
-                if(Rules.RoundActive&&gs!=Game.GameManager.GameState.SelectObstacle&&gs!=Game.GameManager.GameState.Racing)EndRound();
+                // Any state other than selection, placement, countdown or race ends the round, for
+                // example a return to the lobby.
+                if(Rules.RoundActive&&gs!=Game.GameManager.GameState.SelectObstacle&&gs!=Game.GameManager.GameState.PlaceObstacles&&gs!=Game.GameManager.GameState.Starting&&gs!=Game.GameManager.GameState.Racing)EndRound();
                 // A full snapshot goes out every half second while a round is active, which
                 // repairs any lost event packet.
                 if(Rules.RoundActive&&Time.unscaledTime>=snapshotAt){snapshotAt=Time.unscaledTime+.5f;Snapshot();}
@@ -191,7 +191,7 @@ namespace LanleVo.ChaosSystems
                     var f=new ChaosPacket{kind="frame",player=p.playerIndex.Value,position=c.sphereRigidbody.position,
                         velocity=c.sphereRigidbody.velocity,rotation=c.car.rotation,radius=c.SphereRadius,
                         dash=dashUntil.ContainsKey(p.playerIndex.Value)&&dashUntil[p.playerIndex.Value]>Time.unscaledTime};
-                    Request(f);
+                    Request(f);if(Rules.HasRole(p.playerIndex.Value,Role.Stuntman))StuntmanTracker.Ensure(c);
                 }
             }
             Links.Tick();Peas.Tick();World.Tick();ChaosLobby.Refresh();
@@ -218,7 +218,7 @@ namespace LanleVo.ChaosSystems
                 int index=SelectedCatalogIndex(p);
                 if(index<0||!catalog[index])continue;
                 int card=CardIndex((string)catalog[index].id);
-                // Cards 0 and 1 are placed as real obstacles; only indices 2 to 9 are modifiers
+                // Cards 0 and 1 are placed as real obstacles; only indices 2 to 10 are modifiers
                 // completed here without placement.
                 if(card<2||card>=Cards.Length)continue;
                 // The host grants from observed selections too, so a lost select request still
@@ -384,7 +384,7 @@ namespace LanleVo.ChaosSystems
             int[] ids=Game.GameManager.Players.Where(p=>p).Select(p=>p.playerIndex.Value).ToArray();
             return new ChaosPacket{kind="state",epoch=Rules.Epoch,session=session,values=Settings.Values(),
                 active=Rules.RoundActive,rolesOn=Rules.RolesEnabled,teamsOn=Rules.TeamsEnabled,
-                sabotage=Rules.SabotageEnabled,magnetic=Rules.Magnetic,explosivePeas=Rules.ExplosivePeas,
+                sabotage=Rules.SabotageEnabled,magnetic=Rules.Magnetic,explosivePeas=Rules.ExplosivePeas,linkAll=Rules.LinkAll,tofu=Rules.TofuEnabled,
                 peasSpent=Peas.Spent(),gatesSpent=World.SpentGates(),potatoTriggered=Rules.PotatoTriggered,players=ids,roles=ids.Select(i=>Rules.roles.ContainsKey(i)?(int)Rules.roles[i]:-1).ToArray(),
                 teams=ids.Select(i=>Rules.teams.ContainsKey(i)?Rules.teams[i]:-1).ToArray(),
                 grants=ids.Select(i=>Rules.grants.ContainsKey(i)?Rules.grants[i]:0).ToArray(),
@@ -412,7 +412,7 @@ namespace LanleVo.ChaosSystems
                     // charges.
                     if(Rules.Epoch!=p.epoch||(Rules.RoundActive&&!p.active)){Links.Clear();World.ClearRound(true);Stunts.Clear();localStuntTotals.Clear();charges.Clear();cooldown.Clear();cardCharges.Clear();cardCooldown.Clear();}
                     Rules.Epoch=p.epoch;Rules.RoundActive=p.active;Rules.RolesEnabled=p.rolesOn;
-                    Rules.TeamsEnabled=p.teamsOn;Rules.SabotageEnabled=p.sabotage;Rules.Magnetic=p.magnetic;
+                    Rules.TeamsEnabled=p.teamsOn;Rules.LinkAll=p.linkAll;Rules.TofuEnabled=p.tofu;Rules.SabotageEnabled=p.sabotage;Rules.Magnetic=p.magnetic;
                     Rules.ExplosivePeas=p.explosivePeas;Peas.Synchronize(p.epoch,p.peasSpent);
                     World.SynchronizeGates(p.gatesSpent);
                     Rules.PotatoTriggered=p.potatoTriggered;Settings.Apply(p.values);
@@ -490,6 +490,7 @@ namespace LanleVo.ChaosSystems
                 return;
             }
             if(p.kind=="peaexplosion"){Peas.Explosion(p);return;}
+            if(p.kind=="tofureward"){ChaosTofuHud.Reward(p.player,p.other);return;}
             World.Event(p);
         }
         internal bool HostShield(int id)
@@ -629,12 +630,12 @@ namespace LanleVo.ChaosSystems
             foreach(var card in Cards)if(card)Destroy(card);foreach(var icon in icons)if(icon)Destroy(icon);
             if(Instance==this)Instance=null;
         }
-        internal readonly Obstacles.ObstacleDescription[] Cards=new Obstacles.ObstacleDescription[10];
+        internal readonly Obstacles.ObstacleDescription[] Cards=new Obstacles.ObstacleDescription[11];
         readonly List<UnityEngine.Texture2D> icons=new List<UnityEngine.Texture2D>();
         internal readonly Dictionary<UnityEngine.Localization.LocalizedString,string> Text=
             new Dictionary<UnityEngine.Localization.LocalizedString,string>();
         internal static readonly string[] Titles={"The Hot Potato","The Chaos Gate","Magnetic Mayhem","Momentum Theft",
-            "Echo Traffic","Tron Trails","Linked Drivers","The Nuh-Uh","Roles","Explosive Peas"};
+            "Echo Traffic","Tron Trails","Linked Drivers","The Nuh-Uh","Roles","Explosive Peas","Tofu Driver"};
         internal static readonly string[] Details={"Pass the bomb by touching another car before its fuse expires.",
             "Place an orange chaos gate. The first crossing each race activates one effect and clears the trigger surface for everyone.",
             "Next race: strong alternating sideways attraction and repulsion between nearby cars.",
@@ -644,7 +645,8 @@ namespace LanleVo.ChaosSystems
             "Next race only: pair drivers with an elastic tether. Scores and victory conditions remain individual.",
             "No.",
             "Assign everyone a random role: Camouflager, Medic, Thief, Fragile or Stuntman. Roles reshuffle each race by default.",
-            "All peas explode on impact, launching nearby players for the rest of the match."};
+            "All peas explode on impact, launching nearby players for the rest of the match.",
+            "Next race: everyone earns bonus points for cumulative controlled drift time."};
         readonly Dictionary<ulong,string> peers=new Dictionary<ulong,string>();readonly HashSet<int> selectors=new HashSet<int>();
         readonly HashSet<int> lastImmune=new HashSet<int>();
         readonly Dictionary<int,int> requests=new Dictionary<int,int>();readonly Dictionary<int,float> dashUntil=new Dictionary<int,float>();

@@ -36,7 +36,10 @@ internal sealed class StuntmanRules
 }
 
 /// <summary>
-/// Lives on a car and changes it only on the owner. A reward multiplies acceleration and top speed
+/// Lives on a car and changes it only on the owner. While the car is off the ground it adds up the
+/// car's turning about its forward axis (barrel roll) and its right axis (front- or backflip); on
+/// landing, each full turn (within 40 degrees) is one stunt, reported through ChaosPlugin.Stunt.
+/// Turning about the up axis and ordinary jumps count nothing. A reward multiplies acceleration and top speed
 /// by the packet's multiplier (other) for its duration in seconds (amount) and restores one dash per
 /// new stunt; a stunt during the boost only refreshes its end. When the boost ends, ApplyModifiers
 /// rebuilds the car's stats.
@@ -45,7 +48,9 @@ internal sealed class StuntmanTracker : MonoBehaviour
 {
     private SphereCarController car;
     private float until;
-    private bool boosted;
+    private bool boosted, airborne;
+    private float roll, pitch;
+    private Quaternion last;
     internal static StuntmanTracker Ensure(SphereCarController car)
     {
         var tracker = car.GetComponent<StuntmanTracker>();
@@ -60,7 +65,27 @@ internal sealed class StuntmanTracker : MonoBehaviour
         car.boostPhase = Mathf.Max(0, car.boostPhase - capped);
         AccessTools.Field(typeof(SphereCarController), "_canBoost").SetValue(car, car.maxBoostCount > 0 && car.boostPhase <= car.maxBoostCount);
     }
-    private void Update() { if (boosted && Time.unscaledTime >= until) End(); }
+    private void Update()
+    {
+        if (boosted && Time.unscaledTime >= until) End();
+        if (!car || !car.car || !car.player || !car.player.IsOwner) return;
+        var rotation = car.car.rotation;
+        if (car.OnGround)
+        {
+            int stunts = (int)((Mathf.Abs(roll) + 40) / 360) + (int)((Mathf.Abs(pitch) + 40) / 360);
+            if (airborne && stunts > 0 && ChaosPlugin.Instance) ChaosPlugin.Instance.Stunt(car.player, Mathf.Min(8, stunts));
+            airborne = false; roll = pitch = 0;
+        }
+        else if (!airborne) airborne = true;
+        else
+        {
+            // The turn since the last frame, in the car's own axes, as a signed angle.
+            (Quaternion.Inverse(last) * rotation).ToAngleAxis(out float angle, out Vector3 axis);
+            if (angle > 180) angle -= 360;
+            roll += angle * axis.z; pitch += angle * axis.x;
+        }
+        last = rotation;
+    }
     private void OnDestroy() => End();
     private void End()
     {

@@ -32,7 +32,7 @@ static class ChaosAnnouncement {
 
 /// Missing/invalid files keep the game's default icon.
 static class ChaosArtwork {
-    internal static readonly string[] Files={"hot-potato","chaos-gate","magnetic-mayhem","momentum-theft","echo-traffic","tron-trails","linked-drivers","the-nuh-uh","roles","explosive-peas"};
+    internal static readonly string[] Files={"hot-potato","chaos-gate","magnetic-mayhem","momentum-theft","echo-traffic","tron-trails","linked-drivers","the-nuh-uh","roles","explosive-peas","tofu-driver"};
     internal static Texture2D Load(int index,string pluginLocation,Func<Texture2D> fallback,Action<string> warn) {
         Texture2D texture=null;
         string path=System.IO.Path.Combine(System.IO.Path.GetDirectoryName(pluginLocation),"artwork",Files[index]+".png");

@@ -504,7 +504,7 @@ internal sealed class ChaosWorld {
                 // Otherwise the jump would count as a swept path across pads, gates and trails.
                 controller.Teleport(packet.position,packet.rotation,packet.rotation*Vector3.forward,
                     Vector3.zero,Vector3.zero);controller.car.rotation=packet.rotation;ForgetMotion(packet.player);
-                LanleVo.RaceWorkshop.WorkshopCompatibility.PortalTravel(packet.player);}
+                CyvoLio.ExtendedCore.CorePlugin.Instance.NotifyTeleported(packet.player);}
             return;
         }
         if(packet.kind=="car"){Remember(packet);return;}

@@ -77,7 +77,7 @@ public sealed class ChaosPacket {
     public int[] values, players, roles, teams, grants, selected, pausedLinks, immune;
     public float[] energy;
     public bool[] shields;
-    public bool active, rolesOn, teamsOn, sabotage, magnetic, dash, potatoTriggered, explosivePeas;
+    public bool active, rolesOn, teamsOn, sabotage, magnetic, dash, potatoTriggered, explosivePeas, linkAll, tofu;
     public ulong[] peasSpent, gatesSpent;
     public float amount, radius;
     public Vector3 position, velocity;

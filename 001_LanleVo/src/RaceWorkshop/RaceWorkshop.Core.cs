@@ -111,7 +111,7 @@ static class WorkshopDashStatisticsPatch
     /// __runOriginal is false when another prefix skipped the dash, so skipped dashes are not
     /// counted.
     /// </summary>
-    [HarmonyPostfix] static void Postfix(SphereCarController __instance, bool __runOriginal) { if (__runOriginal && WorkshopPlugin.Instance && __instance.player) WorkshopPlugin.Instance.RecordDash(__instance.player); }
+    [HarmonyPostfix] static void Postfix(SphereCarController __instance, bool __runOriginal) { if (__runOriginal && WorkshopPlugin.Instance && __instance.player) { WorkshopPlugin.Instance.RecordDash(__instance.player); if (WorkshopPlugin.Instance.Flight) WorkshopPlugin.Instance.Flight.OnDash(__instance); } }
 }
 [HarmonyPatch(typeof(PlayerManager), "RemovePlayer")]
 static class WorkshopLeavePatch { [HarmonyPrefix] static void Prefix(ulong id, int localIndex)

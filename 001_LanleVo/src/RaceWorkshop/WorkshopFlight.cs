@@ -124,4 +124,13 @@ internal void EndRaceVisuals(string reason){if(visuals.Count>0 && plugin)plugin.
 /// ClearPersonalFlight drops one player's state the same way the Update cleanup loop does.
 /// OnDestroy clears everything, so no wing objects outlive this component.
 /// </summary>
-internal void ClearPersonalFlight(int id){if(visuals.TryGetValue(id,out var v)){if(v.root)Destroy(v.root);visuals.Remove(id);}flapUntil.Remove(id);remainingFlaps.Remove(id);}void Clear(){foreach(var v in visuals.Values)if(v.root)Destroy(v.root);visuals.Clear();flapUntil.Clear();remainingFlaps.Clear();}void OnDestroy()=>Clear();}}
+internal void ClearPersonalFlight(int id){if(visuals.TryGetValue(id,out var v)){if(v.root)Destroy(v.root);visuals.Remove(id);}flapUntil.Remove(id);remainingFlaps.Remove(id);}void Clear(){foreach(var v in visuals.Values)if(v.root)Destroy(v.root);visuals.Clear();flapUntil.Clear();remainingFlaps.Clear();}void OnDestroy()=>Clear();}
+/// <summary>
+/// The game's jump: BeforeJump lets an airborne flyer jump again while flaps remain; the game's own
+/// counters come back after it, and AfterAirJump spends the flap.
+/// </summary>
+[HarmonyLib.HarmonyPatch(typeof(SphereCarController),"Jump")]
+static class WorkshopFlightJumpPatch{
+ [HarmonyLib.HarmonyPrefix]static void Prefix(SphereCarController __instance,ref int ___maxAirJumps,ref int ___jumpPhase,out WorkshopFlight.JumpPatchState __state){__state=default;var p=WorkshopPlugin.Instance;if(p&&p.Flight)p.Flight.BeforeJump(__instance,ref ___maxAirJumps,ref ___jumpPhase,ref __state);}
+ [HarmonyLib.HarmonyPostfix]static void Postfix(SphereCarController __instance,ref int ___maxAirJumps,ref int ___jumpPhase,WorkshopFlight.JumpPatchState __state){if(!__state.active)return;___maxAirJumps=__state.maxAirJumps;___jumpPhase=__state.jumpPhase;WorkshopPlugin.Instance.Flight.AfterAirJump(__instance);}
+}}

@@ -131,7 +131,7 @@ internal sealed class WorkshopWorld {
     var dest=objects.FirstOrDefault(o=>o&&o.Placed&&o.obstacle.NetworkObjectId==cargo.destination);
     // Delivery reward goes through the round cap; a zero reward still delivers but the notice says
     // the cap was reached.
-    if(dest&&Near(holder,dest.transform.position,2f)){int delivering=cargo.owner;if(cargo.Deliver(delivering,cargo.destination,WorkshopPlugin.Now)){int reward=p.Rules.DeliveryBonus(delivering,cargo.points,p.Settings["CargoBonusCap"]);Publish(cargo);PadComplete(delivering,cargo.destination,"Cargo delivered");p.Emit(new WorkshopPacket{kind="bonus",player=delivering,number=p.Rules.PendingBonus(delivering),card=p.Rules.Stats(delivering).cargoPoints,other=p.Rules.Stats(delivering).stuntPoints,text=reward>0?"Cargo delivered +"+reward:"Cargo delivered — round reward cap reached"});}}
+    if(dest&&(Near(holder,dest.transform.position,2f)||dest.InsideMailbox(holder.position))){int delivering=cargo.owner;if(cargo.Deliver(delivering,cargo.destination,WorkshopPlugin.Now)){int reward=p.Rules.DeliveryBonus(delivering,cargo.points,p.Settings["CargoBonusCap"]);Publish(cargo);PadComplete(delivering,cargo.destination,"Cargo delivered");p.Emit(new WorkshopPacket{kind="bonus",player=delivering,number=p.Rules.PendingBonus(delivering),card=p.Rules.Stats(delivering).cargoPoints,other=p.Rules.Stats(delivering).stuntPoints,text=reward>0?"Cargo delivered +"+reward:"Cargo delivered — round reward cap reached"});}}
    }else if(cargo.state==CargoState.Depot||cargo.state==CargoState.Dropped){
     // Nearest drivers are tried first, and the loop breaks after the first successful claim so one
     // cargo goes to one driver per tick.
@@ -459,6 +459,7 @@ internal sealed class WorkshopWorld {
   if(packet.kind=="padprogress"||packet.kind=="padcomplete"){
    if(!p.Rules.active||!p.Racing)return;var pad=objects.FirstOrDefault(o=>o&&o.obstacle&&o.obstacle.NetworkObjectId==packet.objectId);
    if(pad&&pad.progress)pad.progress.Receive(packet);
+   if(pad&&packet.kind=="padcomplete")pad.MailboxDelivered();
    var driver=WorkshopPlugin.Player(packet.player);if(packet.kind=="padcomplete"&&driver&&driver.IsOwner)WorkshopOverlay.Notice(packet.text);
    return;
   }

@@ -30,7 +30,7 @@ namespace LanleVo.TankCards
             if (!GameManager.instance || GameManager.instance.networkVariables == null) { Pending.SetValue(__instance,false); waitingSince=-1f; reportedWaiting=false; return false; }
             var variables = GameManager.instance.networkVariables;
             bool wasPending = (bool)Pending.GetValue(__instance);
-            // Outside the Changing state, a pending generation is dropped so that no stale draft
+            // Outside the SelectObstacle state, a pending generation is dropped so that no stale draft
             // is built later.
             if (variables.state.Value != GameManager.GameState.SelectObstacle) { if (wasPending) Pending.SetValue(__instance,false); waitingSince=-1f; reportedWaiting=false; return true; }
             bool viewOpen = variables.state.Value==GameManager.GameState.SelectObstacle && __instance.IsObstacleSelectionEnabled;
