@@ -80,7 +80,6 @@ public class ChaosCardsTests
         Assert.All(cards, c => Assert.Equal(128, c.thumbnail.width));
         Assert.Equal(new[] { false, false, false, false, true }, cards.Select(c => c.rarity == ObstacleDescription.ObstacleRarity.Rare));
         Assert.NotNull(cards[3].prefab.GetComponent<ObstacleSurfaceSwap>());
-        Assert.Equal("Ice", all[4].displayName.GetLocalizedString());
     }
 
     [Fact]

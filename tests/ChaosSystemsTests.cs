@@ -93,7 +93,7 @@ public class ChaosSystemsTests
         Assert.Same(Chaos.Cards[0], pad.description);
         Assert.Equal(-90900, pad.affixIndex.Value);
         Assert.Contains(pad.GetComponent<ChaosPlaced>(), Chaos.World.pads);
-        G.State(S.Racing, 10);
+        G.State(S.Starting, 30); G.State(S.Racing, 10);
         Drive(0, new Vector3(0, 0, 10)); EngineLoop.Run(10);
         Assert.Equal(0, Chaos.Rules.Carrier);
         var display = UnityEngine.Object.FindObjectsOfType<ChaosPotatoDisplay>().Single();
@@ -127,9 +127,8 @@ public class ChaosSystemsTests
         Assert.Equal(.075f, hue, 3);
         Assert.Equal(Color.white, orange.GetPixel(1, 0));
         Assert.True(banner.enabled);
-        G.State(S.Racing, 10);
+        G.State(S.Starting, 30); G.State(S.Racing, 10);
         Drive(0, new Vector3(0, 0, 12)); EngineLoop.Run(10);
-        Assert.True(Chaos.World.SpentGates().Length == 1, "DBG " + gate.transform.position + " " + Chaos.Rules.RoundActive + " " + Chaos.Racing + " f=" + Chaos.World.Get(0)?.position + " prev=" + Chaos.World.Get(0)?.previous + " ready=" + placed.Ready + " " + placed.gateGeometry.Local(new Vector3(0,0,12)) + " body=" + Body(0).position + " dead=" + P(0).isDead.Value + " fin=" + P(0).finishedRace.Value + " pads=" + Chaos.World.pads.Count + " st=" + gate.state + " d=" + gate.Destroyed);
         Assert.Equal(new[] { gate.NetworkObjectId }, Chaos.World.SpentGates());
         Assert.True(Chaos.Rules.TofuEnabled);
         Assert.False(banner.enabled);
@@ -711,6 +710,31 @@ public class ChaosSystemsTests
         Assert.Equal(4, Chaos.CardIndex(ChaosPlugin.CardId(4)));
         Assert.Equal(-1, Chaos.CardIndex(GameHost.PickupId));
         Assert.NotEmpty(HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.Method(typeof(ChaosWorld), "Remember")).Prefixes);
+        Finish();
+    }
+
+    [Fact]
+    public void RoleAbilitiesCamouflageStealShieldAndBreakFragileCars()
+    {
+        RaceWith(8);
+        Chaos.Rules.roles[0] = Role.Camouflager; Chaos.Rules.roles[1] = Role.Thief; Chaos.Snapshot();
+        Drive(0, Vector3.zero, new Vector3(0, 0, 20)); EngineLoop.Run(10);
+        P(0).controller.SetHonk(true); P(1).controller.SetHonk(true); EngineLoop.Run(6);
+        P(0).controller.SetHonk(false); P(1).controller.SetHonk(false);
+        Assert.True(Chaos.invisible[0] > Time.unscaledTime);
+        Assert.Equal(8, Body(1).velocity.z, 3);
+        Assert.Equal(12, Body(0).velocity.z, 3);
+        Chaos.Rules.roles[1] = Role.Medic; Chaos.Rules.shields[1] = true;
+        Chaos.Kill(1); EngineLoop.Run(2);
+        Assert.Equal(3, P(1).lifeCount.Value);
+        Assert.False(Chaos.Rules.shields[1]);
+        EngineLoop.RunSeconds(.6f);
+        Chaos.Kill(1); EngineLoop.Run(2);
+        Assert.Equal(2, P(1).lifeCount.Value);
+        Chaos.Rules.roles[0] = Role.Fragile; Chaos.Rules.roles[1] = Role.Camouflager;
+        Drive(0, Vector3.zero); Drive(1, new Vector3(1, 0, 0), new Vector3(-15, 0, 0)); EngineLoop.Run(10);
+        Assert.Equal(2, P(0).lifeCount.Value);
+        Assert.Equal(1, P(1).lifeCount.Value);
         Finish();
     }
 }

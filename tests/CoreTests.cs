@@ -95,6 +95,7 @@ public class CoreTests
     public void ModifierCardsNeedNoPlacement()
     {
         var player = Game.Players[1];
+        foreach (var p in Game.Players) p.selectedObstacle.Value = false;
         int before = Host.Modifiers;
         Game.Game.GenerateObstaclesToSelect();
         Game.Game.networkVariables.obstaclesToSelectIndices[0] = ObstacleManager.GetIndexFromDescription(CoreCards.Find("tests.modifier").Description, false);

@@ -34,7 +34,6 @@ public class WorkshopCardTests : IDisposable
         foreach (var p in Game.Players) { Drive(p, new Vector3(p.playerIndex.Value * 4, 0, 0)); p.controller.sphereRigidbody.velocity = Vector3.zero; p.isDead.Value = false; p.finishedRace.Value = false; }
         EngineLoop.Run(2);
     }
-    static void Dbg(UnityEngine.Object __0) { if (__0 is PlayerNetworking || (__0 is GameObject g && g.GetComponent<PlayerNetworking>())) Console.Error.WriteLine("DBGD " + __0 + Environment.StackTrace); }
     static PlayerData Player(int i) => Game.Players[i];
     static void Drive(PlayerData p, Vector3 at) => p.controller.sphereRigidbody.position = at;
     /// <summary>Spawns a card's obstacle for the player and places it, as the placement phase does.</summary>
@@ -350,17 +349,13 @@ public class WorkshopCardTests : IDisposable
     public void NukeIgnitesOnContactAndItsBlastKillsTheCarsInRange()
     {
         var nuke = Place(14, new Vector3(0, 0, 20));
-        int mark = Host.Log.Length; Console.Error.WriteLine("DBGS " + (bool)Player(0).playerNetworking + " " + Player(0).name + " " + Player(0).playerNetworking?.name + " " + string.Join(",", Game.Players.Select(x => x.name + ":" + (bool)x.playerNetworking)));
-        var h = new HarmonyLib.Harmony("dbg"); foreach (var m in typeof(UnityEngine.Object).GetMethods().Where(m => m.Name == "Destroy" || m.Name == "DestroyImmediate")) h.Patch(m, prefix: new HarmonyLib.HarmonyMethod(typeof(WorkshopCardTests).GetMethod(nameof(Dbg), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)));
         Race();
-        Console.Error.WriteLine("DBGN1 " + (bool)Player(0).playerNetworking);
         foreach (var p in Game.Players) p.lifeCount.Value = 3;
         Drive(Player(1), new Vector3(0, 0, 200));
         Drive(Player(0), Part<WorkshopObject>(nuke).Area.position + Vector3.up); EngineLoop.Run(3);
         Assert.True(Host.Private<bool>(Part<WorkshopNuke>(nuke), "ignited"));
         Assert.Equal(3, Player(0).lifeCount.Value);
         EngineLoop.RunSeconds(1.7f);
-        Console.Error.WriteLine("DBGN2 " + (bool)Player(0).playerNetworking + Host.Log.ToString().Substring(mark));
         Assert.Equal(2, Player(0).lifeCount.Value);
         Assert.Equal(3, Player(1).lifeCount.Value);
         Assert.True(Host.Private<bool>(Part<WorkshopNuke>(nuke), "spent"));

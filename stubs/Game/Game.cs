@@ -17,11 +17,11 @@ namespace Game
     {
         /// <summary>One member per state. Spellings found in the plugins, mended to these by meaning:
         /// Lobby (Lobby); Menu (Menu);
-        /// SelectObstacle (SelectObstacle, Changing, HOLESELECTION, Roulette);
+        /// SelectObstacle (SelectObstacle, Changing, Roulette);
         /// PlaceObstacles (PlaceObstacles, ObstaclesPositioning, ObstaclePlacement, Placing, EditMode, Editor_PlacingObstacle, and Race where it means placement);
         /// Starting, the countdown before the race (Starting, STARTING, CountdownFadeOut, PREGAME_COUNTDOWN, Load);
         /// Racing (Racing, RACING, Race, RaceBegin, Playing, ROUND);
-        /// RoundOver (RoundOver, EndOfRound, FINISH_ROUND_COUNTDOWN, CancelGame);
+        /// RoundOver, between races (RoundOver, EndOfRound, FINISH_ROUND_COUNTDOWN, CancelGame, HOLESELECTION: the notices it shows are raised at EndOfRound);
         /// MatchOver (MatchOver, MATCH_RESULTS, WIN_MENU).</summary>
         public enum GameState { Menu, Lobby, SelectObstacle, PlaceObstacles, Starting, Racing, RoundOver, MatchOver }
         public static GameManager instance;

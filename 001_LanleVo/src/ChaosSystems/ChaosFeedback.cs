@@ -88,7 +88,7 @@ namespace LanleVo.ChaosSystems {
   /// panel hidden.
   /// </summary>
   void Update(){if(!panel)return;var g=Game.GameManager.instance;
-   bool inRun=g&&g.networkVariables!=null&&(g.networkVariables.state.Value==Game.GameManager.GameState.SelectObstacle||
+   bool inRun=g&&g.networkVariables!=null&&(g.networkVariables.state.Value==Game.GameManager.GameState.RoundOver||
     g.networkVariables.state.Value==Game.GameManager.GameState.Racing);
    if(!ChaosPlugin.Instance||!inRun){pending.Clear();panel.SetActive(false);return;}
    if(Time.unscaledTime>=until)Next();}
