@@ -144,6 +144,9 @@ public class ChaosCardsTests
         var obstacle = PlaceTerrain(Card(3), Game.Tiles[3].transform.position);
         Assert.Equal(new[] { "Tarmac", "Tarmac", "Grass", "Grass", "Grass", "Grass" }, TileSurfaces);
         NextRound();
+        var feedback = LanleVo.ChaosSystems.ChaosPlugin.Instance.GetComponent<LanleVo.ChaosSystems.ChaosFeedback>();
+        Assert.True(Host.Private<GameObject>(feedback, "panel").activeSelf);
+        Assert.Equal("CHAOS UPDATE", Host.Private<TMP_Text>(feedback, "title").text);
         var shuffled = TileSurfaces;
         Assert.Equal(new[] { "Tarmac", "Tarmac" }, shuffled.Take(2));
         Assert.All(shuffled.Skip(2).Take(3), s => Assert.NotEqual("Grass", s));

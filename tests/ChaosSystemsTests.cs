@@ -332,8 +332,6 @@ public class ChaosSystemsTests
         Chaos.Rules.roles[0] = Role.Stuntman; Chaos.Snapshot();
         var floor = new GameObject("Chaos test floor").AddComponent<BoxCollider>();
         floor.transform.position = new Vector3(0, -1, 0); floor.size = new Vector3(100, 1, 100);
-        // The stand-in's ray reports the car's own sphere, which it starts inside (a real ray does not).
-        P(0).controller.sphereCollider.enabled = false;
         try
         {
             var car = P(0).controller; float speed = car.speed;
@@ -351,7 +349,7 @@ public class ChaosSystemsTests
             EngineLoop.RunSeconds(4.2f);
             Assert.Equal(speed, car.speed);
         }
-        finally { UnityEngine.Object.Destroy(floor.gameObject); P(0).controller.sphereCollider.enabled = true; }
+        finally { UnityEngine.Object.Destroy(floor.gameObject); }
         var catalog = G.Obstacles.allowedObstacleDescriptions;
         var keep = catalog.ToDictionary(d => d, d => d.maxQuantity);
         foreach (var d in catalog) if (d != Chaos.Cards[8] && d.name != "Block") d.maxQuantity = 0;

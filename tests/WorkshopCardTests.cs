@@ -30,7 +30,6 @@ public class WorkshopCardTests : IDisposable
         foreach (var f in floors) UnityEngine.Object.Destroy(f);
         foreach (var pair in settings) P.Settings.options.Single(x => x.key == pair.Key).value = pair.Value;
         for (int i = 0; i < lives.Length; i++) Game.Players[i].lifeCount.Value = lives[i];
-        foreach (var p in Game.Players) p.controller.sphereCollider.enabled = true;
         foreach (var p in Game.Players) { Drive(p, new Vector3(p.playerIndex.Value * 4, 0, 0)); p.controller.sphereRigidbody.velocity = Vector3.zero; p.isDead.Value = false; p.finishedRace.Value = false; }
         EngineLoop.Run(2);
     }
@@ -172,8 +171,6 @@ public class WorkshopCardTests : IDisposable
         Floor();
         var hoop = Place(8, new Vector3(0, 0, 30));
         Race();
-        // The stand-in's ground cast sees the car's own sphere, which the engine's cast starts inside and ignores.
-        Player(0).controller.sphereCollider.enabled = false;
         Drive(Player(0), new Vector3(0, .5f, 22)); EngineLoop.Run(8);
         Drive(Player(0), new Vector3(0, 3, 28)); EngineLoop.Run(8);
         Drive(Player(0), new Vector3(0, 3, 32)); EngineLoop.Run(8);
@@ -378,7 +375,6 @@ public class WorkshopCardTests : IDisposable
         Race();
         Assert.True(P.Rules.CanFly(0)); Assert.False(P.Rules.CanFly(1));
         var flyer = Player(0).controller; var other = Player(1).controller;
-        flyer.sphereCollider.enabled = other.sphereCollider.enabled = false; // as in the hoop test
         Airborne(Player(0), new Vector3(0, 10, 20)); Airborne(Player(1), new Vector3(8, 10, 20));
         Assert.True(flyer.transform.Find("Energy Drink glider - visual only"));
         Assert.False(other.transform.Find("Energy Drink glider - visual only"));

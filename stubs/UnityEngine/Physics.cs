@@ -86,7 +86,8 @@ namespace UnityEngine
             if (direction.sqrMagnitude < 1e-12f) return hits;
             var d = direction.normalized;
             foreach (var c in Colliders(layerMask, query))
-                if (Intersect(c, origin, d, radius, out float distance, out Vector3 normal) && distance <= maxDistance)
+                // Like the engine's casts, a collider the cast starts inside or overlapping is not hit.
+                if (Intersect(c, origin, d, radius, out float distance, out Vector3 normal) && distance > 0 && distance <= maxDistance)
                     hits.Add(new RaycastHit { collider = c, distance = distance, normal = normal, point = origin + d * distance - normal * radius });
             return hits;
         }
