@@ -715,7 +715,7 @@ public class ChaosSystemsTests
     public void RoleAbilitiesCamouflageStealShieldAndBreakFragileCars()
     {
         RaceWith(8);
-        Chaos.Rules.roles[0] = Role.Camouflager; Chaos.Rules.roles[1] = Role.Thief; Chaos.Snapshot();
+        Chaos.Rules.roles[0] = Role.Camouflager; Chaos.Rules.roles[1] = Role.Thief; Chaos.Rules.shields[0] = Chaos.Rules.shields[1] = false; Chaos.Snapshot();
         Drive(0, Vector3.zero, new Vector3(0, 0, 20)); EngineLoop.Run(10);
         P(0).controller.SetHonk(true); P(1).controller.SetHonk(true); EngineLoop.Run(6);
         P(0).controller.SetHonk(false); P(1).controller.SetHonk(false);

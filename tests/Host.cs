@@ -24,6 +24,7 @@ public static class Host
     static readonly Lazy<GameHost> boot = new(() =>
     {
         Console.SetOut(new StringWriter(Log));
+        UnityEngine.Random.InitState(20261218);
         return GameHost.Boot(Path.Combine(Path.GetTempPath(), "cyvolio-tests-" + Environment.ProcessId), host =>
         {
             CorePlugin.Instance.RegisterModule("tests.core", "1");
