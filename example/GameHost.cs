@@ -179,7 +179,7 @@ public sealed class GameHost
     }
 
     /// <summary>One short match: start, draft, placement, countdown, race and round end, back to the lobby.</summary>
-    public void PlayMatch(Func<int, int> pick = null)
+    public void PlayMatch()
     {
         State(GameManager.GameState.Lobby);
         Game.StartGame();
@@ -188,7 +188,7 @@ public sealed class GameHost
         if (Game.networkVariables.state.Value != GameManager.GameState.SelectObstacle) return;
         foreach (var p in Players)
         {
-            p.selectedObstacleIndex.Value = pick?.Invoke(p.playerIndex.Value) ?? p.playerIndex.Value % Game.networkVariables.obstaclesToSelectIndices.Count;
+            p.selectedObstacleIndex.Value = p.playerIndex.Value % Game.networkVariables.obstaclesToSelectIndices.Count;
             p.selectedObstacle.Value = true;
         }
         State(GameManager.GameState.PlaceObstacles);
