@@ -425,6 +425,8 @@ public class WorkshopTests
             menu.ResetRules();
             Assert.Equal(cap.defaultValue, cap.value);
             Assert.Equal(cap.defaultValue, SentTo(45).Last(p => p.kind == "state").values[index]);
+            EngineLoop.Run(1);
+            Assert.Equal(cap.defaultValue.ToString(), row.valueLabel.text);                    // the row reads the default again
         }
         finally { cap.value = cap.config.Value = cap.defaultValue; Game.Network.DisconnectClient(45); UnityEngine.Object.Destroy(root); EngineLoop.Run(1); }
     }

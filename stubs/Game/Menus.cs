@@ -215,13 +215,14 @@ namespace Menus.UI.Rules
         public void UpdateLabels()
         {
             UpdateNameLabel(optionDisplayName != null ? TextProcessor.Process(optionDisplayName) : nameLabel ? nameLabel.text : "");
-            if (valueLabel) valueLabel.text = ValueLabel(GameRulesValuesMenu.Rules);
             UpdateStyle();
         }
-        /// <summary>A value off its default shows in the changed colour.</summary>
+        /// <summary>Shows the current value; a value off its default shows in the changed colour.</summary>
         public void UpdateStyle()
         {
-            if (valueLabel) valueLabel.color = CompareToDefaultValue(GameRulesValuesMenu.Rules) == 0 ? defaultColor : changedColor;
+            if (!valueLabel) return;
+            valueLabel.text = ValueLabel(GameRulesValuesMenu.Rules);
+            valueLabel.color = CompareToDefaultValue(GameRulesValuesMenu.Rules) == 0 ? defaultColor : changedColor;
         }
         internal void Select() => selected = true;
         public void Deselect() => selected = false;
