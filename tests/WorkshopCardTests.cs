@@ -198,7 +198,7 @@ public class WorkshopCardTests : IDisposable
     [Fact]
     public void StopLightPenalisesACrossingOnRedAndCreditsItsOwner()
     {
-        var light = Place(12, new Vector3(0, 0, 20), player: 1);
+        var light = Place(12, new Vector3(0, 0, 20), player: 1); Place(12, new Vector3(0, 0, 60), player: 1);
         Race();
         int Custom(PlayerData p) => Game.Game.networkVariables.scores.Value.values.Where(s => s.playerId == p.OwnerClientId && s.localPlayerIndex == p.LocalIndex)
             .SelectMany(s => s.chunks).Where(c => c.type == global::Game.Scores.ScoreChunkType.CustomScore).Sum(c => c.score);
@@ -210,6 +210,12 @@ public class WorkshopCardTests : IDisposable
         Assert.Equal(before0 - 1, Custom(Player(0)));
         Assert.Equal(before1 + 1, Custom(Player(1)));
         Assert.Contains("+1 point", Host.Private<TMPro.TMP_Text>(P.GetComponent<WorkshopOverlay>(), "notice").text);
+        Setting("TrafficSeconds", 6);                                      // six-second phases: green until 6 s
+        P.World.Clock(3.5f); Drive(Player(0), new Vector3(0, .5f, 58)); EngineLoop.Run(2);
+        Drive(Player(0), new Vector3(0, .5f, 62)); EngineLoop.Run(2);
+        Assert.Equal(before0 - 1, Custom(Player(0)));
+        P.World.Clock(6.5f); Drive(Player(0), new Vector3(0, .5f, 58)); EngineLoop.Run(2);
+        Assert.Equal(before0 - 2, Custom(Player(0)));
     }
 
     /// <summary>Spawns a card's obstacle into the player's hand during placement, as the draft does.</summary>
@@ -228,13 +234,14 @@ public class WorkshopCardTests : IDisposable
     public void RelocateMovesTheSelectedGroupToWhereTheToolIsDropped()
     {
         Game.State(GameManager.GameState.PlaceObstacles);
-        var near = Block(new Vector3(0, 0, 21)); var far = Block(new Vector3(0, 0, 35));
+        var near = Block(new Vector3(0, 0, 21), player: 1); var far = Block(new Vector3(0, 0, 35));
         var tool = (ObstacleDelete)InHand(6, new Vector3(0, 0, 20));
         tool.OnPlace(false); EngineLoop.Run(3);
         Assert.True(P.Relocate.Reserved(near));
         Assert.False(P.Relocate.Reserved(far));
         Hold(tool, new Vector3(10, 0, 20)); tool.OnPlace(false); EngineLoop.Run(3);
         Assert.Equal(new Vector3(10, 0, 21), near.transform.position);
+        Assert.Equal((0, Player(0)), (near.playerInfosIndex.Value, near.playerInfos));   // the mover owns what it moved
         Assert.Equal(new Vector3(0, 0, 35), far.transform.position);
         Assert.False(tool);
         Assert.True(Player(0).placedObstacle.Value);

@@ -249,7 +249,7 @@ public sealed class ChaosPlugin : ExpandedModule
         {
             GameManager.GameState state = GameManager.instance.networkVariables.state.Value;
             // Rearms the end-of-round surface shuffle. surfacePrepared makes that shuffle run at
-            // most once per EndOfRound.
+            // most once per RoundOver.
             if (state == GameManager.GameState.PlaceObstacles || state == GameManager.GameState.Starting) surfacePrepared = false;
             if (state == GameManager.GameState.RoundOver && !surfacePrepared)
             {

@@ -84,7 +84,7 @@ namespace LanleVo.ChaosSystems {
    if(current.sound&&clip){source.clip=clip;source.Play();}
   }
   /// <summary>
-  /// Notices show only in HOLESELECTION or ROUND; in any other state the queue is cleared and the
+  /// Notices show only in RoundOver or Racing; in any other state the queue is cleared and the
   /// panel hidden.
   /// </summary>
   void Update(){if(!panel)return;var g=Game.GameManager.instance;

@@ -178,9 +178,9 @@ public sealed class WorkshopTrafficLight : MonoBehaviour
         // A new rules epoch drops all crossing history, so a violation from an earlier round does
         // not block re-arming.
         if (lastEpoch != plugin.Rules.epoch) { lastEpoch=plugin.Rules.epoch; previous.Clear(); triggered.Clear(); lastKill.Clear(); }
-        // The light changes every 3 seconds of world time, green first: Elapsed 4.5 gives 4.5/3 =
-        // 1 (odd), so the light is red.
-        bool red = ((int)(plugin.World.Elapsed / 3f) % 2) == 1;
+        // The light changes every TrafficSeconds of world time, green first: at 3 seconds, Elapsed
+        // 4.5 gives 4.5/3 = 1 (odd), so the light is red.
+        bool red = ((int)(plugin.World.Elapsed / plugin.Settings["TrafficSeconds"]) % 2) == 1;
         if (red != lastRed) SetLight(red);
         foreach (Player.PlayerData data in Game.GameManager.Players) {
             if (!data || !data.IsOwner || !data.controller || !data.controller.sphereRigidbody) continue;

@@ -524,9 +524,9 @@ public sealed class WorkshopPlugin : BaseUnityPlugin
         // Only a placed card-12 object whose network id matches counts.
         WorkshopObject stop=World.objects.FirstOrDefault(o=>o&&o.kind==12&&o.Placed&&o.obstacle.NetworkObjectId==objectId);
         if(!stop)return;
-        // Elapsed divided by 3 and truncated alternates three-second phases, and a penalty is
-        // possible only in odd phases. Elapsed 4.5 gives 1 (penalty); 7 gives 2 (none).
-        if((int)(World.Elapsed/3f)%2!=1)return;
+        // Elapsed divided by TrafficSeconds and truncated alternates the phases, and a penalty is
+        // possible only in odd phases. At 3 seconds, Elapsed 4.5 gives 1 (penalty); 7 gives 2 (none).
+        if((int)(World.Elapsed/Settings["TrafficSeconds"])%2!=1)return;
         // The offender must be within 9 units of the light's area.
         if(Vector3.Distance(offender.controller.sphereRigidbody.position,stop.Area.position)>9f)return;
         string key=Rules.epoch+":"+objectId+":"+offender.playerIndex.Value;
