@@ -25,6 +25,7 @@ public sealed class GameHost
     public PlayerManager PlayerManager { get; private set; }
     public List<PlayerData> Players => PlayerManager.players;
     public List<World.LevelTileObject> Tiles { get; } = new();
+    public Game.Levels.LevelManager Level { get; private set; }
 
     /// <summary>Loads the plugins, sets up the game's managers and starts as host with two players.</summary>
     public static GameHost Boot(string root = null, Action<GameHost> loaded = null)
@@ -97,6 +98,13 @@ public sealed class GameHost
         ((KillRay)laser.prefab).aimTransform = Part(laser, "Aim").transform;
         return new[] { mine, axe, hole, laser };
     }
+    /// <summary>The native pickup: a small trigger sphere that the cars touch.</summary>
+    static ObstacleDescription Pickup()
+    {
+        var d = Native(PickupId, "Pickup", ObstacleType.Trap, typeof(Obstacle));
+        var collider = d.prefab.gameObject.AddComponent<SphereCollider>(); collider.radius = .5f; collider.isTrigger = true;
+        return d;
+    }
     static GameObject Part(ObstacleDescription d, string name) { var go = new GameObject(name); go.transform.SetParent(d.prefab.transform, false); return go; }
     /// <summary>The native checkpoint gate: a trigger box across its 4-metre opening and a blue-checkered banner in it.</summary>
     static ObstacleDescription Checkpoint()
@@ -118,7 +126,7 @@ public sealed class GameHost
         Obstacles = obstacles.AddComponent<ObstacleManager>();
         Obstacles.allowedObstacleDescriptions = new[]
         {
-            Native(PickupId, "Pickup", ObstacleType.Trap, typeof(Obstacle)),
+            Pickup(),
             Native("5b8a53a6-3c1d-4a4e-9d55-9f2f6f3d0a11", "Delete", ObstacleType.Delete, typeof(ObstacleDelete)),
             Native("0c7e1f2a-7d33-4f0e-8a3b-1e2d3c4b5a69", "Turret", ObstacleType.Turret, typeof(Obstacle)),
             Native("9a1b2c3d-4e5f-4061-8273-a4b5c6d7e8f9", "Block", ObstacleType.Block, typeof(Obstacle)),
@@ -132,23 +140,46 @@ public sealed class GameHost
         Game = new GameObject("GameManager").AddComponent<GameManager>();
         Network.StartHost();
         for (int i = 0; i < 2; i++) AddPlayer(i, NetworkManager.ServerClientId);
+        var cameras = new GameObject("CameraManager").AddComponent<CameraUtils.CameraManager>();
+        (cameras.playerCamera1, cameras.playerCamera2) = (View(0), View(1));
         CreateTrack();
     }
 
-    /// <summary>A short straight of six touching tiles far from the cars (two tarmac, then grass) and the level's surfaces; the Ice card turns what it covers to ice.</summary>
+    /// <summary>A player's camera, behind and above its car's start, looking down the course.</summary>
+    static Camera View(int index)
+    {
+        var camera = new GameObject("Player camera " + (index + 1)).AddComponent<Camera>();
+        camera.transform.position = new Vector3(index * 4, 3, -8);
+        return camera;
+    }
+
+    /// <summary>The level's surfaces and tiles: a short straight of six touching tiles far from the cars (two tarmac, then grass; the
+    /// Ice card turns what it covers to ice), and the start area from behind the cars up to the straight.</summary>
     void CreateTrack()
     {
+        Level = new GameObject("Level").AddComponent<Game.Levels.LevelManager>();
+        Level.levelDefinition = Level.gameObject.AddComponent<Game.Levels.LevelDefinition>();
         var surfaces = new[] { "Tarmac", "Ice", "Sand", "Grass" }.Select(n => { var s = ScriptableObject.CreateInstance<World.Surface>(); s.name = n; return s; }).ToArray();
         var manager = new GameObject("SurfaceManager").AddComponent<World.SurfaceManager>();
         typeof(World.SurfaceManager).GetField("surfaces", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, surfaces);
         ((ObstacleSurfaceSwap)Obstacles.allowedObstacleDescriptions[4].prefab).surfaceToSwapTo = surfaces[1];
         for (int i = 0; i < 6; i++)
         {
-            var tile = new GameObject("Tile " + i).AddComponent<World.LevelTileObject>();
-            tile.id = i; tile.transform.position = new Vector3(0, 0, 100 + 4 * i); tile.transform.localScale = new Vector3(4, 1, 4);
+            var tile = Tile("Tile " + i, new Vector3(0, 0, 100 + 4 * i), new Vector3(4, 1, 4));
             tile.gameObject.AddComponent<World.SurfaceInfo>().surface = surfaces[i < 2 ? 0 : 3];
             Tiles.Add(tile);
         }
+        Tile("Start area", new Vector3(0, 0, 39), new Vector3(60, 1, 118));
+    }
+
+    /// <summary>A tile of the level: its scale is its extent, and its ground is a collider whose top (y -0.5) the cars stand on.</summary>
+    World.LevelTileObject Tile(string name, Vector3 position, Vector3 scale)
+    {
+        var tile = new GameObject(name).AddComponent<World.LevelTileObject>();
+        tile.id = Level.levelDefinition.tiles.Count; tile.transform.position = position; tile.transform.localScale = scale;
+        tile.gameObject.AddComponent<BoxCollider>().center = new Vector3(0, -1, 0);
+        Level.levelDefinition.tiles.Add(tile);
+        return tile;
     }
 
     /// <summary>A player owned by the given client, with its car.</summary>
@@ -159,16 +190,17 @@ public sealed class GameHost
         var player = go.AddComponent<PlayerData>();
         player.playerIndex.Value = index;
         player.LocalIndex = index;
-        var car = new GameObject("Car " + index);
+        var car = new GameObject("Car " + index, typeof(NetworkObject));
         car.transform.position = new Vector3(index * 4, 0, 0);
         var controller = car.AddComponent<SphereCarController>();
         controller.sphereRigidbody = car.AddComponent<Rigidbody>();
         controller.sphereCollider = car.AddComponent<SphereCollider>();
         controller.player = player; player.controller = controller;
         controller.effects = car.AddComponent<Effects.CarEffects>(); controller.effects.car = controller;
-        var body = car.AddComponent<PlayerNetworking>(); body.playerInfos = player; body.carController = controller; player.playerNetworking = body;
+        var body = car.AddComponent<PlayerNetworking>(); body.playerInfos = player; body.carController = controller;
         Players.Add(player);
         go.GetComponent<NetworkObject>().SpawnWithOwnership(owner);
+        car.GetComponent<NetworkObject>().SpawnWithOwnership(owner);
         return player;
     }
 
@@ -205,15 +237,14 @@ public sealed class GameHost
         Console.WriteLine("[Host] Match over");
     }
 
-    /// <summary>Places the player's selected card in front of its car, as the placement phase does.</summary>
-    public Obstacle Place(PlayerData player)
+    /// <summary>Places the player's selected card where the player puts it (by default in front of its car), as the placement phase does.</summary>
+    public Obstacle Place(PlayerData player, Vector3? at = null)
     {
         var slot = player.selectedObstacleIndex.Value;
         var index = Game.networkVariables.obstaclesToSelectIndices[slot];
         var description = Obstacles.allowedObstacleDescriptions[index];
-        var obstacle = description.Spawn(player, player.controller.transform.position + Vector3.forward * 10, Quaternion.identity, Vector3.one, true, Game.networkVariables.obstaclesModifiersIndices[slot]);
-        if (obstacle) obstacle.state = Obstacle.ObstacleState.PLACED_BY_PLAYER;
-        player.placedObstacle.Value = true;
+        var obstacle = description.Spawn(player, at ?? player.controller.transform.position + Vector3.forward * 10, Quaternion.identity, Vector3.one, true, Game.networkVariables.obstaclesModifiersIndices[slot]);
+        player.PlaceObstacle(obstacle, true, false);
         EngineLoop.Run(2);
         return obstacle;
     }

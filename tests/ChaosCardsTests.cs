@@ -141,7 +141,7 @@ public class ChaosCardsTests
     public void ChaosSurfacesCapturesThePlacedSectionAndReshufflesItBetweenRounds()
     {
         Draft(3, 3);
-        var obstacle = PlaceTerrain(Card(3), Game.Tiles[3].transform.position);
+        var obstacle = Game.Place(Game.Players[0], Game.Tiles[3].transform.position);
         Assert.Equal(new[] { "Tarmac", "Tarmac", "Grass", "Grass", "Grass", "Grass" }, TileSurfaces);
         NextRound();
         var feedback = LanleVo.ChaosSystems.ChaosPlugin.Instance.GetComponent<LanleVo.ChaosSystems.ChaosFeedback>();

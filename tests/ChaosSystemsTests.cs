@@ -330,26 +330,20 @@ public class ChaosSystemsTests
         Assert.True(Chaos.Rules.RolesEnabled);
         Assert.Equal(2, Chaos.Rules.roles.Values.Distinct().Count());
         Chaos.Rules.roles[0] = Role.Stuntman; Chaos.Snapshot();
-        var floor = new GameObject("Chaos test floor").AddComponent<BoxCollider>();
-        floor.transform.position = new Vector3(0, -1, 0); floor.size = new Vector3(100, 1, 100);
-        try
-        {
-            var car = P(0).controller; float speed = car.speed;
-            EngineLoop.Run(10);
-            Assert.True(car.OnGround);
-            Drive(0, new Vector3(0, 5, 0)); EngineLoop.Run(10);
-            Drive(0, Vector3.zero); EngineLoop.Run(10);
-            Assert.Equal(speed, car.speed);
-            Drive(0, new Vector3(0, 5, 0)); EngineLoop.Run(5);
-            car.boostPhase = 1;
-            for (int k = 1; k <= 36; k++) { car.car.rotation = Quaternion.AngleAxis(10 * k, Vector3.forward); EngineLoop.Run(1); }
-            Drive(0, Vector3.zero); EngineLoop.Run(10);
-            Assert.Equal(speed * 3, car.speed);
-            Assert.True(car.IsBoostAvailable);
-            EngineLoop.RunSeconds(4.2f);
-            Assert.Equal(speed, car.speed);
-        }
-        finally { UnityEngine.Object.Destroy(floor.gameObject); }
+        var car = P(0).controller; float speed = car.speed;
+        EngineLoop.Run(10);
+        Assert.True(car.OnGround);
+        Drive(0, new Vector3(0, 5, 0)); EngineLoop.Run(10);
+        Drive(0, Vector3.zero); EngineLoop.Run(10);
+        Assert.Equal(speed, car.speed);
+        Drive(0, new Vector3(0, 5, 0)); EngineLoop.Run(5);
+        car.boostPhase = 1;
+        for (int k = 1; k <= 36; k++) { car.car.rotation = Quaternion.AngleAxis(10 * k, Vector3.forward); EngineLoop.Run(1); }
+        Drive(0, Vector3.zero); EngineLoop.Run(10);
+        Assert.Equal(speed * 3, car.speed);
+        Assert.True(car.IsBoostAvailable);
+        EngineLoop.RunSeconds(4.2f);
+        Assert.Equal(speed, car.speed);
         var catalog = G.Obstacles.allowedObstacleDescriptions;
         var keep = catalog.ToDictionary(d => d, d => d.maxQuantity);
         foreach (var d in catalog) if (d != Chaos.Cards[8] && d.name != "Block") d.maxQuantity = 0;
@@ -369,7 +363,6 @@ public class ChaosSystemsTests
         Assert.True(Chaos.Rules.ExplosivePeas && Chaos.Rules.PersistentPeas);
         var pea = G.Obstacles.allowedObstacleDescriptions[0].Spawn(P(1), new Vector3(0, 0, 10), Quaternion.identity, Vector3.one, true, 0);
         pea.state = Obstacles.Obstacle.ObstacleState.PLACED_BY_PLAYER;
-        pea.gameObject.AddComponent<SphereCollider>().radius = .5f;
         EngineLoop.RunSeconds(.6f);
         Drive(0, new Vector3(0, 0, 9)); EngineLoop.Run(6);
         Assert.True(pea.Destroyed);

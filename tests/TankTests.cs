@@ -16,7 +16,6 @@ using Player;
 using Sounds.SplitScreenAudio;
 using TMPro;
 using UI;
-using World;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -92,9 +91,8 @@ public class TankTests
     public void HornFiresACameraAimedShellThatTheHostFliesBlastsAndScores()
     {
         var (shooter, target) = (P(0), P(1));
-        var cameras = new GameObject("Cameras").AddComponent<CameraManager>();
-        cameras.playerCamera1 = new GameObject("Camera 1").AddComponent<Camera>();
-        cameras.playerCamera1.transform.rotation = Quaternion.LookRotation(Vector3.right);
+        var camera = CameraManager.instance.playerCamera1.transform; var facing = camera.rotation;
+        camera.rotation = Quaternion.LookRotation(Vector3.right);
         var mine = Game.Obstacles.hiddenObstacleDescriptions.First(d => d.id == "c68ee67e-4213-4716-8133-1d69dbb29eb1");
         var prefab = mine.prefab;
         try
@@ -128,14 +126,14 @@ public class TankTests
             Game.Game.EndRoundClientRpc();
             Assert.Equal(kills + 1, Kills());
         }
-        finally { mine.prefab = prefab; Object.Destroy(cameras.gameObject); EndMatch(); }
+        finally { mine.prefab = prefab; camera.rotation = facing; EndMatch(); }
     }
 
     [Fact]
     public void DashDropsMinesThatKillAndOutlastTheRaceButNoneOnTheStartTile()
     {
         var (tank, other) = (P(0), P(1));
-        GameObject level = null;
+        var definition = Game.Level.levelDefinition;
         try
         {
             Tank.QueueCard(tank, false); Tank.QueueCard(other, true);
@@ -151,16 +149,8 @@ public class TankTests
             EngineLoop.RunSeconds(.2f);
             Assert.Equal(lives - 1, other.lifeCount.Value);
 
-            level = new GameObject("Level");
-            var definition = level.AddComponent<LevelDefinition>();
-            level.AddComponent<LevelManager>().levelDefinition = definition;
-            var tile = new GameObject("Start tile").AddComponent<LevelTileObject>();
-            tile.transform.SetParent(level.transform, false);
-            tile.transform.position = tank.controller.sphereRigidbody.position; tile.transform.localScale = new Vector3(10, 1, 10);
-            tile.gameObject.AddComponent<BoxCollider>();
             definition.startLine = new GameObject("Start line");
-            definition.startLine.transform.SetParent(tile.transform, false);
-            definition.tiles.Add(tile);
+            definition.startLine.transform.SetParent(definition.tiles.Last().transform, false);      // the start area, where the tank is
             tank.controller.boostPhase = 0; tank.controller.AllowBoost();
             Assert.False(tank.controller.IsBoostAvailable);
             tank.controller.PerformDash();
@@ -171,7 +161,7 @@ public class TankTests
             Frames();
             Assert.True(!mine.Destroyed && roundOnly.Destroyed);
         }
-        finally { if (level) Object.Destroy(level); EndMatch(); }
+        finally { Object.Destroy(definition.startLine); definition.startLine = null; EndMatch(); }
         Assert.DoesNotContain(Object.FindObjectsOfType<Obstacle>(), o => o.affixIndex.Value == NativeAssets.PermanentMineAffix);
     }
 
@@ -289,10 +279,8 @@ public class TankTests
         var root = new GameObject("Stats menu");
         var stats = root.AddComponent<PlayerInGameStatsMenu>(); stats.rootCanvas = root.AddComponent<Canvas>();
         stats.jumpCountLabel = root.AddComponent<TextMeshProUGUI>();
-        var level = new GameObject("Level");
-        var definition = level.AddComponent<LevelDefinition>();
-        level.AddComponent<LevelManager>().levelDefinition = definition;
-        for (int i = 0; i < 2; i++) definition.checkpoints.Add(new GameObject("Checkpoint " + i) { transform = { parent = level.transform } }.AddComponent<CheckPoint>());
+        var definition = Game.Level.levelDefinition;
+        for (int i = 0; i < 2; i++) definition.checkpoints.Add(new GameObject("Checkpoint " + i) { transform = { parent = Game.Level.transform } }.AddComponent<CheckPoint>());
         definition.checkpoints[1].index = 1;
         try
         {
@@ -314,7 +302,7 @@ public class TankTests
             Assert.Contains("CHECKPOINTS 1/2", texts);
             Assert.Contains("<color=#66E6A3>[1 OK]</color>  <color=#FFCD70>[2 --]</color>", texts);
         }
-        finally { player.passedCheckPoints.Clear(); Object.Destroy(level); Object.Destroy(root); EndMatch(); }
+        finally { player.passedCheckPoints.Clear(); definition.checkpoints.ForEach(c => Object.Destroy(c.gameObject)); definition.checkpoints.Clear(); Object.Destroy(root); EndMatch(); }
     }
 
     [Fact]

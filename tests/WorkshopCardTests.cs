@@ -27,7 +27,6 @@ public class WorkshopCardTests : IDisposable
         Game.State(GameManager.GameState.Lobby);
         Game.Game.CleanUpGame(); EngineLoop.Run(3);
         foreach (var o in spawned) if (o) UnityEngine.Object.Destroy(o.gameObject);
-        foreach (var f in floors) UnityEngine.Object.Destroy(f);
         foreach (var pair in settings) P.Settings.options.Single(x => x.key == pair.Key).value = pair.Value;
         for (int i = 0; i < lives.Length; i++) Game.Players[i].lifeCount.Value = lives[i];
         foreach (var p in Game.Players) { Drive(p, new Vector3(p.playerIndex.Value * 4, 0, 0)); p.controller.sphereRigidbody.velocity = Vector3.zero; p.isDead.Value = false; p.finishedRace.Value = false; }
@@ -116,14 +115,6 @@ public class WorkshopCardTests : IDisposable
         Assert.True(Host.Private<float>(mailbox, "flashUntil") > Time.unscaledTime);
     }
 
-    /// <summary>A floor under the test's part of the track (top at y 0), so cars stand on the ground and landing spots are found.</summary>
-    GameObject Floor()
-    {
-        var floor = new GameObject("Test floor"); floor.transform.position = new Vector3(0, -.5f, 40);
-        floor.AddComponent<BoxCollider>().size = new Vector3(60, 1, 80);
-        floors.Add(floor); return floor;
-    }
-    readonly List<GameObject> floors = new();
     static T Part<T>(Obstacle o) where T : Component => o.GetComponentInChildren<T>();
 
     [Fact]
@@ -168,14 +159,13 @@ public class WorkshopCardTests : IDisposable
     [Fact]
     public void StuntHoopCountsAJumpThroughItWithACleanLanding()
     {
-        Floor();
         var hoop = Place(8, new Vector3(0, 0, 30));
         Race();
-        Drive(Player(0), new Vector3(0, .5f, 22)); EngineLoop.Run(8);
+        Drive(Player(0), new Vector3(0, 0, 22)); EngineLoop.Run(8);
         Drive(Player(0), new Vector3(0, 3, 28)); EngineLoop.Run(8);
         Drive(Player(0), new Vector3(0, 3, 32)); EngineLoop.Run(8);
         Drive(Player(0), new Vector3(0, 3, 34)); EngineLoop.RunSeconds(.8f);
-        Drive(Player(0), new Vector3(0, .5f, 36)); EngineLoop.Run(8);
+        Drive(Player(0), new Vector3(0, 0, 36)); EngineLoop.Run(8);
         Assert.Contains("hoop:" + hoop.NetworkObjectId, P.Rules.Stats(0).routes);
         Assert.True(P.Rules.Stats(0).stuntPoints >= 1);
     }
@@ -275,12 +265,12 @@ public class WorkshopCardTests : IDisposable
         Assert.Equal(tool.NetworkObjectId, P.Portals.Pair(entry.NetworkObjectId).b);
         Assert.EndsWith(" ENTRY", P.Portals.Label(entry.NetworkObjectId));
 
-        Floor(); Race();
+        Race();
         var body = Player(0).controller.sphereRigidbody;
-        Drive(Player(0), new Vector3(0, .5f, 15)); EngineLoop.Run(3);
+        Drive(Player(0), new Vector3(0, 0, 15)); EngineLoop.Run(3);
         body.velocity = new Vector3(0, 0, 12);
-        Drive(Player(0), new Vector3(0, .5f, 20)); EngineLoop.Run(3);
-        Assert.InRange(Vector3.Distance(body.position, new Vector3(0, .5f, 40)), 2f, 3.5f);
+        Drive(Player(0), new Vector3(0, 0, 20)); EngineLoop.Run(3);
+        Assert.InRange(Vector3.Distance(body.position, new Vector3(0, 0, 40)), 2f, 3.5f);
         Assert.Equal(new Vector3(0, 0, 12), body.velocity);
         Assert.Equal(1, P.Portals.Version(0));
     }
@@ -331,12 +321,6 @@ public class WorkshopCardTests : IDisposable
     {
         Select(7);
         Assert.True(P.Rules.pendingRoadworks);
-        var level = new GameObject("Test level"); floors.Add(level);
-        level.SetActive(false);
-        var manager = level.AddComponent<global::Game.Levels.LevelManager>(); manager.levelDefinition = level.AddComponent<global::Game.Levels.LevelDefinition>();
-        manager.levelDefinition.tiles.AddRange(Game.Tiles);
-        level.SetActive(true);
-        var ground = new GameObject("Test course ground"); ground.transform.position = new Vector3(0, -.5f, 110); ground.AddComponent<BoxCollider>().size = new Vector3(4, 1, 24); floors.Add(ground);
         Setting("SpawnInterval", 1); Setting("SpawnWarning", 1); Setting("SpawnPool", 0);
         Race();
         Assert.True(P.Rules.roadworks);
@@ -346,7 +330,7 @@ public class WorkshopCardTests : IDisposable
         var hazards = UnityEngine.Object.FindObjectsOfType<Obstacle>().Where(o => o.affixIndex.Value == WorkshopObject.Temporary).ToList();
         spawned.AddRange(hazards);
         Assert.NotEmpty(hazards);
-        Assert.All(hazards, h => Assert.InRange(h.transform.position.z, 97.9f, 122.1f));
+        Assert.All(hazards, h => Assert.InRange(h.transform.position.z, -20f, 122.1f));          // on the level's tiles, start area to the straight's end
     }
 
     [Fact]
@@ -560,18 +544,17 @@ public class WorkshopCardTests : IDisposable
     [Fact]
     public void CargoOfACarrierWhoDiesIsDroppedForOthersAndLostWithoutFloor()
     {
-        Floor();
         Place(0, new Vector3(0, 0, 20)); Place(1, new Vector3(0, 0, 60));
         Race();
         foreach (var p in Game.Players) p.lifeCount.Value = 3;
         var cargo = P.Rules.cargo.Values.Single();
-        Drive(Player(0), new Vector3(0, .5f, 21)); EngineLoop.Run(12);
+        Drive(Player(0), new Vector3(0, 0, 21)); EngineLoop.Run(12);
         Assert.Equal(CargoState.Carried, cargo.state);
-        Drive(Player(0), new Vector3(0, .5f, 30)); EngineLoop.Run(6);
+        Drive(Player(0), new Vector3(0, 0, 30)); EngineLoop.Run(6);
         Player(0).playerNetworking.Die(null); EngineLoop.Run(6);
         Assert.Equal(CargoState.Dropped, cargo.state);
         Assert.Equal(30, cargo.z, 1);
-        Drive(Player(1), new Vector3(0, .5f, 30)); EngineLoop.Run(12);
+        Drive(Player(1), new Vector3(0, 0, 30)); EngineLoop.Run(12);
         Assert.Equal(CargoState.Dropped, cargo.state);
         EngineLoop.RunSeconds(P.Settings["CargoLockout"]);
         Assert.Equal(CargoState.Carried, cargo.state);

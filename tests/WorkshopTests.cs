@@ -295,13 +295,11 @@ public class WorkshopTests
     {
         State(GameManager.GameState.Lobby);
         PlayerData me = Game.Players[0], other = Game.Players[1];
-        var before = new[] { me.playerNetworking, other.playerNetworking };
-        var nets = new[] { me, other }.Select(p => { var n = p.controller.gameObject.AddComponent<PlayerNetworking>(); n.carController = p.controller; n.playerInfos = p; n.OnNetworkSpawn(); return n; }).ToArray();
         Vector3 home = other.controller.sphereRigidbody.position;
         try
         {
+            Assert.All(Game.Players, p => Assert.Same(p, p.controller.sphereRigidbody.GetComponent<WorkshopImpactSensor>().player));   // each car's body spawned with it
             var sensor = me.controller.sphereRigidbody.GetComponent<WorkshopImpactSensor>();
-            Assert.Same(me, sensor.player);
             State(GameManager.GameState.Starting); State(GameManager.GameState.Racing);
             EngineLoop.RunSeconds(.1f);                                           // the host has the cars' frames
             other.controller.sphereRigidbody.position = me.controller.sphereRigidbody.position + Vector3.right * 2;
@@ -318,9 +316,6 @@ public class WorkshopTests
         finally
         {
             other.controller.sphereRigidbody.position = home; me.controller.boostPhase = 0; me.controller.AllowBoost(); Lobby();
-            me.playerNetworking = before[0]; other.playerNetworking = before[1];
-            foreach (var n in nets) { UnityEngine.Object.Destroy(n.carController.GetComponent<WorkshopImpactSensor>()); UnityEngine.Object.Destroy(n); }
-            EngineLoop.Run(1);
         }
     }
 
@@ -483,11 +478,7 @@ public class WorkshopTests
     public void VertigoRollsThePlayersCameraWhileRenderingAndRestoresItAfter()
     {
         State(GameManager.GameState.Lobby);
-        var cameras = CameraUtils.CameraManager.instance ? CameraUtils.CameraManager.instance : new GameObject("Cameras").AddComponent<CameraUtils.CameraManager>();
-        var saved = cameras.playerCamera1;
-        var view = new GameObject("Player camera").AddComponent<Camera>();
-        view.transform.position = new Vector3(1, 2, 3);
-        cameras.playerCamera1 = view;
+        var view = CameraUtils.CameraManager.instance.playerCamera1;
         var natural = view.worldToCameraMatrix;
         try
         {
@@ -506,7 +497,7 @@ public class WorkshopTests
             State(GameManager.GameState.RoundOver);
             Assert.False(P.Rules.vertigo);
         }
-        finally { cameras.playerCamera1 = saved; Lobby(); UnityEngine.Object.Destroy(view.gameObject); EngineLoop.Run(1); }
+        finally { Lobby(); }
     }
 
     [Fact]

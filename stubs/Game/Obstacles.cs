@@ -297,11 +297,12 @@ namespace Obstacles
             else Destroy(obstacle.gameObject);
         }
 
+        /// <summary>The level tile whose footprint holds the point, at any height.</summary>
         static LevelTileObject TileAt(Vector3 position)
         {
             var level = Game.Levels.LevelManager.instance;
             var tiles = level && level.levelDefinition ? level.levelDefinition.tiles : FindObjectsOfType<LevelTileObject>().ToList();
-            return tiles.Where(t => t && t.GetBounds().Item1.Contains(position)).FirstOrDefault();
+            return tiles.Where(t => t && t.GetBounds().Item1 is var b && Mathf.Abs(position.x - b.center.x) <= b.extents.x && Mathf.Abs(position.z - b.center.z) <= b.extents.z).FirstOrDefault();
         }
         public static void AddToTile(Obstacle obstacle)
         {
