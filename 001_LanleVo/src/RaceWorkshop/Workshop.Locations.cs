@@ -287,10 +287,11 @@ namespace LanleVo.RaceWorkshop
                 else
                 {
                     // The mover takes ownership of every moved object, as a spawn by them would set it.
+                    PlayerData mover = WorkshopPlugin.Player(group.player);
                     foreach (Obstacle moved in group.items.Select(item => Obstacle(item.id)).Where(o => o))
                     {
                         moved.playerInfosIndex.Value = group.player;
-                        moved.playerInfos = WorkshopPlugin.Player(group.player);
+                        moved.playerInfos = mover;
                     }
                     foreach (MoveItem item in group.items)
                         p.Emit(
