@@ -194,12 +194,13 @@ public class ChaosCardsTests
     {
         var root = new GameObject("Rules menu");
         var menu = root.AddComponent<GameRulesMenu>(); menu.canvas = root.AddComponent<Canvas>();
-        var page = new GameObject("Rules page"); page.transform.SetParent(root.transform, false);
+        var page = new GameObject("Rules page", typeof(RectTransform)); page.transform.SetParent(root.transform, false);
         var values = page.AddComponent<GameRulesValuesMenu>();
+        var scroll = root.AddComponent<UnityEngine.UI.ScrollRect>(); scroll.content = (RectTransform)page.transform;
         GameRulesOption Row(Type type, string name)
         {
-            var go = new GameObject(name); go.transform.SetParent(page.transform, false);
-            var row = (GameRulesOption)go.AddComponent(type);
+            var go = new GameObject(name, typeof(RectTransform)); go.transform.SetParent(page.transform, false);
+            var row = (GameRulesOption)go.AddComponent(type); row.scrollRect = scroll;
             row.nameLabel = go.AddComponent<TextMeshProUGUI>(); row.nameLabel.text = name;
             row.valueLabel = new GameObject("Value").AddComponent<TextMeshProUGUI>(); row.valueLabel.transform.SetParent(go.transform, false);
             row.customButton = go.AddComponent<CustomButton>(); row.previousButton = go.AddComponent<CustomButton>(); row.nextButton = go.AddComponent<CustomButton>();
@@ -221,6 +222,8 @@ public class ChaosCardsTests
             var max = sizes.Single(r => Host.Private<bool>(r, "maximum"));
             var min = sizes.Single(r => !Host.Private<bool>(r, "maximum"));
             Assert.Null(tank.optionDisplayName);
+            Assert.Equal(new GameRulesOption[] { max, min, toggle }, rows.Where(r => r is ChaosLobbyOption || r is ChaosPatchLobbyOption).OrderBy(r => r.transform.GetSiblingIndex()));
+            Assert.Equal(3, new GameRulesOption[] { max, min, toggle }.Select(r => ((RectTransform)r.transform).anchoredPosition).Distinct().Count());
             Assert.Equal("Chaos: permanent surface randomisation", toggle.nameLabel.text);
             toggle.nextButton.Submit(); max.nextButton.Submit(); min.previousButton.Submit();
             Assert.Equal("On", toggle.valueLabel.text);

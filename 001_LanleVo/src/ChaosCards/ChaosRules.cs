@@ -163,7 +163,7 @@ namespace LanleVo.ChaosCards
                 if (first && !parent.GetComponent<LayoutGroup>() && template.scrollRect && template.scrollRect.content == parent)
                 {
                     slotSpacing = Mathf.Max(first.rect.height, 40f);
-                    Vector2 old = first.anchoredPosition;
+                    Vector2 old = ((RectTransform)list.gameRulesOptionList.First(x => x).transform).anchoredPosition;
                     foreach (GameRulesOption item in list.gameRulesOptionList)
                     {
                         RectTransform r = item && item.transform is RectTransform rt && rt.parent == parent ? rt : null;
@@ -172,7 +172,7 @@ namespace LanleVo.ChaosCards
                     ((RectTransform)live.transform).anchoredPosition = old;
                     template.scrollRect.content.sizeDelta += new Vector2(0, slotSpacing);
                 }
-                live.transform.SetSiblingIndex(template.transform.GetSiblingIndex());
+                live.transform.SetSiblingIndex(list.gameRulesOptionList.First(x => x).transform.GetSiblingIndex());
                 list.gameRulesOptionList = new[] { option }.Concat(list.gameRulesOptionList).ToArray();
                 live.SetActive(true);
             }
