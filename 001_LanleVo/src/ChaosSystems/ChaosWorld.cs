@@ -136,7 +136,7 @@ internal sealed class ChaosWorld {
         packet.velocity=Vector3.ClampMagnitude(packet.velocity,160f);
         packet.rotation=Quaternion.Normalize(packet.rotation);
         p.Emit(new ChaosPacket{kind="car",player=packet.player,position=packet.position,velocity=packet.velocity,
-            rotation=packet.rotation,radius=packet.radius,dash=packet.dash});
+            rotation=packet.rotation,radius=data.controller.SphereRadius,dash=packet.dash});
     }
     /// <summary>
     /// Stores a received pose on every peer; only the host goes on to record start poses and
@@ -735,8 +735,8 @@ internal sealed class ChaosWorld {
 
     /// <summary>
     /// Ends a round. Masks are restored and boost limits reset before their dictionaries are
-    /// cleared. With purge false, spawned temporaries are not deleted but their IDs are still
-    /// forgotten.
+    /// cleared. With purge false, spawned temporaries are not deleted and their IDs are kept, so
+    /// the ResetPlayers cleanup deletes them.
     /// </summary>
     internal void ClearRound(bool purge=true){
         ChaosFeedback.Clear();
