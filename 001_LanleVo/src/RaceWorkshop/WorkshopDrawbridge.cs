@@ -52,10 +52,10 @@ namespace LanleVo.RaceWorkshop {
             // of the tilted ramp at its outer end.
             float outerEnd = 9.450001f, rampTipHeight = .050000012f, deckTop = .5f;
             var anchors = new List<Transform>();
-            // Anchors beyond ±7.05, the seam between landing and ramp, sit at ramp-tip height. The
-            // ±.03 pair straddles the .02 gap between the leaves.
+            // Anchors beyond ±7.05, the seam between landing and ramp, follow the ramp slope down
+            // to ramp-tip height at the outer end. The ±.03 pair straddles the .02 gap between the leaves.
             foreach (float z in new float[] { -outerEnd,-7.1f,-5f,-3f,-1f,-.03f,.03f,1f,3f,5f,7.1f,outerEnd }) {
-                float height = Mathf.Abs(z) > 7.05f ? rampTipHeight : deckTop;
+                float height = Mathf.Abs(z) > 7.05f ? Mathf.Lerp(deckTop, rampTipHeight, Mathf.InverseLerp(7.05f, outerEnd, Mathf.Abs(z))) : deckTop;
                 Vector3 pointWorld = transform.TransformPoint(new Vector3(0,height,z));
                 // Anchors on the negative side are turned 180 degrees, so every anchor faces
                 // outward along the bridge axis.
