@@ -51,7 +51,7 @@ namespace LanleVo.RaceWorkshop
                 if (assembly == typeof(GameRulesValuesMenu).Assembly || assembly == typeof(WorkshopModTab).Assembly) continue;
                 try
                 {
-                    MethodInfo guard = AccessTools.Method(typeof(WorkshopForeignRulesUiCompatibility), "AllowOnPage");
+                    MethodInfo guard = AccessTools.Method(typeof(WorkshopForeignRulesUiCompatibility), method.ReturnType == typeof(bool) ? "AllowOnPageBool" : "AllowOnPage");
                     if (guard == null) continue;
                     // A Harmony prefix that returns false skips the method it patches, so the
                     // guard suppresses the whole foreign hook body.
@@ -70,6 +70,17 @@ namespace LanleVo.RaceWorkshop
         private static bool AllowOnPage()
         {
             return !BuildingMenu || BuildingMenu.name != "LanleVo Mod Settings";
+        }
+
+        /// <summary>
+        /// Guard for bool-returning hooks: when the hook is skipped it reports true, so BuildUI
+        /// itself still runs.
+        /// </summary>
+        private static bool AllowOnPageBool(ref bool __result)
+        {
+            if (AllowOnPage()) return true;
+            __result = true;
+            return false;
         }
     }
 
