@@ -144,6 +144,10 @@ namespace LanleVo.RaceWorkshop
             Transform[] parents=mod.Select(o=>o.transform.parent).ToArray();
             Vector3[] oldPositions=mod.Select(o=>o.transform.localPosition).ToArray();
             Vector3[] scales=mod.Select(o=>o.transform.localScale).ToArray();
+            Vector2[] anchorMins=mod.Select(o=>o.transform is RectTransform r?r.anchorMin:Vector2.zero).ToArray();
+            Vector2[] anchorMaxs=mod.Select(o=>o.transform is RectTransform r?r.anchorMax:Vector2.zero).ToArray();
+            Vector2[] pivots=mod.Select(o=>o.transform is RectTransform r?r.pivot:Vector2.zero).ToArray();
+            Vector2[] sizeDeltas=mod.Select(o=>o.transform is RectTransform r?r.sizeDelta:Vector2.zero).ToArray();
             ScrollRect[] scrollers=mod.Select(o=>o.scrollRect).ToArray();
             Image[] topGradients=mod.Select(o=>o.topScrollGradient).ToArray();
             Image[] bottomGradients=mod.Select(o=>o.bottomScrollGradient).ToArray();
@@ -300,6 +304,10 @@ namespace LanleVo.RaceWorkshop
                 for(int i=0;i<mod.Length;i++)if(mod[i])
                 {
                     mod[i].transform.SetParent(parents[i],false);mod[i].gameObject.SetActive(true);
+                    if(mod[i].transform is RectTransform rrt)
+                    {
+                        rrt.anchorMin=anchorMins[i];rrt.anchorMax=anchorMaxs[i];rrt.pivot=pivots[i];rrt.sizeDelta=sizeDeltas[i];
+                    }
                     mod[i].transform.localPosition=oldPositions[i];mod[i].transform.localScale=scales[i];
                     mod[i].scrollRect=scrollers[i];
                     mod[i].topScrollGradient=topGradients[i];
