@@ -39,7 +39,7 @@ public sealed class WorkshopObject : MonoBehaviour {
   // Only kinds 0 to 3 get pad progress, but every kind is registered in the world list.
   if(kind>=0&&kind<=3){ progress=visual.AddComponent<WorkshopPadProgress>(); progress.Init(this);} WorkshopPlugin.Instance.World.objects.Add(this);}
  // Converts an existing depot between Pickup and Delivery.
- internal void SetDepotKind(int value){kind=value;if(countdown)countdown.text=value==0?"PICKUP":"DELIVERY";if(depotDecoration)depotDecoration.SetActive(false);if(value==1&&!mailbox&&visual)mailbox=visual.AddComponent<WorkshopMailbox>();}
+ internal void SetDepotKind(int value){kind=value;if(countdown)countdown.text=value==0?"PICKUP":"DELIVERY";if(depotDecoration)depotDecoration.SetActive(false);if(value==1&&!mailbox&&visual)mailbox=visual.AddComponent<WorkshopMailbox>();if(value==0&&mailbox){Destroy(mailbox);mailbox=null;}}
  internal bool InsideMailbox(Vector3 worldPosition)=>mailbox&&mailbox.Contains(worldPosition);
  internal void MailboxDelivered(){if(mailbox)mailbox.Delivered();}
  internal static void Arrow(Transform parent,Vector3 pos,Color color,bool reverse){var a=new GameObject("Direction arrow"); a.transform.SetParent(parent,false);a.transform.localPosition=pos;a.transform.localRotation=Quaternion.Euler(0,reverse?180:0,0);
