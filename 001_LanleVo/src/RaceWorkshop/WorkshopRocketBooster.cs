@@ -142,7 +142,7 @@ bool Eligible(Player.PlayerData player)=>plugin&&player&&plugin.Rules.CanRocket(
 internal void Horn(SphereCarController car,bool pressed){if(!car||!car.player||!car.player.IsOwner)return;int id=car.player.playerIndex.Value;if(!pressed){hornHeld.Remove(id);return;}
  // Budget Thrusters take priority over the rarer horizontal rocket.  A fresh,
  // deliberate horn press is turned into at most one request per request-window.
- if(BudgetCanIgnite(car.player)){float sent;if(!budgetRequests.TryGetValue(id,out sent)||Time.unscaledTime-sent>.65f){budgetRequests[id]=Time.unscaledTime;plugin.Request(new WorkshopPacket{kind="budgetignite",player=id});}return;}
+ if(BudgetCanIgnite(car.player)){hornHeld.Add(id);float sent;if(!budgetRequests.TryGetValue(id,out sent)||Time.unscaledTime-sent>.65f){budgetRequests[id]=Time.unscaledTime;plugin.Request(new WorkshopPacket{kind="budgetignite",player=id});}return;}
  // Returning after the budget branch even when the request is throttled keeps a budget-ready
  // player from firing the roof rocket. hornHeld.Add fails while the horn is still down, which
  // blocks auto-repeat.
