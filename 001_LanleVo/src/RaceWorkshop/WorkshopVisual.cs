@@ -11,7 +11,7 @@ namespace LanleVo.RaceWorkshop
         {
             // Falls back through shaders so a material is created whether or not the Universal
             // Render Pipeline is present.
-            var material = new Material(Shader.Find("Universal Render Pipeline/Unlit") ?? Shader.Find("Unlit/Color") ?? Shader.Find("Standard"));
+            var material = new Material(Shader.Find("Universal Render Pipeline/Unlit") ?? (color.a < 1 ? null : Shader.Find("Unlit/Color")) ?? Shader.Find("Standard"));
             if (material.HasProperty("_BaseColor")) material.SetColor("_BaseColor", color);
             if (material.HasProperty("_Color")) material.SetColor("_Color", color);
             // Any alpha below 1 switches both URP (_Surface) and built-in Standard (_Mode 3) to
