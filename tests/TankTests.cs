@@ -81,6 +81,10 @@ public class TankTests
             Assert.Equal(TankMode.None, Rules.Mode(1));
             Assert.True(Tank.Suite.Rules.Has(1, 3));
             Assert.Contains("THE TANK", TextProcessor.Process(Tank.personalCard.displayName));
+            int epoch = Rules.Epoch;
+            Game.Game.EndRoundClientRpc(); Game.State(State.RoundOver);
+            Assert.False(Tank.ActiveRound);
+            Assert.Equal(epoch, Rules.Epoch);
         }
         finally { forced.Value = "Off"; EndMatch(); }
         Assert.False(Tank.ActiveRound);

@@ -431,9 +431,9 @@ namespace LanleVo.TankCards
             if (Host)
             {
                 // roundStopped keeps a round that EndRoundNow closed from restarting while the
-                // state is still Racing; it clears once the game leaves Racing and RoundOver.
+                // state is still Racing or RoundOver; it clears once the game leaves Racing and RoundOver.
                 if (state != GameManager.GameState.Racing && state != GameManager.GameState.RoundOver) roundStopped = false;
-                if (state == GameManager.GameState.RoundOver || (state == GameManager.GameState.Racing && !roundStopped))
+                if ((state == GameManager.GameState.RoundOver || state == GameManager.GameState.Racing) && !roundStopped)
                 {
                     // A new round raises the epoch by one, so every packet stamped with the old
                     // epoch is rejected from here on.
