@@ -128,8 +128,8 @@ internal void OnSpawn(Obstacle obj) {
     // The size component is added only once, so a repeated spawn callback cannot stack it.
     if (obj.description && obj.description.id == AssetIds[2] && !obj.GetComponent<DroppedBlackHoleSize>())
         obj.gameObject.AddComponent<DroppedBlackHoleSize>().Init(obj);
-    if (obj.description && obj.description.id == AssetIds[0]) obj.gameObject.AddComponent<AxeDropSafety>().Init(obj);
-    if (obj.description && obj.description.id == AssetIds[3]) {
+    if (obj.description && obj.description.id == AssetIds[0] && !obj.GetComponent<AxeDropSafety>()) obj.gameObject.AddComponent<AxeDropSafety>().Init(obj);
+    if (obj.description && obj.description.id == AssetIds[3] && !obj.GetComponent<MountedLaser>()) {
         MountedLaser laser = obj.gameObject.AddComponent<MountedLaser>(); laser.Init(obj);
         float until; if (pendingBursts.TryGetValue(obj.NetworkObjectId, out until)) {laser.BurstUntil(until); pendingBursts.Remove(obj.NetworkObjectId);}
     }
