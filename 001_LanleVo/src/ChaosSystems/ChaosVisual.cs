@@ -37,7 +37,7 @@ internal static class ChaosVisual
     internal static Material Material(Color color)
     {
         var material = new Material(
-            Shader.Find("Universal Render Pipeline/Unlit") ?? Shader.Find("Unlit/Color") ?? Shader.Find("Standard"));
+            Shader.Find("Universal Render Pipeline/Unlit") ?? (color.a < 1 ? null : Shader.Find("Unlit/Color")) ?? Shader.Find("Standard"));
         if (material.HasProperty("_BaseColor")) material.SetColor("_BaseColor", color);
         if (material.HasProperty("_Color")) material.SetColor("_Color", color);
         if (color.a < 1)
