@@ -198,9 +198,9 @@ namespace CyvoLio.ExtendedCore
         {
             try
             {
-                if (reader.Length > 65536) return;
+                if (reader.Length > CoreWire.MaxReceiveBytes) return;
                 reader.ReadValueSafe(out string json, false);
-                if (json == null || json.Length > 18000) return;
+                if (json == null || json.Length > CoreWire.MaxCharacters) return;
                 if (!(CoreJsonCodec.Deserialize(json, typeof(CoreEnvelope)) is CoreEnvelope envelope)) return;
                 if (Host)
                 {

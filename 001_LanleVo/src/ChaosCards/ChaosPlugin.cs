@@ -326,7 +326,7 @@ public sealed class ChaosPlugin : ExpandedModule
         {
             // Size caps: oversized frames and JSON over 30000 characters are dropped before they
             // are parsed.
-            if (reader.Length > 64 * 1024) return;
+            if (reader.Length > CyvoLio.ExtendedCore.CoreWire.MaxReceiveBytes) return;
             reader.ReadValueSafe(out string json, false); if (json == null || json.Length > 30000) return;
             ChaosPacket packet = JsonUtility.FromJson<ChaosPacket>(json); if (packet == null) return;
             if (Host)

@@ -266,7 +266,7 @@ namespace LanleVo.ChaosSystems
             // Hello keeps its own empty session, since the client has none before the welcome.
             if(!network||!network.IsListening)return;if(p.kind!="hello")p.session=session;
             // Packets over 18000 characters are dropped silently, matching the receive limit.
-            string text=JsonUtility.ToJson(p);if(text.Length>18000)return;
+            string text=JsonUtility.ToJson(p);if(text.Length>CyvoLio.ExtendedCore.CoreWire.MaxCharacters)return;
             CyvoLio.ExtendedCore.CoreWire.Send(network,Message,id,text);
         }
         void Receive(ulong sender,FastBufferReader reader)
@@ -275,8 +275,8 @@ namespace LanleVo.ChaosSystems
             {
                 // Rejects oversized buffers before reading; malformed JSON is caught below and
                 // only logged.
-                if(reader.Length>65536)return;
-                reader.ReadValueSafe(out string text);if(text==null||text.Length>18000)return;
+                if(reader.Length>CyvoLio.ExtendedCore.CoreWire.MaxReceiveBytes)return;
+                reader.ReadValueSafe(out string text);if(text==null||text.Length>CyvoLio.ExtendedCore.CoreWire.MaxCharacters)return;
                 var p=JsonUtility.FromJson<ChaosPacket>(text);if(p==null)return;
                 // A client applies packets only from client id 0, the server.
                 if(IsHost)HandleRequest(sender,p);else if(sender==0)Apply(p);

@@ -385,7 +385,7 @@ public sealed class WorkshopPlugin : BaseUnityPlugin
         // client the host's session; a hello keeps the null session a client holds before welcome.
         if(packet.kind!="hello")packet.session=session;
         string j=JsonUtility.ToJson(packet);
-        if (j.Length > 18000) return;
+        if (j.Length > CoreWire.MaxCharacters) return;
         CoreWire.Send(network,Channel,id,j);
     }
     /// <summary>
@@ -397,7 +397,7 @@ public sealed class WorkshopPlugin : BaseUnityPlugin
     {
         try
         {
-            if(reader.Length>65536)return;reader.ReadValueSafe(out string j,false);if(j==null||j.Length>18000)return;
+            if(reader.Length>CoreWire.MaxReceiveBytes)return;reader.ReadValueSafe(out string j,false);if(j==null||j.Length>CoreWire.MaxCharacters)return;
             WorkshopPacket p=JsonUtility.FromJson<WorkshopPacket>(j); if(p==null)return;
             if(Host) RequestFrom(sender,p); else if(sender==0) Apply(p);
         }catch(Exception e){Logger.LogWarning("Workshop packet rejected: "+e.Message);}

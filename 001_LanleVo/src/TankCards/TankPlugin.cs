@@ -595,7 +595,7 @@ namespace LanleVo.TankCards
             {
                 // The size limits bound the work done on a peer's message: 64 KiB for the buffer
                 // and 12000 characters for the JSON, the same limit Send enforces.
-                if (reader.Length > 65536) return;
+                if (reader.Length > CyvoLio.ExtendedCore.CoreWire.MaxReceiveBytes) return;
                 reader.ReadValueSafe(out string json, false);
                 if (json == null || json.Length > 12000) return;
                 var packet = JsonUtility.FromJson<Packet>(json);
