@@ -518,7 +518,7 @@ namespace LanleVo.ChaosSystems
                 // floors well above or below the anchor are still found. Missed casts count as
                 // attempts only.
                 if (!Physics.Raycast(around+new Vector3(Mathf.Cos(angle)*distance,35,Mathf.Sin(angle)*distance),Vector3.down,out floor,90,(int)GameManager.instance.floorLayer,QueryTriggerInteraction.Ignore)) continue;
-                if (world.SpawnGateTemporary(description,collector,floor.point+floor.normal*.18f,-90903)) { spawned++; trapHellRemaining--; }
+                if (world.SpawnGateTemporary(description,collector,floor.point+floor.normal*.18f,ChaosPlaced.TemporaryTag)) { spawned++; trapHellRemaining--; }
             }
             if (spawned==0) trapHellFailedTicks++; else trapHellFailedTicks=0;
             if(trapHellFailedTicks>=8) { plugin.Note("Trap Hell: no further valid floor found; "+trapHellRemaining+" traps unplaced"); trapHellRemaining=0; }
@@ -599,7 +599,7 @@ namespace LanleVo.ChaosSystems
                 // Casts down from 3 above a point 5 to 16 from the gate, reaching 15 units, so
                 // only floors near the gate's height are used.
                 if (!Physics.Raycast(center+new Vector3(Mathf.Cos(angle)*distance,3,Mathf.Sin(angle)*distance),Vector3.down,out floor,15,(int)GameManager.instance.floorLayer,QueryTriggerInteraction.Ignore)) continue;
-                world.SpawnGateTemporary(d,player,floor.point+floor.normal*.18f,-90903);
+                world.SpawnGateTemporary(d,player,floor.point+floor.normal*.18f,ChaosPlaced.TemporaryTag);
             }
         }
 
@@ -614,7 +614,7 @@ namespace LanleVo.ChaosSystems
             {
                 float angle=Random.Range(0,Mathf.PI*2); RaycastHit floor;
                 if (!Physics.Raycast(center+new Vector3(Mathf.Cos(angle)*9,3,Mathf.Sin(angle)*9),Vector3.down,out floor,15,(int)GameManager.instance.floorLayer,QueryTriggerInteraction.Ignore)) continue;
-                world.SpawnGateTemporary(workshop.Cards[20],player,floor.point+floor.normal*.15f,-918099);
+                world.SpawnGateTemporary(workshop.Cards[20],player,floor.point+floor.normal*.15f,LanleVo.RaceWorkshop.WorkshopObject.Temporary);
             }
         }
 

@@ -713,7 +713,7 @@ internal sealed class ChaosWorld {
 
     // Temporary gate obstacles are tracked so they can be removed with the round.
     internal bool SpawnGateTemporary(ObstacleDescription description,Player.PlayerData owner,
-        Vector3 position,int tag=-90903){
+        Vector3 position,int tag=ChaosPlaced.TemporaryTag){
         // Only the host spawns, and only during a live race.
         if(!p.IsHost||!p.Rules.RoundActive||!p.Racing||!description||!description.prefab||!owner)return false;
         // The new obstacle is remembered only if the spawn returned an object.

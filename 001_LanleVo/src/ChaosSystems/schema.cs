@@ -328,7 +328,7 @@ namespace LanleVo.ChaosSystems
         {
             // Obstacles whose affix index is -90903 skip the game's respawn entirely; any other
             // value lets the original Respawn run.
-            return __instance.affixIndex.Value != -90903;
+            return __instance.affixIndex.Value != ChaosPlaced.TemporaryTag;
         }
     }
 
@@ -395,7 +395,7 @@ namespace LanleVo.ChaosSystems
                     __2,
                     __3,
                     __4,
-                    type == 0 ? -90900 : -90901
+                    type == 0 ? ChaosPlaced.PadTag : ChaosPlaced.GateTag
                 )
                 : null;
             return false;
@@ -1057,7 +1057,7 @@ namespace LanleVo.ChaosSystems
                     // the player who placed it.
                     p.Kill(
                         car.playerIndex.Value,
-                        o.affixIndex.Value == -918099 ? -1 : o.playerInfosIndex.Value,
+                        o.affixIndex.Value == LanleVo.RaceWorkshop.WorkshopObject.Temporary ? -1 : o.playerInfosIndex.Value,
                         "Explosive Pea"
                     );
                 }

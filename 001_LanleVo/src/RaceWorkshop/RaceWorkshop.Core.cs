@@ -80,7 +80,7 @@ static class WorkshopScorePatch { [HarmonyPostfix] static void Postfix() { if (W
 [HarmonyPatch(typeof(GameManager), nameof(GameManager.ResetPlayers))]
 static class WorkshopTempPatch { [HarmonyPostfix] static void Postfix() { if (WorkshopPlugin.Instance) WorkshopPlugin.Instance.World.CleanTemporary(); } }
 [HarmonyPatch(typeof(Obstacle), "Respawn")]
-static class WorkshopNoRespawnPatch { [HarmonyPrefix] static bool Prefix(Obstacle __instance) => __instance.affixIndex.Value != -918099; }
+static class WorkshopNoRespawnPatch { [HarmonyPrefix] static bool Prefix(Obstacle __instance) => __instance.affixIndex.Value != WorkshopObject.Temporary; }
 [HarmonyPatch(typeof(SphereCarController), "ApplyModifiers")]
 static class WorkshopWeightPatch { [HarmonyPostfix] static void Postfix(SphereCarController __instance) { if (WorkshopPlugin.Instance) WorkshopPlugin.Instance.World.Penalty(__instance); } }
 [HarmonyPatch(typeof(PlayerNetworking), "OnNetworkSpawn")]
@@ -140,7 +140,7 @@ static class WorkshopNeutralLookupPatch
     {
         // While kill scores are built, tagged obstacles resolve to null, so no one is credited
         // with their kills.
-        if (WorkshopNeutralKills.active && __result && __result.affixIndex.Value == -918099) __result = null;
+        if (WorkshopNeutralKills.active && __result && __result.affixIndex.Value == WorkshopObject.Temporary) __result = null;
     }
 }
 [Serializable] public sealed class WorkshopPacket { public string kind, session, hash, text, clip; public int epoch, player, other, card, id, round, travel, vertigoAngle; public bool hasContact, active, roadworks, ground, fragile, duplicate, vertigo, baseRoadworks, baseVertigo, flightAll, rocketAll, pickupState; public int pickupLife; public int[] flightPlayers, rocketPlayers, pickupFlightLives, pickupRocketLives, pickupVertigoPlayers, pickupVertigoLives; public ulong[] portalA, portalB; public int[] portalPairs, portalTravellers, portalVersions; public ulong[] flipperObjects; public int[] flipperSerials; public float[] flipperStarts, flipperHolds, flipperReturns; public int[] values; public int[] acked; public ulong objectId, target; public ulong[] objects, depotPickup, depotDelivery; public float number, volume, shockRadius, shockForce; public Vector3 position, velocity, scale; public Quaternion rotation; public Vector3[] positions, scales; public Quaternion[] rotations; public int cargoState; }

@@ -398,7 +398,7 @@ namespace LanleVo.RaceWorkshop
         internal static bool IsTemporary(Obstacle o)
         {
             int a = o.affixIndex.Value;
-            return a == -918099 || a == -90903 || a == -424202 || a == -424210;
+            return a == WorkshopObject.Temporary || a == LanleVo.ChaosSystems.ChaosPlaced.TemporaryTag || a == LanleVo.TankCards.NativeAssets.FiredMineAffix || a == LanleVo.TankCards.WeaponSuite.TemporaryAffix;
         }
 
         bool DestinationValid(MoveGroup group)

@@ -35,7 +35,7 @@ internal sealed class WorkshopDepots {
     /// -918000 marks a cargo pickup; a tool with an open draft also defers, so the game's own
     /// placement is held back until the host finishes the pair.
     /// </summary>
-    internal bool Defers(Obstacle tool) => tool && (tool.affixIndex.Value == -918000 ||
+    internal bool Defers(Obstacle tool) => tool && (tool.affixIndex.Value == WorkshopObject.Tag ||
         Pending(tool));
     internal ulong Destination(ulong pickup) => routes.TryGetValue(pickup, out ulong destination) ? destination : 0;
     /// <summary>
@@ -71,7 +71,7 @@ internal sealed class WorkshopDepots {
                 toolScale.y / Mathf.Max(.001f, Mathf.Abs(modelScale.y)),
                 toolScale.z / Mathf.Max(.001f, Mathf.Abs(modelScale.z)));
             try { var first = description.Spawn(owner, tool.transform.position, tool.transform.rotation, placeScale,
-                true, -918000);
+                true, WorkshopObject.Tag);
                 if (!first) { Invalid(tool, "Could not create pickup; try again."); return; }
                 p.Emit(new WorkshopPacket { kind="depotstage", objectId=tool.NetworkObjectId, target=first.NetworkObjectId,
                     player=owner.playerIndex.Value }); }

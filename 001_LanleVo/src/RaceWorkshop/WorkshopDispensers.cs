@@ -551,7 +551,7 @@ public sealed class WorkshopDispensers : MonoBehaviour
             laser.transform.position = c.car.position + c.car.up * c.SphereRadius;
             laser.transform.rotation = c.car.rotation;
             laser.playerInfosIndex.Value = player.playerIndex.Value;
-            laser.affixIndex.Value = -424210;
+            laser.affixIndex.Value = LanleVo.TankCards.WeaponSuite.TemporaryAffix;
             laser.state = Obstacle.ObstacleState.PLACED_BY_PLAYER;
             laser.spawnState.Value = Obstacle.ObstacleState.PLACED_BY_PLAYER;
             NetworkObject no = laser.GetComponent<NetworkObject>();
@@ -566,7 +566,7 @@ public sealed class WorkshopDispensers : MonoBehaviour
             tank.BroadcastWeaponFire(player.playerIndex.Value, 3, laser.NetworkObjectId);
             return true;
         }
-        Obstacle obstacle = description.Spawn(player, position, Quaternion.LookRotation(c.car.forward, Vector3.up), Vector3.one, true, -918099);
+        Obstacle obstacle = description.Spawn(player, position, Quaternion.LookRotation(c.car.forward, Vector3.up), Vector3.one, true, WorkshopObject.Temporary);
         if (!obstacle) return false; temporary.Add(obstacle.NetworkObjectId); return true;
     }
 

@@ -176,7 +176,7 @@ internal sealed class WorkshopWorld {
    // marker while it was visible.
    if(description&&owner&&ActiveTemporary()<p.Settings["SpawnCap"]&&ClearOfCars(item.position,Radius(description))){
     // The -918099 affix tags random spawns; Death checks it so these hazards credit no attacker.
-    var spawned=description.Spawn(owner,item.position,item.rotation,Vector3.one,true,-918099);
+    var spawned=description.Spawn(owner,item.position,item.rotation,Vector3.one,true,WorkshopObject.Temporary);
     if(spawned){temporary.Add(spawned.NetworkObjectId);string name=SpawnName(description);int count;announcements.TryGetValue(name,out count);announcements[name]=count+1;}
    }
    p.Emit(new WorkshopPacket{kind="warninggone",id=item.id});
@@ -276,7 +276,7 @@ internal sealed class WorkshopWorld {
   int target=victim.playerIndex.Value;p.Rules.Stats(target).deaths++;
   var source=sourceId==ulong.MaxValue?null:WorkshopRelocate.Obstacle(sourceId);
   // Obstacles carrying the excluded affixes (such as random spawns) credit no attacker.
-  var attacker=source&&source.affixIndex.Value!=-918099 && source.affixIndex.Value!=-90903?source.playerInfos:null;
+  var attacker=source&&source.affixIndex.Value!=WorkshopObject.Temporary && source.affixIndex.Value!=ChaosPlaced.TemporaryTag?source.playerInfos:null;
   string cause="Owned weapon/trap";int consumedSource=0;string consumedCause=null;
   // A direct-attack token is consumed only when no obstacle source was found.
   if(!source&&directAttacks.Consume(attackToken,target,out consumedSource,out consumedCause)){attacker=WorkshopPlugin.Player(consumedSource);cause=consumedCause;}
@@ -383,7 +383,7 @@ internal sealed class WorkshopWorld {
  private void Gates(WorkshopFrame[] drivers){
   // Only activated Chaos Gates count.
   if(!ChaosPlugin.Instance)return;
-  foreach(var gate in Object.FindObjectsOfType<Obstacle>().Where(o=>o&&o.affixIndex.Value==-90901&&o.state==Obstacle.ObstacleState.PLACED_BY_PLAYER)){
+  foreach(var gate in Object.FindObjectsOfType<Obstacle>().Where(o=>o&&o.affixIndex.Value==ChaosPlaced.GateTag&&o.state==Obstacle.ObstacleState.PLACED_BY_PLAYER)){
    foreach(var driver in drivers){
     // The last position per gate and driver is kept so a crossing is tested on the segment between
     // this driver's observed frames.
