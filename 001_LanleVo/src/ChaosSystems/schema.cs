@@ -1035,7 +1035,7 @@ namespace LanleVo.ChaosSystems
             foreach (var car in cars)
             {
                 var impact = car.controller.sphereRigidbody.position - position;
-                var radial = (float)impact.magnitude;
+                var radial = impact.magnitude;
 
                 if (
                     !ExplosivePeaRules.Affects(
@@ -1064,9 +1064,9 @@ namespace LanleVo.ChaosSystems
                 else
                 {
                     var direction = new Vector3(
-                        (float)impact.x,
+                        impact.x,
                         0,
-                        (float)impact.z
+                        impact.z
                     );
                     // A car exactly at the blast center has no horizontal direction, so it is
                     // pushed along its own facing.

@@ -180,7 +180,7 @@ namespace LanleVo.RaceWorkshop {
                         // The direction is 45 degrees between the pad's local up and forward,
                         // turned into world space. A strength of 20 gives about 14.14 on each of
                         // those axes.
-                        var impulse=platform.Area.TransformDirection(new Vector3(0,1,1).normalized)*(float)p.Settings["FlipperStrength"];
+                        var impulse=platform.Area.TransformDirection(new Vector3(0,1,1).normalized)*p.Settings["FlipperStrength"];
                         p.Emit(new WorkshopPacket{kind="flipperlaunch",objectId=objectId,id=cycle.serial,player=assisted.playerIndex.Value,velocity=impulse});
                     }
                 }

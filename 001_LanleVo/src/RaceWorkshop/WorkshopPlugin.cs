@@ -211,7 +211,7 @@ public sealed class WorkshopPlugin : BaseUnityPlugin
                 Rarity=CardRarity(card), LoadArtwork=()=>WorkshopArtwork.Load(card,Info.Location,()=>WorkshopIcons.Create(card),message=>Logger.LogWarning(message)),
                 Attach=item=>item.Obstacle.gameObject.AddComponent<WorkshopObject>().Init(item.Obstacle,card,item.Visual),
                 ModifierSelected=player=>SelectedModifier(player,card),
-                NetworkSpawned=obstacle=>{if((card==6||card==11)&&obstacle is ObstacleDelete d&&d)d.triggerSphere.radius=(float)Settings[card==11?"DuplicateRadius":"MoveRadius"];}
+                NetworkSpawned=obstacle=>{if((card==6||card==11)&&obstacle is ObstacleDelete d&&d)d.triggerSphere.radius=Settings[card==11?"DuplicateRadius":"MoveRadius"];}
             });
             // Dictionary.Add throws on a duplicate key, so RegisterCards must run only once per
             // instance.

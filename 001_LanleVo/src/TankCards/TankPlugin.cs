@@ -364,7 +364,7 @@ namespace LanleVo.TankCards
             if (unavailable && !catalogUnavailable && !string.IsNullOrEmpty(catalog))
                 Logger.LogInfo("Tank compatibility: retaining the last valid catalog during a scene transition.");
             catalogUnavailable = unavailable;
-            string[] values = unavailable ? null : cards.Select(x => x ? ((object)x.id).ToString() : "null").ToArray();
+            string[] values = unavailable ? null : cards.Select(x => x ? x.id.ToString() : "null").ToArray();
             return DraftReadiness.CatalogFingerprint(catalog, values, value =>
             {
                 string manifest = "TankCards/0.4.11|weapons=" + prototype.Value +
