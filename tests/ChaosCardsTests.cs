@@ -222,8 +222,9 @@ public class ChaosCardsTests
             var max = sizes.Single(r => Host.Private<bool>(r, "maximum"));
             var min = sizes.Single(r => !Host.Private<bool>(r, "maximum"));
             Assert.Null(tank.optionDisplayName);
-            Assert.Equal(new GameRulesOption[] { max, min, toggle }, rows.Where(r => r is ChaosLobbyOption || r is ChaosPatchLobbyOption).OrderBy(r => r.transform.GetSiblingIndex()));
-            Assert.Equal(3, new GameRulesOption[] { max, min, toggle }.Select(r => ((RectTransform)r.transform).anchoredPosition).Distinct().Count());
+            var chaosRows = new GameRulesOption[] { max, min, toggle };
+            Assert.Equal(chaosRows, rows.Where(r => r is ChaosLobbyOption || r is ChaosPatchLobbyOption).OrderBy(r => r.transform.GetSiblingIndex()));
+            Assert.Equal(3, chaosRows.Select(r => ((RectTransform)r.transform).anchoredPosition).Distinct().Count());
             Assert.Equal("Chaos: permanent surface randomisation", toggle.nameLabel.text);
             toggle.nextButton.Submit(); max.nextButton.Submit(); min.previousButton.Submit();
             Assert.Equal("On", toggle.valueLabel.text);

@@ -158,12 +158,15 @@ namespace LanleVo.ChaosCards
                 float slotSpacing = 0;
                 live.transform.SetParent(parent, false);
                 RectTransform first = template.transform as RectTransform;
+                // The list's front row (the template, or the row an earlier call added); the new row takes
+                // its slot and its sibling place.
+                GameRulesOption front = list.gameRulesOptionList.First(x => x);
                 // Manual shifting is done only when no layout group arranges the rows. Every row
                 // moves down one slot and the new row takes the old top position.
                 if (first && !parent.GetComponent<LayoutGroup>() && template.scrollRect && template.scrollRect.content == parent)
                 {
                     slotSpacing = Mathf.Max(first.rect.height, 40f);
-                    Vector2 old = ((RectTransform)list.gameRulesOptionList.First(x => x).transform).anchoredPosition;
+                    Vector2 old = ((RectTransform)front.transform).anchoredPosition;
                     foreach (GameRulesOption item in list.gameRulesOptionList)
                     {
                         RectTransform r = item && item.transform is RectTransform rt && rt.parent == parent ? rt : null;
@@ -172,7 +175,7 @@ namespace LanleVo.ChaosCards
                     ((RectTransform)live.transform).anchoredPosition = old;
                     template.scrollRect.content.sizeDelta += new Vector2(0, slotSpacing);
                 }
-                live.transform.SetSiblingIndex(list.gameRulesOptionList.First(x => x).transform.GetSiblingIndex());
+                live.transform.SetSiblingIndex(front.transform.GetSiblingIndex());
                 list.gameRulesOptionList = new[] { option }.Concat(list.gameRulesOptionList).ToArray();
                 live.SetActive(true);
             }
